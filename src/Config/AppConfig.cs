@@ -1,0 +1,28 @@
+namespace Eureka.Config;
+
+/// <summary>
+/// Static configuration values for the app.
+/// </summary>
+public static class AppConfig
+{
+    /// <summary>
+    /// Creates a new Uri on every read.
+    /// </summary>
+    public static Uri BaseUrl => new("https://www.ebooks.example");
+
+    /// <summary>
+    /// When set, overrides whether certificate pinning is enabled.
+    /// </summary>
+    public static bool? CertificatePinningOverride { get; set; }
+
+    public static bool EnableCertificatePinning
+    {
+        get
+        {
+            if (CertificatePinningOverride.HasValue) return CertificatePinningOverride.Value;
+            // An azurewebsites.net host turns pinning off unless the override is set.
+            if (BaseUrl.Host.EndsWith("azurewebsites.net", StringComparison.OrdinalIgnoreCase)) return false;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Eureka.Models;
+
+namespace Eureka.Services;
+
+public enum PrintStatus
+{
+    NotPrinting,
+    Printing,
+    FinishedPrinting
+}
+
+/// <summary>
+/// Print limits, printer checks and notes retrieval that a printer implementation uses.
+/// </summary>
+public interface IPrintingHandler
+{
+    Task<PrintRestrictions> GetPrintRestrictionsAsync();
+    Task<Result<IsPrinterAllowedResponse>> IsPrinterAllowedAsync(IIsPrinterAllowedRequest request);
+    Task<DocumentNotes> GetDocumentNotes(Guid contentId);
+    Task OnPrintResult(PrintRequest request, Result<IPrintResponse> result);
+}
+
+public interface IPdfPrinter : IDisposable
+{
+    /// <summary>
+    /// A print run's outcome is returned as a Result.
+    /// </summary>
+    Task<Result<IPrintResponse>> BeginPrinting(PrintRequest printRequest);
+}

@@ -1,0 +1,49 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Eureka.Utils
+{
+    /// <summary>
+    /// Non-reentrant async mutex over a single-count semaphore. It is released by disposing the
+    /// Releaser, typically with using on the awaited LockAsync().
+    /// </summary>
+    public class AsyncLock
+    {
+        private readonly AsyncSemaphore m_semaphore;
+        private readonly Task<Releaser> m_releaser;
+
+        public AsyncLock()
+        {
+            m_semaphore = new AsyncSemaphore(1);
+            // A completed task is cached and returned on the uncontended path, so acquiring the
+            // lock there allocates nothing.
+            m_releaser = Task.FromResult(new Releaser(this));
+        }
+
+        public Task<Releaser> LockAsync()
+        {
+            var wait = m_semaphore.WaitAsync();
+            return wait.IsCompleted ?
+                m_releaser :
+                wait.ContinueWith((_, state) => new Releaser((AsyncLock)state),
+                    this, CancellationToken.None,
+                    TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        }
+
+        public struct Releaser : IDisposable
+        {
+            private readonly AsyncLock m_toRelease;
+
+            internal Releaser(AsyncLock toRelease) { m_toRelease = toRelease; }
+
+            /// <summary>
+            /// A default Releaser holds null and releases nothing.
+            /// </summary>
+            public void Dispose()
+            {
+                if (m_toRelease != null)
+                    m_toRelease.m_semaphore.Release();
+            }
+        }
+    }
+}
