@@ -9,7 +9,9 @@ using NLog;
 using NLog.Config;
 using NLog.Extensions.Logging;
 using NLog.Targets;
+#if WINDOWS
 using Windows.Graphics;
+#endif
 
 namespace Eureka;
 
@@ -23,6 +25,7 @@ public static class MauiProgram
     /// </summary>
     private static void ConfigurePlatformLifecycle(Microsoft.Maui.LifecycleEvents.ILifecycleBuilder events)
     {
+#if WINDOWS
         events.AddWindows(
             win =>
             {
@@ -64,6 +67,7 @@ public static class MauiProgram
                 );
             }
         );
+#endif
     }
 
     /// <summary>
@@ -92,6 +96,7 @@ public static class MauiProgram
 
         builder.UseMauiCommunityToolkit();
 
+#if WINDOWS
         Microsoft.Maui.Handlers.WebViewHandler.Mapper.AppendToMapping("EurekaHardening", (handler, view) =>
         {
             // Only HardenedWebView instances are locked down; every other WebView keeps its
@@ -120,6 +125,7 @@ public static class MauiProgram
             // harmless.
             wv.CoreWebView2Initialized += (_, __) => HardenWebView2(wv);
         });
+#endif
 
         builder.ConfigureLifecycleEvents(events =>
         {
@@ -130,11 +136,13 @@ public static class MauiProgram
         {
             Microsoft.Maui.Handlers.SwitchHandler.Mapper.AppendToMapping("Custom", (h, _) =>
             {
+#if WINDOWS
                 // Empty On/Off text and zero MinWidth stop the WinUI ToggleSwitch from reserving
                 // space for its labels.
                 h.PlatformView.OffContent = string.Empty;
                 h.PlatformView.OnContent = string.Empty;
                 h.PlatformView.MinWidth = 0;
+#endif
             });
 
         });
@@ -151,6 +159,7 @@ public static class MauiProgram
         return app;
     }
 
+#if WINDOWS
     private static void HardenWebView2(Microsoft.UI.Xaml.Controls.WebView2 wv)
     {
         try
@@ -174,6 +183,7 @@ public static class MauiProgram
             // Hardening is best-effort; never break UI startup.
         }
     }
+#endif
 
     private static void ConfigureLogging(MauiAppBuilder builder)
     {

@@ -6,9 +6,10 @@ namespace Eureka.Config;
 public static class AppConfig
 {
     /// <summary>
-    /// Creates a new Uri on every read.
+    /// Creates a new Uri on every read. The EUREKA_BASE_URL setting, when set, takes the place of
+    /// the fixed address.
     /// </summary>
-    public static Uri BaseUrl => new("https://www.ebooks.example");
+    public static Uri BaseUrl => new(Environment.GetEnvironmentVariable("EUREKA_BASE_URL") ?? "https://www.ebooks.example");
 
     /// <summary>
     /// When set, overrides whether certificate pinning is enabled.

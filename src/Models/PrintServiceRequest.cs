@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Eureka.Json;
 
 namespace Eureka.Models;
 

@@ -63,7 +63,7 @@ public static class ApiResponse
         return new ApiResponse<TBody>(statusCode, true, body, "");
     }
 
-    public static ApiResponse<TBody> Failed<TBody>(HttpStatusCode? statusCode, string message = "")
+    public static ApiResponse<TBody> Failed<TBody>(HttpStatusCode? statusCode = null, string message = "")
     {
         return new ApiResponse<TBody>(statusCode, false, default(TBody), message);
     }

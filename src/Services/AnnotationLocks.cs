@@ -1,3 +1,5 @@
+using Eureka.Utils;
+
 namespace Eureka.Services
 {
     /// <summary>

@@ -1,7 +1,6 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using Eureka.Config;
 using Eureka.Models;
-using Eureka.Utils.AppLogger;
+using static Eureka.Utils.AppLogger;
 using Newtonsoft.Json;
 using System.Net;
 using System.Net.Security;

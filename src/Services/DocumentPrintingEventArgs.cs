@@ -1,5 +1,4 @@
 using Eureka.Models;
-using PDFTron.Maui;
 using System;
 
 namespace Eureka.Services

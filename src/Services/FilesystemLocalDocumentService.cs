@@ -1,6 +1,7 @@
 using Eureka.Models;
 using Eureka.Utils;
 using System.IO;
+using System.Net;
 
 namespace Eureka.Services
 {
@@ -29,16 +30,15 @@ namespace Eureka.Services
         /// <summary>
         /// Makes up to MaxDownloadRetries attempts. Only exceptions use up an attempt. A
         /// non-success status from the link call or the file request is returned at once without a
-        /// retry. A 410 from either call throws UserMessageException to the caller instead of
-        /// returning a result. When persist is false, the file is written but the index is not
-        /// touched.
+        /// retry. A 410 from either call is returned as "Document is no longer available.". A
+        /// cancel is returned at once with WasCanceled set. When persist is false, the file is
+        /// written but the index is not touched.
         /// </summary>
         public static async Task<Result<LocalDocument>> DownloadDocumentAsync(DrmDocument doc, bool persist = true, CancellationToken cancellationToken = default(CancellationToken), IProgress<double> progress = null)
         {
             string tempPath = null;
             string finalPath = null;
             bool movedToFinal = false;
-            long lastError = 0;
             int attempts = 0;
 
             while (attempts < MaxDownloadRetries)
@@ -47,47 +47,39 @@ namespace Eureka.Services
                 {
                     // A fresh link is requested on every attempt, so a retry never reuses a link
                     // from an earlier failed attempt.
-                    ApiResponse<string> linkResponse = await HttpAuthService.CallAuthGetAsync<string>($"eureka/GetDocumentUploadLink?documentId={doc.ContentId}");
-                    if (linkResponse.Status != 0)
+                    ApiResponse<string> linkResponse = await HttpDocumentsService.GetDocumentUrlAsync(doc.ContentId);
+                    if (!linkResponse.Succeeded)
                     {
-                        if (linkResponse.Status == 410)
+                        if (linkResponse.StatusCode == HttpStatusCode.Gone)
                         {
-                            throw new UserMessageException("Document is no longer available.", false);
+                            return new Result<LocalDocument>(false, null, "Document is no longer available.") { StatusCode = HttpStatusCode.Gone };
                         }
 
                         // tempPath still holds the temp file from a failed earlier attempt, if one
                         // was not removed. Clearing it here keeps a stale .tmp from being left
                         // behind on an early return.
                         CleanupPartialDownload(ref tempPath);
-                        return linkResponse.Convert<LocalDocument>(null);
+                        return new Result<LocalDocument>(false, null, linkResponse.Message) { StatusCode = linkResponse.StatusCode };
                     }
 
-                    string link = linkResponse.Data;
+                    string link = linkResponse.Value;
                     using HttpResponseMessage response = await _httpClient.GetAsync(
                         link,
                         HttpCompletionOption.ResponseHeadersRead,
                         cancellationToken);
 
-                    // This call comes before the success check, so an unauthorized response is
-                    // raised by HttpAuthService instead of coming back as an ordinary failed
-                    // Result.
-                    HttpAuthService.ThrowOnUnauthorized(response);
-
                     if (!response.IsSuccessStatusCode)
                     {
                         CleanupPartialDownload(ref tempPath);
 
-                        long status = (long)response.StatusCode;
-                        if (status == 410)
+                        if (response.StatusCode == HttpStatusCode.Gone)
                         {
-                            throw new UserMessageException("Document is no longer available.", false);
+                            return new Result<LocalDocument>(false, null, "Document is no longer available.") { StatusCode = HttpStatusCode.Gone };
                         }
 
-                        return new Result<LocalDocument>
+                        return new Result<LocalDocument>(false, null, await response.Content.ReadAsStringAsync(cancellationToken))
                         {
-                            Value = null,
-                            Status = status,
-                            Message = await response.Content.ReadAsStringAsync(cancellationToken)
+                            StatusCode = response.StatusCode
                         };
                     }
 
@@ -182,36 +174,24 @@ namespace Eureka.Services
                         await SecureStorageLocalDocumentIndex.AddOrUpdateDocumentAsync(doc);
                     }
 
-                    return new Result<LocalDocument>
-                    {
-                        Value = localDoc,
-                        Status = 0L,
-                        Message = null
-                    };
+                    return Result.Succeeded(localDoc);
                 }
                 catch (Exception ex)
                 {
-                    // User-facing errors are never retried. The partial file is still removed
-                    // before the exception propagates.
-                    if (ex is UserMessageException)
-                    {
-                        CleanupPartialDownload(ref tempPath);
-                        throw;
-                    }
-
-                    lastError = AppError.ErrCodeForException(ex);
                     attempts++;
+                    AppLogger.Logger.Warn(ex, "Document download attempt {0} failed.", attempts);
 
                     CleanupPartialDownload(ref tempPath);
+
+                    // A cancel is never retried. The partial file is still removed first.
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        return new Result<LocalDocument>(false, null, "Canceled") { WasCanceled = true };
+                    }
                 }
             }
 
-            return new Result<LocalDocument>
-            {
-                Value = null,
-                Status = lastError,
-                Message = "Failed to download document after retries."
-            };
+            return Result.Failed<LocalDocument>("Failed to download document after retries.");
         }
 
         /// <summary>

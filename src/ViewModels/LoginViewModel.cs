@@ -1,5 +1,6 @@
 using Eureka.Models;
 using Eureka.Services;
+using Eureka.Utils;
 using System.ComponentModel.DataAnnotations;
 
 namespace Eureka.ViewModels

@@ -57,7 +57,7 @@ namespace Eureka.ViewModels
         public async Task OnDocumentEdited(DocumentEditedEventArgs documentEditEventArg)
         {
             // EditType is a flag set, so one edit can save both annotations and bookmarks.
-            if((documentEditEventArg.EditType & DocumentEditType.Annotation) > 0)
+            if((documentEditEventArg.EditType & DocumentEditType.AnnotationsChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateXfdfExporter();
                 AppLogger.Logger.Info("Saving annotations for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);
@@ -66,7 +66,7 @@ namespace Eureka.ViewModels
                 await _annotations.SaveXfdfAnnotations(exporter);
             }
 
-            if((documentEditEventArg.EditType & DocumentEditType.Bookmark) > 0)
+            if((documentEditEventArg.EditType & DocumentEditType.BookmarksChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateBookmarkExporter();
                 AppLogger.Logger.Info("Saving bookmarks for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);

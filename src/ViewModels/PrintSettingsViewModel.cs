@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Eureka.Models;
 using Eureka.Services;
-using Eureka.Utils.AppLogger;
+using static Eureka.Utils.AppLogger;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 
@@ -79,7 +79,7 @@ namespace Eureka.ViewModels
             get => _selectedPrinter;
             set
             {
-                SetProperty(ref _selectedPrinter, value, () =>
+                SetProperty(ref _selectedPrinter, value, onChanged: () =>
                 {
                     AcceptCommand.ChangeCanExecute();
                 });

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Eureka.Models;
 using Eureka.Services;
-using Eureka.Utils.AppLogger;
+using static Eureka.Utils.AppLogger;
 using Microsoft.Maui.Controls;
 
 namespace Eureka.ViewModels

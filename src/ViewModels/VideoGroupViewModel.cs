@@ -59,7 +59,7 @@ namespace Eureka.ViewModels
 			}
 		}
 
-		public string ChevronGlyph => IsExpanded ? FontAwesome.FontAwesomeRegular.ChevronDown : FontAwesome.FontAwesomeRegular.ChevronRight;
+		public string ChevronGlyph => IsExpanded ? Eureka.Services.FontAwesomeIcons.ChevronDown : Eureka.Services.FontAwesomeIcons.ChevronRight;
 
 		public VideoGroupViewModel(
 			string seminarTitle,

@@ -4,7 +4,6 @@ using Eureka.Models;
 using Eureka.Services;
 using Eureka.Utils;
 using Eureka.Views;
-using CommunityToolkit.Maui.Core;
 
 namespace Eureka.ViewModels;
 

@@ -75,7 +75,7 @@ public partial class PdfViewerPage : ContentPage
         };
         _webServer = new WebServer(_viewModel);
 
-        DocumentEdited += async (_, e) => await _viewModel.OnDocumentEdited(e);
+        _viewModel.DocumentEdited += async (_, e) => await _viewModel.OnDocumentEdited(e);
 
         BindingContext = _viewModel;
     }

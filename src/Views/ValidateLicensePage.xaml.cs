@@ -1,5 +1,5 @@
 using Eureka.Services;
-using Eureka.Utils.AppLogger;
+using static Eureka.Utils.AppLogger;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Platform;
 using System;

@@ -6,7 +6,6 @@ using Eureka.Services;
 using Eureka.ViewModels;
 using System.Linq;
 
-[XamlProcessing(XamlInflator.Default, true)]
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class VideosPage : ContentPage
 {
@@ -15,6 +14,8 @@ public partial class VideosPage : ContentPage
 	public VideosPage()
 	{
 		InitializeComponent();
+		VideosCollection.GroupHeaderTemplate = CreateGroupHeaderTemplate();
+		VideosCollection.ItemTemplate = new DataTemplate(LoadDataTemplate);
 		BindingContext = _vm;
 	}
 

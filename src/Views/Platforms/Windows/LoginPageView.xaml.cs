@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Eureka.Models;
-using Eureka.Utils.AppLogger;
+using static Eureka.Utils.AppLogger;
 using Eureka.ViewModels;
 using Microsoft.Maui.Controls;
 
