@@ -8,7 +8,7 @@ namespace Eureka.Tests;
 /// tests run one after another (never in parallel), each starting and stopping its own app.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class AppCollection
+public sealed class AppCollection : ICollectionFixture<ContentServer>
 {
     public const string Name = "App on the host stand-in";
 }

@@ -1,0 +1,78 @@
+using System.Reflection;
+using Eureka.Services;
+using Eureka.Views;
+using Eureka.Views.Platforms.Windows;
+using Host;
+
+namespace Eureka.Tests;
+
+/// <summary>
+/// Drives the running app as a user does: the pages' own controls, on the UI thread of the host
+/// stand-in.
+/// </summary>
+public static class AppDriver
+{
+    public const string ReaderEmail = "reader@example.com";
+    public const string ReaderPassword = "reader-pass";
+
+    /// <summary>
+    /// Starts the app as a new process would: the app's in-memory caches, which outlive a stop in
+    /// this one test process, are emptied first. Without a data folder it is a new install.
+    /// </summary>
+    public static async Task<AppHost> StartAsync(string? dataDir = null, bool offline = false)
+    {
+        typeof(SecureStorageCredentialsStore).GetField("_currentUserCredentials", BindingFlags.NonPublic | BindingFlags.Static)!
+            .SetValue(null, null);
+        SecureStorageLocalVideoIndex.ResetMemoryCache();
+        await SecureStorageLocalDocumentIndex.ResetMemoryCacheAsync();
+        await HttpDocumentsService.ClearMemoryCacheAsync();
+        await HttpVideosService.ClearMemoryCacheAsync();
+        return await AppHost.StartAsync(new HostOptions
+        {
+            DataDir = dataDir ?? Directory.CreateTempSubdirectory("eureka-app-").FullName,
+            Offline = offline,
+        });
+    }
+
+    public static T Find<T>(Element root, string name) where T : Element =>
+        root.FindByName<T>(name) ?? throw new InvalidOperationException($"No {typeof(T).Name} named {name}");
+
+    public static Task ClickAsync(AppHost host, Button button) =>
+        host.RunOnUiAsync(() => ((IButtonController)button).SendClicked());
+
+    /// <summary>Fills the Windows sign-in view and presses Submit; returns the view.</summary>
+    public static async Task<LoginPageView> SubmitSignInAsync(AppHost host, string email, string password, int? vendorIndex)
+    {
+        var login = await host.WaitForCurrentPageAsync<LoginPage>();
+        var view = await host.RunOnUiAsync(() => (LoginPageView)Find<ContentView>(login, "PlatformViewContainer").Content);
+        await host.RunOnUiAsync(() =>
+        {
+            Find<Entry>(view, "Username").Text = email;
+            Find<Entry>(view, "Password").Text = password;
+            Find<Picker>(view, "Vendor").SelectedIndex = vendorIndex ?? -1;
+        });
+        var submit = Find<Button>(view, "SubmitButton");
+        await ClickAsync(host, submit);
+        await WaitUntilAsync(() => host.RunOnUiAsync(() => submit.IsEnabled));
+        return view;
+    }
+
+    public static async Task<DocumentsPage> SignInAsync(AppHost host)
+    {
+        await SubmitSignInAsync(host, ReaderEmail, ReaderPassword, 0);
+        return await host.WaitForCurrentPageAsync<DocumentsPage>();
+    }
+
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition, TimeSpan? timeout = null)
+    {
+        var deadline = DateTime.UtcNow + (timeout ?? AppHost.DefaultTimeout);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
+            await Task.Delay(50);
+        }
+    }
+
+    public static Task<string> LabelAsync(AppHost host, Element root, string name) =>
+        host.RunOnUiAsync(() => Find<Label>(root, name).Text ?? "");
+}
