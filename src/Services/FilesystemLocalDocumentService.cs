@@ -172,6 +172,7 @@ namespace Eureka.Services
                     if (persist)
                     {
                         await SecureStorageLocalDocumentIndex.AddOrUpdateDocumentAsync(doc);
+                        await SecureStorageLocalDocumentIndex.SaveAsync();
                     }
 
                     return Result.Succeeded(localDoc);
@@ -370,7 +371,7 @@ namespace Eureka.Services
             if (File.Exists(path))
             {
                 File.Delete(path);
-                await SecureStorageLocalDocumentIndex.RemoveDocumentAsync(contentId);
+                await SecureStorageLocalDocumentIndex.RemoveDocumentAsync(contentId, true);
             }
         }
 

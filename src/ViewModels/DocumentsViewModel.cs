@@ -207,9 +207,7 @@ namespace Eureka.ViewModels
                         AppLogger.Logger.Debug("No change in document list, skipping UI update.");
                     }
 
-                    // The rebuild is queued, so Count here can still be the old value when the new
-                    // list is empty but the old one was not.
-                    if (Documents.Count == 0)
+                    if (newDocuments.Count == 0)
                     {
                         LoadResultMessage = IsOffline
                                                     ? "You do not have any documents on your local device to view in Offline mode."
@@ -404,6 +402,7 @@ namespace Eureka.ViewModels
                                  * attempt to lookup the same URL for the document and fail
                                  * with the document to never appear in the document list.
                                  */
+                                await HttpDocumentsService.ClearMemoryCacheAsync();
                                 await ExecuteLoadDocuments();
                                 AppLogger.Logger.Info("Refreshing document list after expired content error.");
                             }

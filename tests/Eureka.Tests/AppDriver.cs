@@ -21,17 +21,26 @@ public static class AppDriver
     /// </summary>
     public static async Task<AppHost> StartAsync(string? dataDir = null, bool offline = false)
     {
+        if (s_started)
+            await ResetAppCachesAsync();
+        s_started = true;
+        return await AppHost.StartAsync(new HostOptions
+        {
+            DataDir = dataDir ?? Directory.CreateTempSubdirectory("eureka-app-").FullName,
+            Offline = offline,
+        });
+    }
+
+    private static bool s_started;
+
+    private static async Task ResetAppCachesAsync()
+    {
         typeof(SecureStorageCredentialsStore).GetField("_currentUserCredentials", BindingFlags.NonPublic | BindingFlags.Static)!
             .SetValue(null, null);
         SecureStorageLocalVideoIndex.ResetMemoryCache();
         await SecureStorageLocalDocumentIndex.ResetMemoryCacheAsync();
         await HttpDocumentsService.ClearMemoryCacheAsync();
         await HttpVideosService.ClearMemoryCacheAsync();
-        return await AppHost.StartAsync(new HostOptions
-        {
-            DataDir = dataDir ?? Directory.CreateTempSubdirectory("eureka-app-").FullName,
-            Offline = offline,
-        });
     }
 
     public static T Find<T>(Element root, string name) where T : Element =>

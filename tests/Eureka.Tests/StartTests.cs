@@ -19,8 +19,8 @@ public class StartTests
     [Fact]
     public async Task FirstStartShowsLoadingThenTheWindowsSignIn()
     {
-        var dataDir = Directory.CreateTempSubdirectory("eureka-start-").FullName;
-        await using var host = await AppHost.StartAsync(new HostOptions { DataDir = dataDir });
+        await using var host = await AppDriver.StartAsync();
+        var dataDir = host.DataDir;
 
         Assert.IsType<LoadingPage>(host.PagesShown[0]);
         var login = await host.WaitForPageAsync<LoginPage>();
