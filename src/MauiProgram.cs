@@ -67,6 +67,20 @@ public static class MauiProgram
                 );
             }
         );
+#else
+        // Elsewhere the platform raises OnLaunched by name once the window exists; as above, the
+        // licence timers start then and pause while the first window is inactive.
+        events.AddEvent<Action>("OnLaunched", () =>
+        {
+            if (Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault() is { } mauiWindow)
+            {
+                mauiWindow.Deactivated += (_, _) => { TimerLicenseCheckService.Stop(); TimerValidateLicenseService.Stop(); };
+                mauiWindow.Activated += (_, _) => { TimerLicenseCheckService.Start(); TimerValidateLicenseService.Start(); };
+            }
+
+            TimerLicenseCheckService.Start();
+            TimerValidateLicenseService.Start();
+        });
 #endif
     }
 

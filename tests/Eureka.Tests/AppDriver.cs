@@ -41,6 +41,10 @@ public static class AppDriver
         await SecureStorageLocalDocumentIndex.ResetMemoryCacheAsync();
         await HttpDocumentsService.ClearMemoryCacheAsync();
         await HttpVideosService.ClearMemoryCacheAsync();
+        // The content open for the licence timer, which a stop with the viewer or player on screen leaves set.
+        var timer = typeof(App).Assembly.GetType("Eureka.Services.TimerValidateLicenseService")!;
+        timer.GetMethod("SetCurrentDocument")!.Invoke(null, [null]);
+        timer.GetMethod("SetCurrentVideo")!.Invoke(null, [null]);
     }
 
     public static T Find<T>(Element root, string name) where T : Element =>
