@@ -22,7 +22,12 @@ public static class AppDriver
     public static async Task<AppHost> StartAsync(string? dataDir = null, bool offline = false)
     {
         if (s_started)
+        {
+            // Work the previous app left running (a list load, a licence check) can still write
+            // the caches; a new process would not see it.
+            await Task.Delay(1000);
             await ResetAppCachesAsync();
+        }
         s_started = true;
         return await AppHost.StartAsync(new HostOptions
         {
