@@ -12,6 +12,12 @@ public static class AppConfig
     public static Uri BaseUrl => new(Environment.GetEnvironmentVariable("EUREKA_BASE_URL") ?? "https://www.ebooks.example");
 
     /// <summary>
+    /// The video storage root, ending in '/': the assets' folders lie below it. The
+    /// EUREKA_VIDEO_STORAGE_URL setting, when set, takes the place of the fixed address.
+    /// </summary>
+    public static string VideoStorageUrl => (Environment.GetEnvironmentVariable("EUREKA_VIDEO_STORAGE_URL") ?? "https://media-storage.example/").TrimEnd('/') + "/";
+
+    /// <summary>
     /// When set, overrides whether certificate pinning is enabled.
     /// </summary>
     public static bool? CertificatePinningOverride { get; set; }

@@ -85,7 +85,7 @@ namespace Eureka.Services
             if (!SupportedVariants.Contains(variant))
                 return new Result<DrmVideo>(false, null, $"Unsupported variant '{variant}' (expected 360p, 720p, or 1080p).");
 
-            var remoteRoot = $"https://media-storage.example/{assetId}/";
+            var remoteRoot = $"{Config.AppConfig.VideoStorageUrl}{assetId}/";
 
             // IMPORTANT:
             // This download uses DELETE-ALL-FIRST semantics (intentional).

@@ -152,7 +152,7 @@ public class VideoProxyModule : WebModuleBase
     /// <summary>
     /// The storage folder of one asset. Same address as VideoDownloadService uses for the download.
     /// </summary>
-    private static string GetRemoteAssetRoot(string assetId) => $"https://media-storage.example/{assetId}/";
+    private static string GetRemoteAssetRoot(string assetId) => $"{Config.AppConfig.VideoStorageUrl}{assetId}/";
 
     private static bool IsPlaylist(string path) => path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase);
 

@@ -72,7 +72,7 @@ public static class VideoVariantEstimator
                 return cached;
 
             // ── Step 1: Download variant playlist with GET ──────────────────────────────
-            string remoteRoot = $"https://video-storage.example/{assetId}/";
+            string remoteRoot = $"{Config.AppConfig.VideoStorageUrl}{assetId}/";
             string playlistUrl = $"{remoteRoot}{variant}/{assetId}.m3u8";
 
             using var playlistResp = await _http.GetAsync(playlistUrl, ct).ConfigureAwait(false);
@@ -188,7 +188,7 @@ public static class VideoVariantEstimator
     public static async Task<Dictionary<string, long>> GetBandwidthsAsync(
         string assetId, string title, CancellationToken ct = default)
     {
-        string masterUrl = $"https://video-storage.example/{assetId}/{assetId}.m3u8";
+        string masterUrl = $"{Config.AppConfig.VideoStorageUrl}{assetId}/{assetId}.m3u8";
 
         using var resp = await _http.GetAsync(masterUrl, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode)

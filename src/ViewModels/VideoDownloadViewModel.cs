@@ -278,6 +278,10 @@ namespace Eureka.ViewModels
 					_cts.Token,
 					progress);
 
+				// A cancelled download comes back as a result, not an exception.
+				if (result.WasCanceled)
+					throw new OperationCanceledException();
+
 				// A failed result keeps the page open with the message; finally still resets
 				// IsDownloading.
 				if (!result.Succeeded)

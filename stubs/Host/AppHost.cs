@@ -191,6 +191,11 @@ public sealed class AppHost : IAsyncDisposable
         previous?.SendDisappearing();
         if (page is null) return;
         page.IsPlatformEnabled = true;
+        // A platform gives each web view its native view. None runs here: a script the app has a
+        // web view evaluate is answered with no result (a test fetches the web view's Source itself).
+        if (Window.Handler?.MauiContext is { } context)
+            foreach (var web in page.GetVisualTreeDescendants().OfType<WebView>().Where(w => w.Handler is null))
+                web.Handler = new HostHandler(context, "web view", (_, args) => (args as EvaluateJavaScriptAsyncRequest)?.SetResult(null));
         var modal = Window.Navigation.ModalStack.Contains(page) || Window.Page?.Navigation.ModalStack.Contains(page) == true;
         Console.WriteLine($"[page] {page.GetType().Name}{(modal ? " (modal)" : "")}");
         _shown.Add(page);

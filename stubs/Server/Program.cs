@@ -1,6 +1,7 @@
 // Stand-in for the Eureka content server at AppConfig.BaseUrl, written from the app's calls
 // (Services/HttpAuthService, HttpDocumentsService, HttpVideosService, HttpAppErrorListener,
-// ApiClientManager, FileSystemAnnotationsService, FilesystemLocalDocumentService).
+// ApiClientManager, FileSystemAnnotationsService, FilesystemLocalDocumentService), and the video
+// storage (Media.cs: VideoDownloadService, VideoVariantEstimator, VideoProxyModule).
 //
 //   dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080 [--data <dir>]
 //
@@ -47,6 +48,7 @@ app.Use(async (ctx, next) =>
     log.LogInformation("{Method} {Path} -> {Status}", ctx.Request.Method, ctx.Request.Path, ctx.Response.StatusCode);
 });
 
+app.MapMedia(store, log);
 app.MapEurekaApi();
 app.MapStorage();
 

@@ -43,6 +43,7 @@ public sealed class ContentServer : IDisposable
         _process.BeginErrorReadLine();
         WaitUntilListening(port);
         Environment.SetEnvironmentVariable("EUREKA_BASE_URL", BaseUrl);
+        Environment.SetEnvironmentVariable("EUREKA_VIDEO_STORAGE_URL", BaseUrl + "media/");
     }
 
     /// <summary>Changes the server's data file, which it reads afresh on every request.</summary>
