@@ -6,6 +6,7 @@ using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.LifecycleEvents;
 
@@ -106,6 +107,7 @@ public sealed class AppHost : IAsyncDisposable
     {
         var offline = _options.Offline ?? IsSet(Environment.GetEnvironmentVariable("EUREKA_OFFLINE"));
         Essentials.Install(DataDir, offline);
+        DependencyService.Register<IFontNamedSizeService, WindowsNamedFontSizes>();
         InstallMainThread();
         Microsoft.Maui.Dispatching.DispatcherProvider.SetCurrent(UiDispatcherProvider.Instance);
         Dialogs.s_shown.Clear();
@@ -132,10 +134,13 @@ public sealed class AppHost : IAsyncDisposable
             if (e.PropertyName == nameof(Window.Page)) OnRootPage();
         };
         // A platform gives each page a handler as it realizes it; here it is platform-enabled on entering
-        // the window's tree, before it appears (so its dialogs show at once).
+        // the window's tree, before it appears (so its dialogs show at once). A web view gets the handler
+        // of a web view that shows nothing: its scripts run nowhere and answer nothing.
         Window.DescendantAdded += (_, e) =>
         {
             if (e.Element is Page added) added.IsPlatformEnabled = true;
+            else if (e.Element is WebView web && web.Handler is null && Window.Handler?.MauiContext is { } context)
+                web.Handler = new HostHandler(context, "web view", (_, args) => (args as EvaluateJavaScriptAsyncRequest)?.TrySetResult(null!));
         };
         Window.ModalPushed += (_, _) => Refresh();
         Window.ModalPopped += (_, _) => Refresh();

@@ -1,6 +1,8 @@
 // Host stand-in for the MAUI platform: the least of a platform's handlers. The window, the application
 // and the window's root page get a handler carrying the MauiContext (whose services hold the dialog
 // delegates), which is what MAUI needs to subscribe the window's AlertManager and platform-enable pages.
+// A web view gets one too, so that its script calls are answered (with nothing: no page is shown).
+// And the named font sizes ("Medium") that a platform registers with the DependencyService.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -64,5 +66,23 @@ internal sealed class HostServices(IServiceProvider inner) : IServiceProvider, I
         Dialogs.ActionSheetKey when type == s_actionSheet.GetType() => s_actionSheet,
         Dialogs.PromptKey when type == s_prompt.GetType() => s_prompt,
         _ => null
+    };
+}
+
+/// <summary>The named font sizes as MAUI's Windows platform maps them (WinUI's theme font size is 14).</summary>
+internal sealed class WindowsNamedFontSizes : IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Default or NamedSize.Body => 14,
+        NamedSize.Micro => 15.667,
+        NamedSize.Small => 18.667,
+        NamedSize.Medium => 22.667,
+        NamedSize.Large => 32,
+        NamedSize.Caption => 12,
+        NamedSize.Header => 46,
+        NamedSize.Subtitle => 20,
+        NamedSize.Title => 24,
+        _ => throw new ArgumentOutOfRangeException(nameof(size)),
     };
 }
