@@ -293,6 +293,8 @@ namespace Eureka.Services
                         return _annotationsById.GetOrAdd(annotations.ContentId, annotations);
                     })
                     .Where(annotations => annotations != null)
+                    // The base and the pending file of a document give the same cached instance.
+                    .Distinct()
                     .ToList();
             }
             catch (Exception ex)

@@ -72,14 +72,16 @@ public class LocalAnnotations
     }
 
     /// <summary>
-    /// Accepts "{guid}.xml" and any other name starting with a GUID, but rejects
-    /// "{guid}.pending.xml", so a scan of the folder yields one instance per document.
+    /// Accepts "{guid}.xml", "{guid}.pending.xml" (a document edited but never synced has only
+    /// that) and any other name starting with a GUID. The instance reads the pending file when
+    /// there is one. A scan of the folder meets a document once per file, so the caller keeps one
+    /// instance per document.
     /// </summary>
     public static bool TryCreateForFile(string filePath, Func<Guid, AnnotationLocks> locks, out LocalAnnotations annotations)
     {
         annotations = null;
         var fileName = Path.GetFileName(filePath);
-        if (fileName.Length < GuidLength || fileName.EndsWith(PendingExtension))
+        if (fileName.Length < GuidLength)
             return false;
 
         // Names shorter than 36 characters are already rejected above, so Substring cannot go out
@@ -87,7 +89,7 @@ public class LocalAnnotations
         if (!Guid.TryParse(fileName.Substring(0, GuidLength), out var contentId))
             return false;
         
-        annotations = new LocalAnnotations(contentId, Path.GetDirectoryName(filePath), locks(contentId));
+        annotations = new LocalAnnotations(contentId, Path.GetDirectoryName(filePath), locks(contentId), initFromPending: true);
         return true;
     }
 

@@ -13,13 +13,11 @@ namespace Eureka.ViewModels
     {
         public DocumentViewModel? SourceDocumentViewModel { get; set; }
 
-        private LocalAnnotations _annotations;
         public DocumentEditedEventArgs? _documentEditedEventArg;
 
 
         private class LoadedAnnotations
         {
-            public LocalAnnotations LocalAnnotations { get; set; }
             public string BookmarksJson { get; set; }
             public string AnnotationXfdf { get; set; }
             public string PageNotesXfdf { get; set; }
@@ -56,21 +54,24 @@ namespace Eureka.ViewModels
 
         public async Task OnDocumentEdited(DocumentEditedEventArgs documentEditEventArg)
         {
+            // The service's instance for the document, which the page notes and the feedback save
+            // through as well: one kept from loading would write back its own copy of the file,
+            // without their changes, once the service has replaced it (after a sync).
+            var annotations = await FileSystemAnnotationsService.GetLocalAnnotationsAsync(documentEditEventArg.ContentId);
+
             // EditType is a flag set, so one edit can save both annotations and bookmarks.
             if((documentEditEventArg.EditType & DocumentEditType.AnnotationsChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateXfdfExporter();
                 AppLogger.Logger.Info("Saving annotations for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);
-                // _annotations is set only when loading succeeded; an edit before that has nothing
-                // to save into.
-                await _annotations.SaveXfdfAnnotations(exporter);
+                await annotations.SaveXfdfAnnotations(exporter);
             }
 
             if((documentEditEventArg.EditType & DocumentEditType.BookmarksChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateBookmarkExporter();
                 AppLogger.Logger.Info("Saving bookmarks for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);
-                await _annotations.SavePdfBookmarks(exporter);
+                await annotations.SavePdfBookmarks(exporter);
             }
         }
 
@@ -179,7 +180,6 @@ namespace Eureka.ViewModels
 
             if(syncResult.Succeeded)
             {
-                _annotations = syncResult.Value.LocalAnnotations;
                 this.PdfAnnotationsXfdf = syncResult.Value.AnnotationXfdf;
                 this.PdfBookmarksJson = syncResult.Value.BookmarksJson;
                 this.PageNotesXfdf = syncResult.Value.PageNotesXfdf;
@@ -220,7 +220,6 @@ namespace Eureka.ViewModels
 
                 return Result.Succeeded(new LoadedAnnotations
                 {
-                    LocalAnnotations = annotations,
                     AnnotationXfdf = annotationXfdfResult.Value,
                     BookmarksJson = bookmarksResult.Value,
                     PageNotesXfdf = pageNotesXfdfResult.Value

@@ -42,6 +42,8 @@ public class DocumentsTests
     public async Task ListShowsTheUsersDocumentsSortedWithTheirLinesOrTheServersError()
     {
         string dataDir = Directory.CreateTempSubdirectory("eureka-list-").FullName;
+        // Documents opened or downloaded by earlier tests have been accessed.
+        File.Delete(Path.Combine(_server.DataDir, "last-accessed.json"));
         await using (var host = await AppDriver.StartAsync(dataDir))
         {
             var page = await AppDriver.SignInAsync(host);

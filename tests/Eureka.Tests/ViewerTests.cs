@@ -1,0 +1,205 @@
+using System.Reflection;
+using Eureka.Models;
+using Eureka.Services;
+using Eureka.ViewModels;
+using Eureka.Views;
+using Host;
+
+namespace Eureka.Tests;
+
+/// <summary>
+/// The document viewer. The host has no web view: a test reads the viewer page's address from the
+/// page's WebView and makes the requests the page (and the renderer in it) would make.
+/// </summary>
+[Collection(AppCollection.Name)]
+public class ViewerTests
+{
+    private const string FieldGuideId = "3f2b8c1e-5a47-4d2e-9b61-0c7d4e8a1f01";
+    private const string Xfdf = "<xfdf xmlns=\"http://ns.adobe.com/xfdf/\"><annots>" +
+        "<highlight page=\"2\" name=\"hl-1\"><contents>Plover markings</contents></highlight>" +
+        "<text page=\"0\" name=\"note-1\"><contents>Check the cover</contents></text>" +
+        "<ink page=\"1\" name=\"ink-1\"/></annots></xfdf>";
+
+    private static readonly HttpClient Http = new();
+    private readonly ContentServer _server;
+
+    public ViewerTests(ContentServer server) => _server = server;
+
+    /// <summary>The viewer as the web view has it: its page's address, and the app's controller.</summary>
+    private sealed record Viewer(PdfViewerPage Page, Uri Url)
+    {
+        public Task<string> HtmlAsync() => Http.GetStringAsync(Url);
+
+        public async Task PostAsync(string path, string body = "")
+        {
+            using var response = await Http.PostAsync(new Uri(Url, "/eureka/" + path), new StringContent(body));
+            response.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>A toolbar button's request, answered only once the app's modal has closed.</summary>
+        public Task<HttpResponseMessage> ButtonAsync(string path, string body = "") =>
+            Http.PostAsync(new Uri(Url, "/eureka/" + path), new StringContent(body));
+    }
+
+    private static DocumentsViewModel ViewModel(DocumentsPage page) => (DocumentsViewModel)page.BindingContext;
+
+    private static async Task<DocumentsPage> SignInAsync(AppHost host)
+    {
+        var list = await AppDriver.SignInAsync(host);
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !ViewModel(list).IsBusy && ViewModel(list).Documents.Count == 2));
+        return list;
+    }
+
+    /// <summary>Taps the document's row, as the list's selection does, and waits for the viewer page to be loaded.</summary>
+    private static async Task<Viewer> OpenAsync(AppHost host, DocumentsPage list, int row = 0)
+    {
+        await host.RunOnUiAsync(() =>
+            AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = ViewModel(list).Documents[row]);
+        var page = await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        var web = AppDriver.Find<WebView>(page, "MyWebView");
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => web.Source is UrlWebViewSource));
+        return new Viewer(page, new Uri(await host.RunOnUiAsync(() => ((UrlWebViewSource)web.Source).Url)));
+    }
+
+    /// <summary>The renderer's back button; waits for the documents list.</summary>
+    private static async Task<DocumentsPage> BackAsync(AppHost host, Viewer viewer)
+    {
+        await viewer.PostAsync("back");
+        return await host.WaitForCurrentPageAsync<DocumentsPage>();
+    }
+
+    /// <summary>Runs the action on the page when it enters the window, before it first appears.</summary>
+    private static Task OnPageAddedAsync<T>(AppHost host, Action<T> action) where T : Page =>
+        host.RunOnUiAsync(() =>
+        {
+            void Added(object? sender, ElementEventArgs e)
+            {
+                if (e.Element is not T page) return;
+                host.Window.DescendantAdded -= Added;
+                action(page);
+            }
+            host.Window.DescendantAdded += Added;
+        });
+
+    private string Blob() => Path.Combine(_server.DataDir, "blobs", "annotations", "1", FieldGuideId + ".xfdf");
+
+    /// <summary>The server forgets the reader's annotations that earlier tests stored.</summary>
+    private void DeleteBlob()
+    {
+        if (File.Exists(Blob())) File.Delete(Blob());
+    }
+
+    private string FeedbackRecords() =>
+        File.Exists(Path.Combine(_server.DataDir, "feedback.jsonl")) ? File.ReadAllText(Path.Combine(_server.DataDir, "feedback.jsonl")) : "";
+
+    private static string DocsFolder(AppHost host) => Path.Combine(host.DataDir, "appdata", "docs");
+
+    private static Task TypeAsync(AppHost host, Page page, string editor, string text) =>
+        host.RunOnUiAsync(() => AppDriver.Find<Editor>(page, editor).Text = text);
+
+    private static Task ClickAsync(AppHost host, Page page, string button) =>
+        AppDriver.ClickAsync(host, AppDriver.Find<Button>(page, button));
+
+    [Fact]
+    public async Task OpensAStreamedCopyWithProgressServesTheViewerPageAndThePdfThenDeletesTheCopy()
+    {
+        await using var host = await AppDriver.StartAsync();
+        var list = await SignInAsync(host);
+        var progress = new List<double>();
+        await OnPageAddedAsync<PdfViewerPage>(host, page =>
+            AppDriver.Find<ProgressBar>(page, "DownloadProgressBar").PropertyChanged += (bar, e) =>
+            {
+                if (e.PropertyName == nameof(ProgressBar.Progress)) progress.Add(((ProgressBar)bar!).Progress);
+            });
+
+        var viewer = await OpenAsync(host, list);
+        Assert.Contains(1.0, progress);
+        string pdf = Assert.Single(Directory.GetFiles(DocsFolder(host), "*.pdf", SearchOption.AllDirectories));
+        Assert.Equal(FieldGuideId + ".pdf", Path.GetFileName(pdf));
+        Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
+
+        string html = await viewer.HtmlAsync();
+        Assert.Equal("/viewer.html", viewer.Url.AbsolutePath);
+        Assert.Contains($"window.eureka_pdf_id = '{FieldGuideId}';", html);
+        Assert.Contains("window.eureka_pdf_key = 'A6C0D3F4-2B19-4E57-8D1A-7C3E9F0B2D11';", html);
+        Assert.Contains("window.eureka_initial_page = 1;", html);
+        Assert.Contains("window.eureka_username = \"reader@example.com\";", html);
+        Assert.Contains("window.eureka_enable_full_api = true;", html);
+        string pdfUrl = System.Text.RegularExpressions.Regex.Match(html, "window.eureka_pdf_url = '([^']+)';").Groups[1].Value;
+        var pdfAddress = new Uri(viewer.Url, pdfUrl);
+        Assert.Equal($"/docs/{FieldGuideId}.pdf", pdfAddress.AbsolutePath);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(_server.DataDir, "docs", "field-guide.pdf")), await Http.GetByteArrayAsync(pdfAddress));
+
+        // The renderer reports the page shown; the next open starts there.
+        await viewer.PostAsync("currentpage/3");
+        list = await BackAsync(host, viewer);
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(!File.Exists(pdf)));
+        Assert.Empty(Dialogs.Shown);
+
+        viewer = await OpenAsync(host, list);
+        Assert.Contains("window.eureka_initial_page = 3;", await viewer.HtmlAsync());
+        await BackAsync(host, viewer);
+        Assert.Empty(host.UnhandledExceptions);
+    }
+
+    [Fact]
+    public async Task CancelDuringTheDownloadGoesBackWithNoDialogAndNoCopy()
+    {
+        await using var host = await AppDriver.StartAsync();
+        var list = await SignInAsync(host);
+        // The user presses Cancel as soon as the viewer shows its loading overlay.
+        await host.RunOnUiAsync(() => Shell.Current.Navigated += (_, _) =>
+        {
+            if (Shell.Current.CurrentPage is PdfViewerPage page && AppDriver.Find<Grid>(page, "LoadingOverlay").IsVisible)
+                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Cancel")).SendClicked();
+        });
+
+        await host.RunOnUiAsync(() =>
+            AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = ViewModel(list).Documents[0]);
+        await host.WaitForPageAsync<PdfViewerPage>();
+        await host.WaitForCurrentPageAsync<DocumentsPage>();
+        Assert.Empty(Directory.GetFiles(DocsFolder(host), "*", SearchOption.AllDirectories));
+        Assert.Empty(Dialogs.Shown);
+        Assert.Empty(host.UnhandledExceptions);
+    }
+
+    [Fact]
+    public async Task AnnotationsAndBookmarksAreKeptUploadedByTheTimerAndOnLeavingAndComeDownOnTheNextOpen()
+    {
+        DeleteBlob();
+        await using (var host = await AppDriver.StartAsync())
+        {
+            var viewer = await OpenAsync(host, await SignInAsync(host));
+            await viewer.PostAsync("annotations", Xfdf);
+            await viewer.PostAsync("bookmarks", "{\"3\":\"Waders\"}");
+            string pending = Assert.Single(Directory.GetFiles(Path.Combine(host.DataDir, "appdata", "annotations"), "*.pending.xml", SearchOption.AllDirectories));
+            Assert.Contains("Plover markings", File.ReadAllText(pending));
+            Assert.Contains("Waders", File.ReadAllText(pending));
+
+            // The upload timer ticks while the viewer is open.
+            var tick = typeof(PdfViewerViewModel).Assembly.GetType("Eureka.Services.TimerAnnotationsUploader")!
+                .GetMethod("OnUploadTimerTick", BindingFlags.NonPublic | BindingFlags.Static)!;
+            await host.RunOnUiAsync(() => tick.Invoke(null, null));
+            await AppDriver.WaitUntilAsync(() => Task.FromResult(!File.Exists(pending)));
+            Assert.Contains("Plover markings", File.ReadAllText(Blob()));
+
+            // A later edit goes up on leaving the viewer.
+            await viewer.PostAsync("annotations", Xfdf.Replace("Plover", "Sandpiper"));
+            await BackAsync(host, viewer);
+            await AppDriver.WaitUntilAsync(() => Task.FromResult(File.ReadAllText(Blob()).Contains("Sandpiper markings")));
+            await AppDriver.WaitUntilAsync(() => Task.FromResult(!File.Exists(pending)));
+        }
+
+        // On another install the annotations and bookmarks come down with the document.
+        await using (var host = await AppDriver.StartAsync())
+        {
+            var viewer = await OpenAsync(host, await SignInAsync(host));
+            string html = await viewer.HtmlAsync();
+            Assert.Contains("Sandpiper markings", html);
+            Assert.DoesNotContain("Plover", html);
+            Assert.Contains("window.eureka_bookmarks_json = \"{\\\"3\\\":\\\"Waders\\\"}\";", html);
+            await BackAsync(host, viewer);
+            Assert.Empty(host.UnhandledExceptions);
+        }
+    }
+}
