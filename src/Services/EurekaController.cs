@@ -1,7 +1,10 @@
 using System.Net;
+using System.Text;
+using System.Text.Json;
 using EmbedIO;
 using EmbedIO.Routing;
 using EmbedIO.WebApi;
+using Eureka.Models;
 using Eureka.Utils;
 using Eureka.ViewModels;
 using Eureka.Views;
@@ -14,6 +17,17 @@ namespace Eureka.Services
     /// </summary>
     public class EurekaController : WebApiController
     {
+        /// <summary>
+        /// The renderer's annotation types (its XFDF element names) that the annotation list shows.
+        /// </summary>
+        private static readonly Dictionary<string, AnnotationType> ListedAnnotationTypes = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["text"] = AnnotationType.StickyNote,
+            ["highlight"] = AnnotationType.Highlight,
+            ["underline"] = AnnotationType.Underline,
+            ["strikeout"] = AnnotationType.Strikethrough,
+        };
+
         private readonly PdfViewerViewModel _viewModel;
 
         public EurekaController(PdfViewerViewModel viewModel)
@@ -62,6 +76,49 @@ namespace Eureka.Services
             string json = await ReadBodyAsync();
             await SaveEdit(new DocumentEditedEventArgs(_viewModel.PdfContentId, DocumentEditType.BookmarksChanged,
                 createBookmarkExporter: () => new BookmarkExporter(json)));
+        }
+
+        /// <summary>
+        /// The toolbar's page notes button: answered once the app's page notes modal has closed.
+        /// </summary>
+        [Route(HttpVerbs.Post, "/pagenotes/{pageNumber}")]
+        public Task EditPageNotes(int pageNumber)
+        {
+            return MainThread.InvokeOnMainThreadAsync(() => _viewModel.EditPageNotesAsync(pageNumber));
+        }
+
+        /// <summary>
+        /// The toolbar's feedback button: answered once the app's feedback modal has closed.
+        /// </summary>
+        [Route(HttpVerbs.Post, "/feedback/{pageNumber}")]
+        public Task SubmitPageFeedback(int pageNumber)
+        {
+            return MainThread.InvokeOnMainThreadAsync(() => _viewModel.SubmitPageFeedbackAsync(pageNumber));
+        }
+
+        /// <summary>
+        /// The body is the renderer's annotations, a JSON array of WebAnnotationItem; the page notes
+        /// join them in the list. The reply is the NavigateTo of the one picked, or null.
+        /// </summary>
+        [Route(HttpVerbs.Post, "/annotationlist")]
+        public async Task ViewAnnotationList()
+        {
+            string body = await ReadBodyAsync();
+            var annotations = (string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<List<WebAnnotationItem>>(body)) ?? [];
+            var items = annotations
+                .Where(a => a.annotationType != null && ListedAnnotationTypes.ContainsKey(a.annotationType))
+                .Select(a => new AnnotationItem
+                {
+                    Id = a.id,
+                    AnnotationType = ListedAnnotationTypes[a.annotationType],
+                    PageNumber = a.pageNumber,
+                    Name = a.contents
+                })
+                .ToList();
+
+            AnnotationItem? picked = await MainThread.InvokeOnMainThreadAsync(() => _viewModel.ViewAnnotationListAsync(items));
+            NavigateTo? target = picked == null ? null : new NavigateTo { pageNumber = picked.PageNumber, annotationId = picked.Id };
+            await HttpContext.SendStringAsync(JsonSerializer.Serialize(target), "application/json", Encoding.UTF8);
         }
 
         private async Task SaveEdit(DocumentEditedEventArgs args)

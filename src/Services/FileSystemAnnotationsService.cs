@@ -142,9 +142,6 @@ namespace Eureka.Services
                 // that case.
                 bool submittedFeedback = false;
 
-                // Feedback submission, URL fetch and upload all run under the pending lock. The
-                // pending file then cannot change between sending feedback and reading it for
-                // upload.
                 Result<bool> result = await annotations.WithPendingLock(async () =>
                 {
                     List<DocumentFeedbackItem> docFeedbackItems = docFeedback.PageFeedback
@@ -170,6 +167,29 @@ namespace Eureka.Services
                         AppLogger.Logger.Info("Uploaded user feedback.");
                     }
 
+                    return Result.Succeeded(true);
+                });
+
+                // Clear the feedback from local annotations as it has now been submitted. Do it outside the lock to
+                // avoid a deadlock (WithPendingLock is not reentrant). It is cleared before the annotations go up,
+                // so they do not carry it: the next upload from wherever they are downloaded would send it again.
+                if (submittedFeedback)
+                {
+                    try
+                    {
+                        await annotations.ClearFeedback();
+                        AppLogger.Logger.Info("Cleared feedback from local annotations");
+                    }
+                    catch (Exception ex)
+                    {
+                        AppLogger.Logger.Error(ex, "Failed to clear feedback from local annotations");
+                    }
+                }
+
+                // URL fetch and upload run under the pending lock, so the pending file cannot change while it is
+                // read for the upload.
+                if (result.Succeeded) result = await annotations.WithPendingLock(async () =>
+                {
 #pragma warning disable IL2026
                     // It's not a file that needs trimming.
                     ApiResponse<string> uploadUrlResponse = await HttpDocumentsService.GetAnnotationsUploadUrlAsync(contentId);
@@ -202,21 +222,6 @@ namespace Eureka.Services
 
                     return Result.Failed<bool>($"Failed to get annotations upload URL: (HTTP {uploadUrlResponse.StatusCode})");
                 });
-
-                // Clear the feedback from local annotations as it has now been submitted. Do it outside the lock to
-                // avoid a deadlock (WithPendingLock is not reentrant).
-                if (submittedFeedback)
-                {
-                    try
-                    {
-                        await annotations.ClearFeedback();
-                        AppLogger.Logger.Info("Cleared feedback from local annotations");
-                    }
-                    catch (Exception ex)
-                    {
-                        AppLogger.Logger.Error(ex, "Failed to clear feedback from local annotations");
-                    }
-                }
 
                 if (result.Succeeded)
                 {

@@ -22,11 +22,10 @@ namespace Eureka.Services;
 public class LocalAnnotations
 {
     /// <summary>
-    /// Template used when no source file exists or its root is not &lt;annotations&gt;; it has no
-    /// &lt;user-feedback&gt; element, so feedback written into this fresh document is dropped until
-    /// the root is reloaded from a file.
+    /// Template used when no source file exists or its root is not &lt;annotations&gt;, with every
+    /// section, so that feedback kept offline before any annotation file exists is kept too.
     /// </summary>
-    private const string EmptyXml = "<annotations version=\"1.0\"><user-notes/><user-bookmarks/><user-xfdf/></annotations>";
+    private const string EmptyXml = "<annotations version=\"1.0\"><user-notes/><user-bookmarks/><user-xfdf/><user-feedback/></annotations>";
     private const string Extension = "xml";
     private const string PendingExtension = "pending.xml";
     /// <summary>

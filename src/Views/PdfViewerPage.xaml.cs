@@ -18,7 +18,7 @@ using WinRT.Interop;
 
 namespace Eureka.Views;
 
-public partial class PdfViewerPage : ContentPage
+public partial class PdfViewerPage : ContentPage, IEditPageNotesHandler, ISubmitPageFeedbackHandler, IAnnotationListHandler
 {
     private readonly PdfViewerViewModel _viewModel;
     private const string PdftronLicenseKey =
@@ -51,6 +51,12 @@ public partial class PdfViewerPage : ContentPage
     private bool _isRecoveringWebView;
     private bool _isSubscribedToRecovery;
 
+    /// <summary>
+    /// True while a page notes, feedback or annotation list modal is over the viewer, which stays
+    /// loaded meanwhile (the viewer page waits for the modal's answer).
+    /// </summary>
+    private bool _isShowingModal;
+
     private void InitializeComponentOnPlatform()
     {
         InitializeNativeComponent();
@@ -76,6 +82,9 @@ public partial class PdfViewerPage : ContentPage
         _webServer = new WebServer(_viewModel);
 
         _viewModel.DocumentEdited += async (_, e) => await _viewModel.OnDocumentEdited(e);
+        _viewModel.PageNotesEditing += (_, e) => e.AsyncHandler = this;
+        _viewModel.SubmitPageFeedback += (_, e) => e.AsyncHandler = this;
+        _viewModel.ViewingAnnotationList += (_, e) => e.AsyncHandler = this;
 
         BindingContext = _viewModel;
     }
@@ -325,6 +334,12 @@ window.oncontextmenu = function(e) {
             }
 
             AppLogger.Logger.Debug("[OnDisappearing] IsNavigatingBack: {0}", _isNavigatingBack);
+            if (_isShowingModal)
+            {
+                AppLogger.Logger.Debug("[PdfViewerPage] OnDisappearing: modal over the viewer — keeping it loaded.");
+                return;
+            }
+
             if (_isNavigatingBack)
             {
                 NavigationStateService.ClearNavigationState();
@@ -388,7 +403,45 @@ window.oncontextmenu = function(e) {
         }
     }
 
-    public static event EventHandler<DocumentEditedEventArgs> DocumentEdited;
+    public Task<List<AnnotationChange>> EditPageNotesAsync(Guid contentId, int pageNumber, bool enableNavigation = true)
+    {
+        var viewModel = new PageNotesViewModel();
+        return ShowModalAsync(new PageNotesPage(viewModel), viewModel.ModalResult,
+            () => viewModel.Init(contentId, pageNumber, enableNavigation));
+    }
+
+    public Task<bool> SubmitPageFeedbackAsync(Guid contentId, int pageNumber)
+    {
+        var viewModel = new PageFeedbackViewModel();
+        return ShowModalAsync(new PageFeedbackPage(viewModel), viewModel.ModalResult,
+            () => viewModel.Init(contentId, pageNumber));
+    }
+
+    public async Task<AnnotationItem?> ViewModalAnnotationListAsync(string dialogTitle, List<AnnotationItem> documentAnnotations)
+    {
+        var page = new AnnotationsPage(_viewModel.PdfContentId, documentAnnotations, dialogTitle);
+        return await ShowModalAsync(page, page.ModalResult);
+    }
+
+    /// <summary>
+    /// Pushes the modal, initializes it once it is shown (its view model closes it on a failed
+    /// start) and waits for its result, which its view model sets once it has closed.
+    /// </summary>
+    private async Task<T> ShowModalAsync<T>(Page modal, Task<T> result, Func<Task>? init = null)
+    {
+        _isShowingModal = true;
+        try
+        {
+            await Navigation.PushModalAsync(modal);
+            if (init != null)
+                await init();
+            return await result;
+        }
+        finally
+        {
+            _isShowingModal = false;
+        }
+    }
 
     void OnWebViewCrashed(object? sender, WebViewProcessTerminatedEventArgs e)
     {

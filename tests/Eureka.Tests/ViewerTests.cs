@@ -202,4 +202,143 @@ public class ViewerTests
             Assert.Empty(host.UnhandledExceptions);
         }
     }
+
+    [Fact]
+    public async Task PageNotesAreEditedWithNextAndPreviousDeletedAndUploadedWithTheAnnotations()
+    {
+        DeleteBlob();
+        await using var host = await AppDriver.StartAsync();
+        var viewer = await OpenAsync(host, await SignInAsync(host));
+        await viewer.PostAsync("annotations", Xfdf);
+
+        async Task<PageNotesPage> NotesPageAsync(int page)
+        {
+            var notes = await host.WaitForCurrentPageAsync<PageNotesPage>();
+            Assert.Equal($"Notes - Page {page}", await host.RunOnUiAsync(() => notes.Title));
+            return notes;
+        }
+
+        foreach (var (page, text) in new[] { (2, "Page two: terns"), (5, "Page five: gulls") })
+        {
+            var request = viewer.ButtonAsync($"pagenotes/{page}");
+            var notes = await NotesPageAsync(page);
+            await TypeAsync(host, notes, "NotesEditor", text);
+            await ClickAsync(host, notes, "SaveButton");
+            (await request).EnsureSuccessStatusCode();
+            await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        }
+        // The renderer reports an edit of its own after the notes were saved.
+        await viewer.PostAsync("annotations", Xfdf.Replace("Plover", "Sandpiper"));
+
+        var edit = viewer.ButtonAsync("pagenotes/2");
+        var editor = await NotesPageAsync(2);
+        Assert.Equal("Page two: terns", await host.RunOnUiAsync(() => AppDriver.Find<Editor>(editor, "NotesEditor").Text));
+        Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(editor, "PrevButton").IsEnabled));
+        await ClickAsync(host, editor, "NextButton");
+        Assert.Equal("Notes - Page 5", await host.RunOnUiAsync(() => editor.Title));
+        Assert.Equal("Page five: gulls", await host.RunOnUiAsync(() => AppDriver.Find<Editor>(editor, "NotesEditor").Text));
+        Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(editor, "NextButton").IsEnabled));
+        await ClickAsync(host, editor, "PrevButton");
+        Assert.Equal("Notes - Page 2", await host.RunOnUiAsync(() => editor.Title));
+        await ClickAsync(host, editor, "DeleteButton");
+        (await edit).EnsureSuccessStatusCode();
+        await host.WaitForCurrentPageAsync<PdfViewerPage>();
+
+        var saved = await FileSystemAnnotationsService.GetDocumentNotes(Guid.Parse(FieldGuideId));
+        Assert.Equal("Page five: gulls", Assert.Single(saved.PageNotes).Note);
+
+        await BackAsync(host, viewer);
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(File.Exists(Blob()) && File.ReadAllText(Blob()).Contains("Page five: gulls")));
+        Assert.Contains("Sandpiper markings", File.ReadAllText(Blob()));
+        Assert.DoesNotContain("Page two", File.ReadAllText(Blob()));
+        Assert.Empty(Dialogs.Shown);
+        Assert.Empty(host.UnhandledExceptions);
+    }
+
+    [Fact]
+    public async Task PageFeedbackIsSentOnlineAndKeptOfflineUntilTheNextUpload()
+    {
+        DeleteBlob();
+        await using var host = await AppDriver.StartAsync();
+        var viewer = await OpenAsync(host, await SignInAsync(host));
+
+        async Task SubmitAsync(int page, string text)
+        {
+            var request = viewer.ButtonAsync($"feedback/{page}");
+            var feedback = await host.WaitForCurrentPageAsync<PageFeedbackPage>();
+            Assert.Equal($"Feedback - Page {page}", await host.RunOnUiAsync(() => feedback.Title));
+            Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(feedback, "SubmitButton").IsEnabled));
+            await TypeAsync(host, feedback, "FeedbackEditor", text);
+            Dialogs.Enqueue("OK");
+            await ClickAsync(host, feedback, "SubmitButton");
+            (await request).EnsureSuccessStatusCode();
+            await Dialogs.WaitForAsync(d => d.Message == "Thank you for submitting your feedback.");
+            await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        }
+
+        await SubmitAsync(3, "The tern on page 3 is a gull.");
+        Assert.Contains("\"Page\":3,\"Feedback\":\"The tern on page 3 is a gull.\"", FeedbackRecords());
+
+        await host.RunOnUiAsync(() => Network.SetOnline(false));
+        await SubmitAsync(4, "Page 4 map is blurred.");
+        Assert.DoesNotContain("Page 4 map", FeedbackRecords());
+        string pending = Assert.Single(Directory.GetFiles(Path.Combine(host.DataDir, "appdata", "annotations"), "*.pending.xml", SearchOption.AllDirectories));
+        Assert.Contains("Page 4 map is blurred.", File.ReadAllText(pending));
+
+        // Back online, leaving the viewer uploads what is kept, and the feedback goes once.
+        await host.RunOnUiAsync(() => Network.SetOnline(true));
+        var list = await BackAsync(host, viewer);
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(FeedbackRecords().Contains("Page 4 map is blurred.")));
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(!File.Exists(pending)));
+        Assert.DoesNotContain("Page 4 map", File.ReadAllText(Blob()));
+
+        viewer = await OpenAsync(host, list);
+        await viewer.PostAsync("annotations", Xfdf);
+        await BackAsync(host, viewer);
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(File.ReadAllText(Blob()).Contains("Plover markings")));
+        Assert.Single(FeedbackRecords().Split('\n'), line => line.Contains("Page 4 map is blurred."));
+        Assert.Empty(host.UnhandledExceptions);
+    }
+
+    [Fact]
+    public async Task AnnotationListShowsTheRenderersAnnotationsWithThePageNotesAndGoesToThePickedOne()
+    {
+        DeleteBlob();
+        await using var host = await AppDriver.StartAsync();
+        var viewer = await OpenAsync(host, await SignInAsync(host));
+        await FileSystemAnnotationsService.SavePageNotesAsync(Guid.Parse(FieldGuideId),
+            [new PageNote { Id = "pn-1", PageNumber = 2, Note = "Terns nest here", EditDate = DateTime.UtcNow }]);
+        // The renderer's annotations as viewer.html lists them from the XFDF.
+        const string annotations = "[{\"id\":\"hl-1\",\"pageNumber\":3,\"contents\":\"Plover markings\",\"annotationType\":\"highlight\"}," +
+            "{\"id\":\"note-1\",\"pageNumber\":1,\"contents\":\"Check the cover\",\"annotationType\":\"text\"}," +
+            "{\"id\":\"ink-1\",\"pageNumber\":2,\"contents\":\"\",\"annotationType\":\"ink\"}]";
+
+        var request = viewer.ButtonAsync("annotationlist", annotations);
+        var listPage = await host.WaitForCurrentPageAsync<AnnotationsPage>();
+        var model = (AnnotationsViewModel)listPage.BindingContext;
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => model.Annotations != null));
+        var groups = await host.RunOnUiAsync(() => model.Annotations.Select(g => (g.Header, string.Join("|", g.Select(a => $"{a.AnnotationType}:{a.Text}")))).ToArray());
+        Assert.Equal(new[]
+        {
+            ("Page 1", "StickyNote:Check the cover"),
+            ("Page 2", "PageNote:Terns nest here"),
+            ("Page 3", "Highlight:Plover markings"),
+        }, groups);
+
+        // A tap on the highlight's row: the viewer is told to go to it.
+        await host.RunOnUiAsync(() => listPage.GetVisualTreeDescendants().OfType<ListView>().Single().NotifyRowTapped(2, 0, null));
+        var reply = await request;
+        Assert.Equal("{\"pageNumber\":3,\"annotationId\":\"hl-1\"}", await reply.Content.ReadAsStringAsync());
+        await host.WaitForCurrentPageAsync<PdfViewerPage>();
+
+        // Done: nowhere to go.
+        request = viewer.ButtonAsync("annotationlist", "[]");
+        listPage = await host.WaitForCurrentPageAsync<AnnotationsPage>();
+        var done = await host.RunOnUiAsync(() => listPage.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Done" && b.IsVisible));
+        await AppDriver.ClickAsync(host, done);
+        Assert.Equal("null", await (await request).Content.ReadAsStringAsync());
+        await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        await BackAsync(host, viewer);
+        Assert.Empty(host.UnhandledExceptions);
+    }
 }
