@@ -1,5 +1,6 @@
 using System.Reflection;
 using Eureka.Services;
+using Eureka.ViewModels;
 using Eureka.Views;
 using Eureka.Views.Platforms.Windows;
 using Host;
@@ -70,6 +71,14 @@ public static class AppDriver
     {
         await SubmitSignInAsync(host, ReaderEmail, ReaderPassword, 0);
         return await host.WaitForCurrentPageAsync<DocumentsPage>();
+    }
+
+    /// <summary>The documents list's rows, once it has loaded that many.</summary>
+    public static async Task<DocumentViewModel[]> DocumentRowsAsync(AppHost host, DocumentsPage page, int count)
+    {
+        var list = (DocumentsViewModel)page.BindingContext;
+        await WaitUntilAsync(() => host.RunOnUiAsync(() => !list.IsBusy && list.Documents.Count == count));
+        return await host.RunOnUiAsync(() => list.Documents.ToArray());
     }
 
     public static async Task WaitUntilAsync(Func<Task<bool>> condition, TimeSpan? timeout = null)

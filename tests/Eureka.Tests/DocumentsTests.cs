@@ -17,12 +17,6 @@ public class DocumentsTests
 
     private static DocumentsViewModel ViewModel(DocumentsPage page) => (DocumentsViewModel)page.BindingContext;
 
-    private static async Task<DocumentViewModel[]> RowsAsync(AppHost host, DocumentsPage page, int count)
-    {
-        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !ViewModel(page).IsBusy && ViewModel(page).Documents.Count == count));
-        return await host.RunOnUiAsync(() => ViewModel(page).Documents.ToArray());
-    }
-
     /// <summary>The row as the list's own template builds it, with its download switch turned by the user.</summary>
     private static Task ToggleAsync(AppHost host, DocumentsPage page, DocumentViewModel row, bool on) =>
         host.RunOnUiAsync(() =>
@@ -47,7 +41,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir))
         {
             var page = await AppDriver.SignInAsync(host);
-            var rows = await RowsAsync(host, page, 2);
+            var rows = await AppDriver.DocumentRowsAsync(host, page, 2);
             Assert.Equal(new[] { "Field Guide to Coastal Birds", "Study Notes in Statistics" }, rows.Select(r => r.Title));
             Assert.Equal("Expiration: 12/31/2099", rows[0].Expiration);
             Assert.Equal("", rows[0].LastAccessed);
@@ -60,7 +54,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir))
         {
             var page = await host.WaitForCurrentPageAsync<DocumentsPage>();
-            await RowsAsync(host, page, 0);
+            await AppDriver.DocumentRowsAsync(host, page, 0);
             Assert.Equal("Your session is not valid. Please sign in again.", await host.RunOnUiAsync(() => ViewModel(page).LoadResultMessage));
         }
     }
@@ -105,7 +99,7 @@ public class DocumentsTests
     {
         await using var host = await AppDriver.StartAsync();
         var page = await AppDriver.SignInAsync(host);
-        var row = (await RowsAsync(host, page, 2))[0];
+        var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
         string file = await DocumentFileAsync(host, FieldGuideId);
 
         await ToggleAsync(host, page, row, true);
@@ -135,7 +129,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir))
         {
             var page = await AppDriver.SignInAsync(host);
-            var row = (await RowsAsync(host, page, 2))[0];
+            var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
             await ToggleAsync(host, page, row, true);
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
         }
@@ -143,7 +137,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir, offline: true))
         {
             var page = await host.WaitForCurrentPageAsync<DocumentsPage>();
-            var row = Assert.Single(await RowsAsync(host, page, 1));
+            var row = Assert.Single(await AppDriver.DocumentRowsAsync(host, page, 1));
             Assert.Equal("Field Guide to Coastal Birds", row.Title);
             Assert.True(row.IsDownloaded);
             Assert.True(ViewModel(page).IsOffline);
@@ -158,7 +152,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir))
         {
             var page = await AppDriver.SignInAsync(host);
-            var row = (await RowsAsync(host, page, 2))[0];
+            var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
             await ToggleAsync(host, page, row, true);
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
             file = row.LocalDocumentPath;
@@ -171,7 +165,7 @@ public class DocumentsTests
         await using (var host = await AppDriver.StartAsync(dataDir, offline: true))
         {
             var page = await host.WaitForCurrentPageAsync<DocumentsPage>();
-            await RowsAsync(host, page, 0);
+            await AppDriver.DocumentRowsAsync(host, page, 0);
             Assert.False(File.Exists(file));
             Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
         }
@@ -185,7 +179,7 @@ public class DocumentsTests
         {
             await using var host = await AppDriver.StartAsync();
             var page = await AppDriver.SignInAsync(host);
-            var row = (await RowsAsync(host, page, 2))[0];
+            var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
 
             _server.EditData(d =>
             {
@@ -198,7 +192,7 @@ public class DocumentsTests
             await Dialogs.WaitForAsync(d => d.Title == "Download Failed");
             await WaitIdleAsync(host, row);
             Assert.False(row.IsDownloadRequested);
-            Assert.Equal("Study Notes in Statistics", Assert.Single(await RowsAsync(host, page, 1)).Title);
+            Assert.Equal("Study Notes in Statistics", Assert.Single(await AppDriver.DocumentRowsAsync(host, page, 1)).Title);
         }
         finally
         {

@@ -41,20 +41,17 @@ public class ViewerTests
             Http.PostAsync(new Uri(Url, "/eureka/" + path), new StringContent(body));
     }
 
-    private static DocumentsViewModel ViewModel(DocumentsPage page) => (DocumentsViewModel)page.BindingContext;
-
-    private static async Task<DocumentsPage> SignInAsync(AppHost host)
+    /// <summary>Taps the first document's row (Field Guide), as the list's selection does.</summary>
+    private static async Task TapFirstRowAsync(AppHost host, DocumentsPage list)
     {
-        var list = await AppDriver.SignInAsync(host);
-        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !ViewModel(list).IsBusy && ViewModel(list).Documents.Count == 2));
-        return list;
+        var row = (await AppDriver.DocumentRowsAsync(host, list, 2))[0];
+        await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = row);
     }
 
-    /// <summary>Taps the document's row, as the list's selection does, and waits for the viewer page to be loaded.</summary>
-    private static async Task<Viewer> OpenAsync(AppHost host, DocumentsPage list, int row = 0)
+    /// <summary>Taps the first document's row and waits for the viewer page to be loaded.</summary>
+    private static async Task<Viewer> OpenAsync(AppHost host, DocumentsPage list)
     {
-        await host.RunOnUiAsync(() =>
-            AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = ViewModel(list).Documents[row]);
+        await TapFirstRowAsync(host, list);
         var page = await host.WaitForCurrentPageAsync<PdfViewerPage>();
         var web = AppDriver.Find<WebView>(page, "MyWebView");
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => web.Source is UrlWebViewSource));
@@ -104,7 +101,7 @@ public class ViewerTests
     public async Task OpensAStreamedCopyWithProgressServesTheViewerPageAndThePdfThenDeletesTheCopy()
     {
         await using var host = await AppDriver.StartAsync();
-        var list = await SignInAsync(host);
+        var list = await AppDriver.SignInAsync(host);
         var progress = new List<double>();
         await OnPageAddedAsync<PdfViewerPage>(host, page =>
             AppDriver.Find<ProgressBar>(page, "DownloadProgressBar").PropertyChanged += (bar, e) =>
@@ -146,7 +143,7 @@ public class ViewerTests
     public async Task CancelDuringTheDownloadGoesBackWithNoDialogAndNoCopy()
     {
         await using var host = await AppDriver.StartAsync();
-        var list = await SignInAsync(host);
+        var list = await AppDriver.SignInAsync(host);
         // The user presses Cancel as soon as the viewer shows its loading overlay.
         await host.RunOnUiAsync(() => Shell.Current.Navigated += (_, _) =>
         {
@@ -154,8 +151,7 @@ public class ViewerTests
                 ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Cancel")).SendClicked();
         });
 
-        await host.RunOnUiAsync(() =>
-            AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = ViewModel(list).Documents[0]);
+        await TapFirstRowAsync(host, list);
         await host.WaitForPageAsync<PdfViewerPage>();
         await host.WaitForCurrentPageAsync<DocumentsPage>();
         Assert.Empty(Directory.GetFiles(DocsFolder(host), "*", SearchOption.AllDirectories));
@@ -169,7 +165,7 @@ public class ViewerTests
         DeleteBlob();
         await using (var host = await AppDriver.StartAsync())
         {
-            var viewer = await OpenAsync(host, await SignInAsync(host));
+            var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
             await viewer.PostAsync("annotations", Xfdf);
             await viewer.PostAsync("bookmarks", "{\"3\":\"Waders\"}");
             string pending = Assert.Single(Directory.GetFiles(Path.Combine(host.DataDir, "appdata", "annotations"), "*.pending.xml", SearchOption.AllDirectories));
@@ -193,7 +189,7 @@ public class ViewerTests
         // On another install the annotations and bookmarks come down with the document.
         await using (var host = await AppDriver.StartAsync())
         {
-            var viewer = await OpenAsync(host, await SignInAsync(host));
+            var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
             string html = await viewer.HtmlAsync();
             Assert.Contains("Sandpiper markings", html);
             Assert.DoesNotContain("Plover", html);
@@ -208,7 +204,7 @@ public class ViewerTests
     {
         DeleteBlob();
         await using var host = await AppDriver.StartAsync();
-        var viewer = await OpenAsync(host, await SignInAsync(host));
+        var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
         await viewer.PostAsync("annotations", Xfdf);
 
         async Task<PageNotesPage> NotesPageAsync(int page)
@@ -260,7 +256,7 @@ public class ViewerTests
     {
         DeleteBlob();
         await using var host = await AppDriver.StartAsync();
-        var viewer = await OpenAsync(host, await SignInAsync(host));
+        var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
 
         async Task SubmitAsync(int page, string text)
         {
@@ -305,7 +301,7 @@ public class ViewerTests
     {
         DeleteBlob();
         await using var host = await AppDriver.StartAsync();
-        var viewer = await OpenAsync(host, await SignInAsync(host));
+        var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
         await FileSystemAnnotationsService.SavePageNotesAsync(Guid.Parse(FieldGuideId),
             [new PageNote { Id = "pn-1", PageNumber = 2, Note = "Terns nest here", EditDate = DateTime.UtcNow }]);
         // The renderer's annotations as viewer.html lists them from the XFDF.
