@@ -13,13 +13,11 @@ namespace Eureka.ViewModels
     {
         public DocumentViewModel? SourceDocumentViewModel { get; set; }
 
-        private LocalAnnotations _annotations;
         public DocumentEditedEventArgs? _documentEditedEventArg;
 
 
         private class LoadedAnnotations
         {
-            public LocalAnnotations LocalAnnotations { get; set; }
             public string BookmarksJson { get; set; }
             public string AnnotationXfdf { get; set; }
             public string PageNotesXfdf { get; set; }
@@ -56,21 +54,24 @@ namespace Eureka.ViewModels
 
         public async Task OnDocumentEdited(DocumentEditedEventArgs documentEditEventArg)
         {
+            // The service's instance for the document, which the page notes and the feedback save
+            // through as well: one kept from loading would write back its own copy of the file,
+            // without their changes, once the service has replaced it (after a sync).
+            var annotations = await FileSystemAnnotationsService.GetLocalAnnotationsAsync(documentEditEventArg.ContentId);
+
             // EditType is a flag set, so one edit can save both annotations and bookmarks.
             if((documentEditEventArg.EditType & DocumentEditType.AnnotationsChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateXfdfExporter();
                 AppLogger.Logger.Info("Saving annotations for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);
-                // _annotations is set only when loading succeeded; an edit before that has nothing
-                // to save into.
-                await _annotations.SaveXfdfAnnotations(exporter);
+                await annotations.SaveXfdfAnnotations(exporter);
             }
 
             if((documentEditEventArg.EditType & DocumentEditType.BookmarksChanged) > 0)
             {
                 var exporter = documentEditEventArg.CreateBookmarkExporter();
                 AppLogger.Logger.Info("Saving bookmarks for edit {0} in document {1}", documentEditEventArg.EditType, documentEditEventArg.ContentId);
-                await _annotations.SavePdfBookmarks(exporter);
+                await annotations.SavePdfBookmarks(exporter);
             }
         }
 
@@ -87,7 +88,41 @@ namespace Eureka.ViewModels
         /// page notes. This is already parameterized so no need to pass explicit args for now.
         /// </summary>
         public event EventHandler<PageNotesEditingEventArgs>? PageNotesEditing;
+        public event EventHandler<SubmitPageFeedbackEventArgs>? SubmitPageFeedback;
+        public event EventHandler<ViewingAnnotationListEventArgs>? ViewingAnnotationList;
         public event EventHandler<DocumentEditedEventArgs>? DocumentEdited;
+
+        /// <summary>
+        /// The page notes of this document from the given page on, in the modal that a
+        /// PageNotesEditing handler supplies; no handler, no changes.
+        /// </summary>
+        public async Task<List<AnnotationChange>> EditPageNotesAsync(int pageNumber)
+        {
+            var args = new PageNotesEditingEventArgs();
+            PageNotesEditing?.Invoke(this, args);
+            return args.AsyncHandler == null ? [] : await args.AsyncHandler.EditPageNotesAsync(PdfContentId, pageNumber);
+        }
+
+        /// <summary>
+        /// True once feedback on the page was submitted through the SubmitPageFeedback handler.
+        /// </summary>
+        public async Task<bool> SubmitPageFeedbackAsync(int pageNumber)
+        {
+            var args = new SubmitPageFeedbackEventArgs();
+            SubmitPageFeedback?.Invoke(this, args);
+            return args.AsyncHandler != null && await args.AsyncHandler.SubmitPageFeedbackAsync(PdfContentId, pageNumber);
+        }
+
+        /// <summary>
+        /// The renderer's annotations with the page notes in the ViewingAnnotationList handler's
+        /// list; the result is the one picked, or null.
+        /// </summary>
+        public async Task<AnnotationItem?> ViewAnnotationListAsync(List<AnnotationItem> annotations, string dialogTitle = "Annotations")
+        {
+            var args = new ViewingAnnotationListEventArgs();
+            ViewingAnnotationList?.Invoke(this, args);
+            return args.AsyncHandler == null ? null : await args.AsyncHandler.ViewModalAnnotationListAsync(dialogTitle, annotations);
+        }
 
         public Task<DocumentNotes> GetDocumentNotes(Guid contentId)
         {
@@ -179,7 +214,6 @@ namespace Eureka.ViewModels
 
             if(syncResult.Succeeded)
             {
-                _annotations = syncResult.Value.LocalAnnotations;
                 this.PdfAnnotationsXfdf = syncResult.Value.AnnotationXfdf;
                 this.PdfBookmarksJson = syncResult.Value.BookmarksJson;
                 this.PageNotesXfdf = syncResult.Value.PageNotesXfdf;
@@ -220,7 +254,6 @@ namespace Eureka.ViewModels
 
                 return Result.Succeeded(new LoadedAnnotations
                 {
-                    LocalAnnotations = annotations,
                     AnnotationXfdf = annotationXfdfResult.Value,
                     BookmarksJson = bookmarksResult.Value,
                     PageNotesXfdf = pageNotesXfdfResult.Value
