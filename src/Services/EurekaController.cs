@@ -84,5 +84,14 @@ namespace Eureka.Services
             using var reader = new StreamReader(HttpContext.Request.InputStream);
             return await reader.ReadToEndAsync();
         }
+
+        /// <summary>
+        /// The print button: the document or its page notes, from the page shown.
+        /// </summary>
+        [Route(HttpVerbs.Post, "/print/{pageNumber}")]
+        public Task Print(int pageNumber)
+        {
+            return MainThread.InvokeOnMainThreadAsync(() => new DocumentPrintingHandler(_viewModel).PrintAsync(pageNumber));
+        }
     }
 }

@@ -159,7 +159,7 @@ namespace Eureka.Services
                     licenseID = contentId,
                     pages = $"{printResponse.StartPage}-{printResponse.EndPage}",
                     pageCount = (printResponse.EndPage - printResponse.StartPage + 1).Value,
-                    userPlatform = DeviceInfo.Platform,
+                    userPlatform = DeviceInfo.Platform.ToString(),
                     printerDescription = printResponse.PrinterDescription,
                     printerDriver = printResponse.PrinterDriver,
                     printerName = printResponse.PrinterName,
@@ -184,7 +184,7 @@ namespace Eureka.Services
                 var req = new
                 {
                     userInstallID = usr,
-                    userPlatform = DeviceInfo.Platform,
+                    userPlatform = DeviceInfo.Platform.ToString(),
                     printerDescription = request.PrinterDescription,
                     printerDriver = request.PrinterDriver,
                     printerName = request.PrinterName,

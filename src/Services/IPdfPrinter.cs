@@ -27,3 +27,17 @@ public interface IPdfPrinter : IDisposable
     /// </summary>
     Task<Result<IPrintResponse>> BeginPrinting(PrintRequest printRequest);
 }
+
+/// <summary>
+/// The platform's print service (CUPS on Mac Catalyst): its printers, the page count of a document to
+/// print, and the print itself, reported as the printer reports it. PdfPrinter prints through it.
+/// </summary>
+public interface IPrintService
+{
+    List<PrinterInfo> GetPrinters();
+    int GetPageCount(string filePath);
+    /// <summary>
+    /// Prints the pages of request.PrintSettings, or the notes when Destination is DocumentNotes.
+    /// </summary>
+    Task<PrintServiceResponse> PrintAsync(ServicePrintRequest request, DocumentNotes? notes);
+}

@@ -106,6 +106,8 @@ public sealed class AppHost : IAsyncDisposable
     {
         var offline = _options.Offline ?? IsSet(Environment.GetEnvironmentVariable("EUREKA_OFFLINE"));
         Essentials.Install(DataDir, offline);
+        HostPrintService.Instance.Open(DataDir);
+        DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, HostFontNamedSizes>();
         InstallMainThread();
         Microsoft.Maui.Dispatching.DispatcherProvider.SetCurrent(UiDispatcherProvider.Instance);
         Dialogs.s_shown.Clear();

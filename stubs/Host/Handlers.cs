@@ -1,6 +1,7 @@
 // Host stand-in for the MAUI platform: the least of a platform's handlers. The window, the application
 // and the window's root page get a handler carrying the MauiContext (whose services hold the dialog
-// delegates), which is what MAUI needs to subscribe the window's AlertManager and platform-enable pages.
+// delegates and the print service), which is what MAUI needs to subscribe the window's AlertManager and
+// platform-enable pages.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -43,14 +44,15 @@ internal sealed class HostHandler(IMauiContext context, string platformView, Act
     public void PlatformArrange(Rect frame) { }
 }
 
-/// <summary>The app's services plus the platform's dialog delegates under MAUI's keys.</summary>
+/// <summary>The app's services plus the platform's: the dialog delegates under MAUI's keys, and the print service.</summary>
 internal sealed class HostServices(IServiceProvider inner) : IServiceProvider, IKeyedServiceProvider
 {
     private static readonly Func<Page, AlertArguments, Task<bool>> s_alert = Dialogs.Alert;
     private static readonly Func<Page, ActionSheetArguments, Task<string>> s_actionSheet = Dialogs.ActionSheet;
     private static readonly Func<Page, PromptArguments, Task<string>> s_prompt = Dialogs.Prompt;
 
-    public object? GetService(Type serviceType) => inner.GetService(serviceType);
+    public object? GetService(Type serviceType) =>
+        serviceType == typeof(Eureka.Services.IPrintService) ? HostPrintService.Instance : inner.GetService(serviceType);
 
     public object? GetKeyedService(Type serviceType, object? serviceKey) =>
         Platform(serviceType, serviceKey) ?? (inner as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey);

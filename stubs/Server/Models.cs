@@ -117,7 +117,7 @@ public sealed class CountBody
     public string? LicenseId { get; set; }
 }
 
-/// <summary>RecordPrintJob. userPlatform is whatever the app's serializer makes of DevicePlatform (today "{}").</summary>
+/// <summary>RecordPrintJob. userPlatform is the app's DeviceInfo.Platform by name ("WinUI").</summary>
 public sealed class PrintJobBody
 {
     public string? UserInstallID { get; set; }
