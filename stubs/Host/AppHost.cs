@@ -107,6 +107,7 @@ public sealed class AppHost : IAsyncDisposable
     {
         var offline = _options.Offline ?? IsSet(Environment.GetEnvironmentVariable("EUREKA_OFFLINE"));
         Essentials.Install(DataDir, offline);
+        HostPrintService.Instance.Open(DataDir);
         DependencyService.Register<IFontNamedSizeService, WindowsNamedFontSizes>();
         InstallMainThread();
         Microsoft.Maui.Dispatching.DispatcherProvider.SetCurrent(UiDispatcherProvider.Instance);
