@@ -136,12 +136,20 @@ public sealed class AppHost : IAsyncDisposable
         };
         // A platform gives each page a handler as it realizes it; here it is platform-enabled on entering
         // the window's tree, before it appears (so its dialogs show at once). A web view gets the handler
-        // of a web view that shows nothing: its scripts run nowhere and answer nothing.
+        // of a web view that shows nothing: its scripts run nowhere and answer nothing, and a page it is
+        // sent to is only fetched, then reported navigated as the fetch went.
         Window.DescendantAdded += (_, e) =>
         {
             if (e.Element is Page added) added.IsPlatformEnabled = true;
             else if (e.Element is WebView web && web.Handler is null && Window.Handler?.MauiContext is { } context)
+            {
                 web.Handler = new HostHandler(context, "web view", (_, args) => (args as EvaluateJavaScriptAsyncRequest)?.TrySetResult(null!));
+                web.PropertyChanged += (_, p) =>
+                {
+                    if (p.PropertyName == WebView.SourceProperty.PropertyName && web.Source is UrlWebViewSource { Url: { } url })
+                        _ = LoadAsync(web, url);
+                };
+            }
         };
         Window.ModalPushed += (_, _) => Refresh();
         Window.ModalPopped += (_, _) => Refresh();
@@ -184,6 +192,25 @@ public sealed class AppHost : IAsyncDisposable
             }
         }
         _ui.Post(Refresh);
+    }
+
+    private static readonly HttpClient s_web = new();
+
+    private async Task LoadAsync(WebView web, string url)
+    {
+        var result = WebNavigationResult.Failure;
+        try
+        {
+            using var response = await s_web.GetAsync(url).ConfigureAwait(false);
+            if (response.IsSuccessStatusCode) result = WebNavigationResult.Success;
+        }
+        catch (HttpRequestException) { }
+        if (_stopping) return;
+        await _ui.InvokeAsync(() =>
+        {
+            ((IWebViewController)web).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, web.Source, url, result));
+            return true;
+        }).ConfigureAwait(false);
     }
 
     /// <summary>Realizes the page on screen and, if it changed, sends Disappearing/Appearing and prints it.</summary>

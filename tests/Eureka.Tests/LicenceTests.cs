@@ -92,7 +92,9 @@ public class LicenceTests
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !vm.IsBusy && vm.Documents.Count == 2));
         await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(documents, "DocumentsCollectionView").SelectedItem =
             vm.Documents.Single(d => d.DrmDocument.ContentId == Guid.Parse(StudyNotesId)));
-        await AppDriver.WaitUntilAsync(async () => (await File.ReadAllTextAsync(MauiProgram.LogFilePath)).Contains("Current Document: " + StudyNotesId));
+        // Opened: the viewer page is loaded.
+        var viewer = await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => AppDriver.Find<WebView>(viewer, "MyWebView").Source is UrlWebViewSource));
         JsonNode? held = null;
         _server.EditData(d =>
         {

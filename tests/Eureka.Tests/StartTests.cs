@@ -1,3 +1,4 @@
+using Eureka.Services;
 using Eureka.Views;
 using Host;
 
@@ -33,5 +34,43 @@ public class StartTests
 
         Assert.StartsWith(dataDir, MauiProgram.LogFilePath);
         Assert.Contains("MAUI App Starting", await File.ReadAllTextAsync(MauiProgram.LogFilePath));
+    }
+
+    [Fact]
+    public async Task StartReturnsToTheOpenDocumentUnlessThatRestoreNeverFinished()
+    {
+        string dataDir = Directory.CreateTempSubdirectory("eureka-restore-").FullName;
+        await using (var host = await AppDriver.StartAsync(dataDir))
+        {
+            var list = await AppDriver.SignInAsync(host);
+            var row = (await AppDriver.DocumentRowsAsync(host, list, 2))[0];
+            await host.RunOnUiAsync(() =>
+            {
+                var cell = (View)AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").ItemTemplate.CreateContent();
+                cell.BindingContext = row;
+                cell.GetVisualTreeDescendants().OfType<Switch>().Single().IsToggled = true;
+            });
+            await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
+            await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = row);
+            await host.WaitForCurrentPageAsync<PdfViewerPage>();
+            await AppDriver.WaitUntilAsync(() => Task.FromResult(NavigationStateService.GetLastState().Page == "document"));
+        }
+
+        await using (var host = await AppDriver.StartAsync(dataDir))
+        {
+            await host.WaitForCurrentPageAsync<PdfViewerPage>();
+            // The viewer page loaded: the restore is complete.
+            await AppDriver.WaitUntilAsync(() => Task.FromResult(!NavigationStateService.DidPreviousRestoreFail()));
+            // As a start that died while restoring leaves it.
+            NavigationStateService.BeginRestoreAttempt();
+        }
+
+        await using (var host = await AppDriver.StartAsync(dataDir))
+        {
+            await host.WaitForCurrentPageAsync<DocumentsPage>();
+            await Task.Delay(500);
+            Assert.DoesNotContain(host.PagesShown, p => p is PdfViewerPage);
+            Assert.Null(NavigationStateService.GetLastState().Page);
+        }
     }
 }
