@@ -90,6 +90,15 @@ public static class AppDriver
         return await host.RunOnUiAsync(() => list.Documents.ToArray());
     }
 
+    /// <summary>The row as the list's own template builds it, with its download switch turned by the user.</summary>
+    public static Task ToggleDownloadAsync(AppHost host, DocumentsPage page, DocumentViewModel row, bool on) =>
+        host.RunOnUiAsync(() =>
+        {
+            var cell = (View)Find<CollectionView>(page, "DocumentsCollectionView").ItemTemplate.CreateContent();
+            cell.BindingContext = row;
+            cell.GetVisualTreeDescendants().OfType<Switch>().Single().IsToggled = on;
+        });
+
     public static async Task WaitUntilAsync(Func<Task<bool>> condition, TimeSpan? timeout = null)
     {
         var deadline = DateTime.UtcNow + (timeout ?? AppHost.DefaultTimeout);

@@ -17,15 +17,6 @@ public class DocumentsTests
 
     private static DocumentsViewModel ViewModel(DocumentsPage page) => (DocumentsViewModel)page.BindingContext;
 
-    /// <summary>The row as the list's own template builds it, with its download switch turned by the user.</summary>
-    private static Task ToggleAsync(AppHost host, DocumentsPage page, DocumentViewModel row, bool on) =>
-        host.RunOnUiAsync(() =>
-        {
-            var cell = (View)AppDriver.Find<CollectionView>(page, "DocumentsCollectionView").ItemTemplate.CreateContent();
-            cell.BindingContext = row;
-            cell.GetVisualTreeDescendants().OfType<Switch>().Single().IsToggled = on;
-        });
-
     private static Task WaitIdleAsync(AppHost host, DocumentViewModel row) =>
         AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !row.IsBusy));
 
@@ -102,21 +93,21 @@ public class DocumentsTests
         var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
         string file = await DocumentFileAsync(host, FieldGuideId);
 
-        await ToggleAsync(host, page, row, true);
+        await AppDriver.ToggleDownloadAsync(host, page, row, true);
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
         Assert.Equal(file, row.LocalDocumentPath);
         Assert.StartsWith("%PDF", await File.ReadAllTextAsync(file));
         Assert.Contains(FieldGuideId, await File.ReadAllTextAsync(Path.Combine(host.DataDir, "secure-storage.json")));
 
         Dialogs.Enqueue("No");
-        await ToggleAsync(host, page, row, false);
+        await AppDriver.ToggleDownloadAsync(host, page, row, false);
         await Dialogs.WaitForAsync(d => d.Title == "Delete Local File");
         await WaitIdleAsync(host, row);
         Assert.True(File.Exists(file));
         Assert.True(row.IsDownloadRequested);
 
         Dialogs.Enqueue("Yes");
-        await ToggleAsync(host, page, row, false);
+        await AppDriver.ToggleDownloadAsync(host, page, row, false);
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !row.IsDownloaded));
         Assert.False(File.Exists(file));
         Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
@@ -130,7 +121,7 @@ public class DocumentsTests
         {
             var page = await AppDriver.SignInAsync(host);
             var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
-            await ToggleAsync(host, page, row, true);
+            await AppDriver.ToggleDownloadAsync(host, page, row, true);
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
         }
 
@@ -153,7 +144,7 @@ public class DocumentsTests
         {
             var page = await AppDriver.SignInAsync(host);
             var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
-            await ToggleAsync(host, page, row, true);
+            await AppDriver.ToggleDownloadAsync(host, page, row, true);
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
             file = row.LocalDocumentPath;
         }
@@ -188,7 +179,7 @@ public class DocumentsTests
                 holdings.RemoveAt(0);
             });
             Dialogs.Enqueue("OK");
-            await ToggleAsync(host, page, row, true);
+            await AppDriver.ToggleDownloadAsync(host, page, row, true);
             await Dialogs.WaitForAsync(d => d.Title == "Download Failed");
             await WaitIdleAsync(host, row);
             Assert.False(row.IsDownloadRequested);

@@ -44,12 +44,7 @@ public class StartTests
         {
             var list = await AppDriver.SignInAsync(host);
             var row = (await AppDriver.DocumentRowsAsync(host, list, 2))[0];
-            await host.RunOnUiAsync(() =>
-            {
-                var cell = (View)AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").ItemTemplate.CreateContent();
-                cell.BindingContext = row;
-                cell.GetVisualTreeDescendants().OfType<Switch>().Single().IsToggled = true;
-            });
+            await AppDriver.ToggleDownloadAsync(host, list, row, true);
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
             await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = row);
             await host.WaitForCurrentPageAsync<PdfViewerPage>();
