@@ -60,6 +60,7 @@ public class VideoController : WebApiController
             assetId = (drm.AssetId ?? string.Empty).ToLowerInvariant(),
             startTime = _viewModel.ResumePositionSeconds,
             subtitleLanguage = _viewModel.ResumeSubtitleCode,
+            subtitleLanguages = drm.SubtitleLanguages,
             playbackSpeed = _viewModel.ResumePlaybackSpeed,
             title = drm.Title ?? string.Empty,
             seminarTitle = drm.SeminarTitle ?? string.Empty

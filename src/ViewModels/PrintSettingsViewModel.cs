@@ -178,9 +178,12 @@ namespace Eureka.ViewModels
                 endPage = _currentPage;
                 break;
             case PageSetType.PageRange:
-                // The parse result is ignored; on invalid input both pages come back as -1 and are
-                // passed on as they are.
-                TryParsePageRange(PageRange, out startPage, out endPage, out var _);
+                // An invalid range shows its message and keeps the modal open for a new one.
+                if (!TryParsePageRange(PageRange, out startPage, out endPage, out var error))
+                {
+                    await Shell.Current.DisplayAlert(string.Empty, error, "OK");
+                    return;
+                }
                 break;
             }
 

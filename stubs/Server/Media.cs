@@ -32,7 +32,8 @@ public static class Media
 
     public static void MapMedia(this WebApplication app, DataStore store, ILogger log)
     {
-        string root = Path.Combine(store.Directory, "media");
+        // Made here too, as a folder is made only per video and the file provider needs one.
+        string root = Directory.CreateDirectory(Path.Combine(store.Directory, "media")).FullName;
         foreach (VideoRecord video in store.Load().Videos)
         {
             try { Generate(root, video); }
