@@ -46,12 +46,17 @@ namespace Eureka.Services
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The viewer page on screen, whose modals answer the toolbar's buttons.
+        /// </summary>
+        private static PdfViewerPage? Viewer => Shell.Current.CurrentPage as PdfViewerPage;
+
         [Route(HttpVerbs.Post, "/back")]
         public Task GoBack()
         {
             return MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                (Shell.Current.CurrentPage as PdfViewerPage)?.SetNavigatingAway();
+                Viewer?.SetNavigatingAway();
                 await Shell.Current.GoToAsync("..");
             });
         }
@@ -84,7 +89,7 @@ namespace Eureka.Services
         [Route(HttpVerbs.Post, "/pagenotes/{pageNumber}")]
         public Task EditPageNotes(int pageNumber)
         {
-            return MainThread.InvokeOnMainThreadAsync(() => _viewModel.EditPageNotesAsync(pageNumber));
+            return MainThread.InvokeOnMainThreadAsync(() => Viewer?.EditPageNotesAsync(_viewModel.PdfContentId, pageNumber) ?? Task.CompletedTask);
         }
 
         /// <summary>
@@ -93,7 +98,7 @@ namespace Eureka.Services
         [Route(HttpVerbs.Post, "/feedback/{pageNumber}")]
         public Task SubmitPageFeedback(int pageNumber)
         {
-            return MainThread.InvokeOnMainThreadAsync(() => _viewModel.SubmitPageFeedbackAsync(pageNumber));
+            return MainThread.InvokeOnMainThreadAsync(() => Viewer?.SubmitPageFeedbackAsync(_viewModel.PdfContentId, pageNumber) ?? Task.CompletedTask);
         }
 
         /// <summary>
@@ -116,7 +121,8 @@ namespace Eureka.Services
                 })
                 .ToList();
 
-            AnnotationItem? picked = await MainThread.InvokeOnMainThreadAsync(() => _viewModel.ViewAnnotationListAsync(items));
+            AnnotationItem? picked = await MainThread.InvokeOnMainThreadAsync(() =>
+                Viewer?.ViewModalAnnotationListAsync("Annotations", items) ?? Task.FromResult<AnnotationItem?>(null));
             NavigateTo? target = picked == null ? null : new NavigateTo { pageNumber = picked.PageNumber, annotationId = picked.Id };
             await HttpContext.SendStringAsync(JsonSerializer.Serialize(target), "application/json", Encoding.UTF8);
         }

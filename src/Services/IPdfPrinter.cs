@@ -29,8 +29,9 @@ public interface IPdfPrinter : IDisposable
 }
 
 /// <summary>
-/// The platform's print service (CUPS on Mac Catalyst): its printers, the page count of a document to
-/// print, and the print itself, reported as the printer reports it. PdfPrinter prints through it.
+/// The platform's print service, registered by the platform (here the host stand-in): its printers,
+/// the page count of a document to print, and the print itself, reported as the printer reports it.
+/// PdfPrinter prints through it.
 /// </summary>
 public interface IPrintService
 {

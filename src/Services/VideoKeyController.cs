@@ -27,9 +27,8 @@ public class VideoKeyController : WebApiController
         _viewModel = viewModel;
     }
 
-    [Route(HttpVerbs.Get, "/")]
     [Route(HttpVerbs.Get, "/{keyName}")]
-    public async Task GetKeyAsync(string keyName = null)
+    public async Task GetKeyAsync(string keyName)
     {
         // The video is read fresh on each request, like the player page, so the key always
         // belongs to the video being played.
@@ -38,7 +37,7 @@ public class VideoKeyController : WebApiController
 
         if (drm is null || string.IsNullOrWhiteSpace(encoded))
         {
-            AppLogger.Logger.Warn("[VideoKey] No key for request '{0}' (video {1}).", keyName ?? "", drm?.VideoDbId);
+            AppLogger.Logger.Warn("[VideoKey] No key for request '{0}' (video {1}).", keyName, drm?.VideoDbId);
             HttpContext.Response.StatusCode = (int)HttpStatusCode.NotFound;
             await HttpContext.SendStringAsync("No key available.", "text/plain", Encoding.UTF8);
             return;

@@ -33,9 +33,7 @@ public class VideoProxyModule : WebModuleBase
 
     protected override async Task OnRequestAsync(IHttpContext context)
     {
-        string method = context.Request.HttpMethod;
-        bool isHead = string.Equals(method, "HEAD", StringComparison.OrdinalIgnoreCase);
-        if (!isHead && !string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(context.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase))
         {
             await SendTextAsync(context, HttpStatusCode.MethodNotAllowed, "Method not allowed.");
             return;
@@ -52,12 +50,6 @@ public class VideoProxyModule : WebModuleBase
         }
 
         string restPath = context.RequestedPath.TrimStart('/');
-        // "/hls/<asset>/<path>" is taken as "/hls/<path>" too; the asset folder holds no folder
-        // named after the asset, so the two forms cannot collide.
-        if (restPath.StartsWith(assetId + "/", StringComparison.OrdinalIgnoreCase))
-        {
-            restPath = restPath[(assetId.Length + 1)..];
-        }
 
         // Backslashes and dot segments are refused outright; GetLocalPathAsync also refuses any
         // path that resolves outside the asset folder, or to the folder itself.
@@ -77,10 +69,7 @@ public class VideoProxyModule : WebModuleBase
                 {
                     context.Response.ContentType = GetContentType(restPath);
                     context.Response.ContentLength64 = length;
-                    if (!isHead)
-                    {
-                        await stream.CopyToAsync(context.OpenResponseStream());
-                    }
+                    await stream.CopyToAsync(context.OpenResponseStream());
                 }
                 return;
             }
@@ -94,7 +83,7 @@ public class VideoProxyModule : WebModuleBase
                 return;
             }
 
-            await ServeFromStorageAsync(context, assetId, restPath, isHead);
+            await ServeFromStorageAsync(context, assetId, restPath);
         }
         catch (InvalidOperationException ex)
         {
@@ -109,7 +98,7 @@ public class VideoProxyModule : WebModuleBase
         }
     }
 
-    private static async Task ServeFromStorageAsync(IHttpContext context, string assetId, string restPath, bool isHead)
+    private static async Task ServeFromStorageAsync(IHttpContext context, string assetId, string restPath)
     {
         string url = GetRemoteAssetRoot(assetId) + restPath;
         HttpResponseMessage upstream;
@@ -139,10 +128,6 @@ public class VideoProxyModule : WebModuleBase
             {
                 context.Response.ContentLength64 = length;
             }
-            if (isHead)
-            {
-                return;
-            }
 
             await using var body = await upstream.Content.ReadAsStreamAsync();
             await FilesystemLocalVideoService.StreamToResponseAndCacheAsync(assetId, restPath, body, context.OpenResponseStream());
@@ -163,9 +148,6 @@ public class VideoProxyModule : WebModuleBase
             ".m3u8" => "application/vnd.apple.mpegurl",
             ".ts" => "video/mp2t",
             ".vtt" => "text/vtt; charset=utf-8",
-            ".aac" => "audio/aac",
-            ".m4s" => "video/iso.segment",
-            ".mp4" => "video/mp4",
             _ => "application/octet-stream",
         };
     }

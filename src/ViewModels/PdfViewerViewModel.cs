@@ -88,41 +88,7 @@ namespace Eureka.ViewModels
         /// page notes. This is already parameterized so no need to pass explicit args for now.
         /// </summary>
         public event EventHandler<PageNotesEditingEventArgs>? PageNotesEditing;
-        public event EventHandler<SubmitPageFeedbackEventArgs>? SubmitPageFeedback;
-        public event EventHandler<ViewingAnnotationListEventArgs>? ViewingAnnotationList;
         public event EventHandler<DocumentEditedEventArgs>? DocumentEdited;
-
-        /// <summary>
-        /// The page notes of this document from the given page on, in the modal that a
-        /// PageNotesEditing handler supplies; no handler, no changes.
-        /// </summary>
-        public async Task<List<AnnotationChange>> EditPageNotesAsync(int pageNumber)
-        {
-            var args = new PageNotesEditingEventArgs();
-            PageNotesEditing?.Invoke(this, args);
-            return args.AsyncHandler == null ? [] : await args.AsyncHandler.EditPageNotesAsync(PdfContentId, pageNumber);
-        }
-
-        /// <summary>
-        /// True once feedback on the page was submitted through the SubmitPageFeedback handler.
-        /// </summary>
-        public async Task<bool> SubmitPageFeedbackAsync(int pageNumber)
-        {
-            var args = new SubmitPageFeedbackEventArgs();
-            SubmitPageFeedback?.Invoke(this, args);
-            return args.AsyncHandler != null && await args.AsyncHandler.SubmitPageFeedbackAsync(PdfContentId, pageNumber);
-        }
-
-        /// <summary>
-        /// The renderer's annotations with the page notes in the ViewingAnnotationList handler's
-        /// list; the result is the one picked, or null.
-        /// </summary>
-        public async Task<AnnotationItem?> ViewAnnotationListAsync(List<AnnotationItem> annotations, string dialogTitle = "Annotations")
-        {
-            var args = new ViewingAnnotationListEventArgs();
-            ViewingAnnotationList?.Invoke(this, args);
-            return args.AsyncHandler == null ? null : await args.AsyncHandler.ViewModalAnnotationListAsync(dialogTitle, annotations);
-        }
 
         public Task<DocumentNotes> GetDocumentNotes(Guid contentId)
         {

@@ -278,9 +278,13 @@ namespace Eureka.ViewModels
 					_cts.Token,
 					progress);
 
-				// A cancelled download comes back as a result, not an exception.
+				// A cancelled download comes back as a result, not an exception: go back, as the
+				// catch below does for one that throws.
 				if (result.WasCanceled)
-					throw new OperationCanceledException();
+				{
+					await Shell.Current.GoToAsync("..");
+					return;
+				}
 
 				// A failed result keeps the page open with the message; finally still resets
 				// IsDownloading.

@@ -8,21 +8,9 @@ namespace Eureka.Views;
 /// </summary>
 public partial class PageNotesPage : ContentPage
 {
-    private readonly PageNotesViewModel _viewModel;
-
     public PageNotesPage(PageNotesViewModel viewModel)
     {
         InitializeComponent();
-        _viewModel = viewModel;
         BindingContext = viewModel;
-    }
-
-    /// <summary>
-    /// A note saved blank is deleted, so Delete saves the page's note emptied.
-    /// </summary>
-    void OnDeleteClicked(object sender, EventArgs e)
-    {
-        _viewModel.PageNotes = string.Empty;
-        _viewModel.SaveCommand.Execute(null);
     }
 }

@@ -82,9 +82,6 @@ public partial class PdfViewerPage : ContentPage, IEditPageNotesHandler, ISubmit
         _webServer = new WebServer(_viewModel);
 
         _viewModel.DocumentEdited += async (_, e) => await _viewModel.OnDocumentEdited(e);
-        _viewModel.PageNotesEditing += (_, e) => e.AsyncHandler = this;
-        _viewModel.SubmitPageFeedback += (_, e) => e.AsyncHandler = this;
-        _viewModel.ViewingAnnotationList += (_, e) => e.AsyncHandler = this;
 
         BindingContext = _viewModel;
     }

@@ -1,6 +1,5 @@
 // Stand-in for the EmbedIO library, written from the app's calls: the request context handed to
 // modules and controllers, wrapping one System.Net.HttpListenerContext.
-using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 
@@ -8,21 +7,14 @@ namespace EmbedIO
 {
     public enum HttpVerbs
     {
-        Any,
-        Delete,
         Get,
-        Head,
-        Options,
-        Patch,
         Post,
-        Put,
     }
 
     public interface IHttpRequest
     {
         Uri Url { get; }
         string HttpMethod { get; }
-        NameValueCollection Headers { get; }
         Stream InputStream { get; }
     }
 
@@ -99,7 +91,6 @@ namespace EmbedIO
             public Req(HttpListenerRequest r) => _r = r;
             public Uri Url => _r.Url!;
             public string HttpMethod => _r.HttpMethod;
-            public NameValueCollection Headers => _r.Headers;
             public Stream InputStream => _r.InputStream;
         }
 

@@ -4,11 +4,10 @@ using System.Net;
 
 namespace EmbedIO
 {
-    /// <summary>Both modes run on System.Net.HttpListener here.</summary>
+    /// <summary>The mode the app asks for; it runs on System.Net.HttpListener here.</summary>
     public enum HttpListenerMode
     {
         EmbedIO,
-        Microsoft,
     }
 
     public sealed class WebServerOptions

@@ -106,7 +106,7 @@ public static class Dialogs
     private static string Name(Page page) => page?.GetType().Name ?? "";
 }
 
-/// <summary>The addresses the app asked the browser (or launcher) to open.</summary>
+/// <summary>The addresses the app asked the browser to open.</summary>
 public static class BrowserLog
 {
     public static IReadOnlyList<string> Opened => Essentials.Browser.Opened.Snapshot();

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
@@ -35,10 +34,7 @@ internal static class Essentials
     public static readonly HostConnectivity Connectivity = new();
     public static readonly HostAppInfo AppInfo = new();
     public static readonly HostDeviceInfo DeviceInfo = new();
-    public static readonly HostDeviceDisplay DeviceDisplay = new();
     public static readonly HostBrowser Browser = new();
-    public static readonly HostLauncher Launcher = new();
-    public static readonly HostClipboard Clipboard = new();
 
     private static bool s_installed;
 
@@ -60,10 +56,7 @@ internal static class Essentials
         Set(typeof(Microsoft.Maui.Networking.Connectivity), "SetCurrent", Connectivity);
         Set(typeof(Microsoft.Maui.ApplicationModel.AppInfo), "SetCurrent", AppInfo);
         Set(typeof(Microsoft.Maui.Devices.DeviceInfo), "SetCurrent", DeviceInfo);
-        Set(typeof(Microsoft.Maui.Devices.DeviceDisplay), "SetCurrent", DeviceDisplay);
         Set(typeof(Microsoft.Maui.ApplicationModel.Browser), "SetDefault", Browser);
-        Set(typeof(Microsoft.Maui.ApplicationModel.Launcher), "SetDefault", Launcher);
-        Set(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", Clipboard);
     }
 
     /// <summary>MainThread.SetCustomImplementation(isMainThread, beginInvokeOnMainThread).</summary>
@@ -299,8 +292,7 @@ public sealed class HostAppInfo : IAppInfo
     public string PackageName => "Eureka";
     public string Name => "Eureka";
     public string VersionString => Version.ToString();
-    public Version Version { get; } =
-        Version.TryParse(Environment.GetEnvironmentVariable("EUREKA_APP_VERSION"), out var v) ? v : new Version(1, 2, 1, 0);
+    public Version Version { get; } = new(1, 2, 1, 0);
     public string BuildString => Version.Build.ToString(CultureInfo.InvariantCulture); // as Windows: Package Id Version.Build
     public AppTheme RequestedTheme => AppTheme.Light;
     public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
@@ -321,14 +313,6 @@ public sealed class HostDeviceInfo : IDeviceInfo
     public DeviceType DeviceType => DeviceType.Physical;
 }
 
-/// <summary>One 1920×1080 display at density 1.</summary>
-public sealed class HostDeviceDisplay : IDeviceDisplay
-{
-    public bool KeepScreenOn { get; set; }
-    public DisplayInfo MainDisplayInfo => new(1920, 1080, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0, 60);
-    public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
-}
-
 /// <summary>The browser prints the address it was asked to open and records it.</summary>
 public sealed class HostBrowser : IBrowser
 {
@@ -340,42 +324,4 @@ public sealed class HostBrowser : IBrowser
         Opened.Add(uri.AbsoluteUri);
         return Task.FromResult(true);
     }
-}
-
-/// <summary>The launcher prints what it was asked to open, and records it with the browser's.</summary>
-public sealed class HostLauncher : ILauncher
-{
-    public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
-    public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
-
-    public Task<bool> OpenAsync(Uri uri)
-    {
-        Console.WriteLine($"[launcher] {uri.AbsoluteUri}");
-        Essentials.Browser.Opened.Add(uri.AbsoluteUri);
-        return Task.FromResult(true);
-    }
-
-    public Task<bool> OpenAsync(OpenFileRequest request)
-    {
-        Console.WriteLine($"[launcher] {request.File?.FullPath}");
-        if (request.File?.FullPath is { } path) Essentials.Browser.Opened.Add(path);
-        return Task.FromResult(true);
-    }
-}
-
-/// <summary>A clipboard in memory.</summary>
-public sealed class HostClipboard : IClipboard
-{
-    private string? _text;
-    public bool HasText => !string.IsNullOrEmpty(_text);
-    public event EventHandler<EventArgs>? ClipboardContentChanged;
-
-    public Task SetTextAsync(string? text)
-    {
-        _text = text;
-        ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
-        return Task.CompletedTask;
-    }
-
-    public Task<string?> GetTextAsync() => Task.FromResult(_text);
 }

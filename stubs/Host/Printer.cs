@@ -1,5 +1,5 @@
-// Host stand-in for the platform's print service (Eureka.Services.IPrintService; CUPS on Mac Catalyst):
-// two printers with the options CUPS gives (description, device URI, make and model), a document's page
+// Host stand-in for the platform's print service (Eureka.Services.IPrintService): two printers with
+// the options PdfPrinter reads (description, device URI, make and model), a document's page
 // count, and a print that writes the pages (or notes) it was given to a file under the data folder
 // (printer/job-NNNN.txt), prints a line, and reports what the printer reports.
 using System.Text;
@@ -34,9 +34,9 @@ public sealed class HostPrintService : IPrintService
         IsDefault = isDefault,
         Options = new Dictionary<string, string>
         {
-            ["printer-info"] = info,
-            ["device-uri"] = uri,
-            ["printer-make-and-model"] = model
+            [PdfPrinter.DescriptionOption] = info,
+            [PdfPrinter.PortOption] = uri,
+            [PdfPrinter.DriverOption] = model
         }
     };
 
@@ -73,9 +73,9 @@ public sealed class HostPrintService : IPrintService
             StartPage = content ? settings.StartPage : null,
             EndPage = content ? settings.EndPage : null,
             PrinterName = printer.Name,
-            PrinterDescription = printer.Options!["printer-info"],
-            PrinterPort = printer.Options["device-uri"],
-            PrinterDriver = printer.Options["printer-make-and-model"]
+            PrinterDescription = printer.Options![PdfPrinter.DescriptionOption],
+            PrinterPort = printer.Options[PdfPrinter.PortOption],
+            PrinterDriver = printer.Options[PdfPrinter.DriverOption]
         });
     }
 }

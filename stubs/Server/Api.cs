@@ -36,6 +36,20 @@ public static class Api
         }
     }
 
+    /// <summary>
+    /// The body, the data and the user its token (the install id sent at login) belongs to; a
+    /// refusal instead when the body is not T or the token is unknown (401).
+    /// </summary>
+    public static async Task<(T Body, ServerData Data, UserRecord User, IResult? Refusal)> ReadAuthenticated<T>(
+        HttpRequest request, DataStore store, Func<T, string?> token) where T : class
+    {
+        var (body, refusal) = await ReadBody<T>(request);
+        if (refusal != null) return (null!, null!, null!, refusal);
+        ServerData data = store.Load();
+        UserRecord? user = Authenticate(store, data, token(body!));
+        return (body!, data, user!, user is null ? Unauthorized() : null);
+    }
+
     public static IResult JsonString(string value) =>
         Results.Text(JsonSerializer.Serialize(value, ReplyOptions), "application/json; charset=utf-8");
 

@@ -77,11 +77,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> GetDocuments(HttpRequest request, DataStore store)
     {
-        var (body, refusal) = await Api.ReadBody<ListBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<ListBody>(request, store, b => b.Token);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.Token);
-        if (user is null) return Api.Unauthorized();
         string? version = Api.VersionFor(data, body.Platform);
         if (version is null) return Api.Refuse(400, $"Unknown platform {body.Platform}.");
 
@@ -117,11 +114,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> GetVideos(HttpRequest request, DataStore store)
     {
-        var (body, refusal) = await Api.ReadBody<ListBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<ListBody>(request, store, b => b.Token);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.Token);
-        if (user is null) return Api.Unauthorized();
         string? version = Api.VersionFor(data, body.Platform);
         if (version is null) return Api.Refuse(400, $"Unknown platform {body.Platform}.");
 
@@ -157,11 +151,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> GetDocumentUrl(HttpRequest request, DataStore store, UrlSigner signer)
     {
-        var (body, refusal) = await Api.ReadBody<UrlBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<UrlBody>(request, store, b => b.Token);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.Token);
-        if (user is null) return Api.Unauthorized();
         IResult? notHeld = Api.CheckHolding(data, user, body.LicenseId, out _, out DocumentRecord? doc);
         if (notHeld != null) return notHeld;
 
@@ -177,11 +168,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> GetAnnotationUrl(HttpRequest request, DataStore store, UrlSigner signer, string permission)
     {
-        var (body, refusal) = await Api.ReadBody<UrlBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<UrlBody>(request, store, b => b.Token);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.Token);
-        if (user is null) return Api.Unauthorized();
         IResult? notHeld = Api.CheckHolding(data, user, body.LicenseId, out _, out DocumentRecord? doc);
         if (notHeld != null) return notHeld;
 
@@ -195,11 +183,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> GetPrintedCount(HttpRequest request, DataStore store, bool copies)
     {
-        var (body, refusal) = await Api.ReadBody<CountBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<CountBody>(request, store, b => b.UserInstallID);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.UserInstallID);
-        if (user is null) return Api.Unauthorized();
         IResult? notHeld = Api.CheckHolding(data, user, body.LicenseId, out _, out DocumentRecord? doc);
         if (notHeld != null) return notHeld;
 
@@ -214,11 +199,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> RecordPrintJob(HttpRequest request, DataStore store)
     {
-        var (body, refusal) = await Api.ReadBody<PrintJobBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<PrintJobBody>(request, store, b => b.UserInstallID);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.UserInstallID);
-        if (user is null) return Api.Unauthorized();
         IResult? notHeld = Api.CheckHolding(data, user, body.LicenseId, out _, out DocumentRecord? doc);
         if (notHeld != null) return notHeld;
         if (doc!.PrintMode == PrintMode.None)
@@ -264,11 +246,8 @@ public static class EurekaApi
     /// </summary>
     static async Task<IResult> ValidatePrinter(HttpRequest request, DataStore store)
     {
-        var (body, refusal) = await Api.ReadBody<ValidatePrinterBody>(request);
+        var (body, data, user, refusal) = await Api.ReadAuthenticated<ValidatePrinterBody>(request, store, b => b.UserInstallID);
         if (refusal != null) return refusal;
-        ServerData data = store.Load();
-        UserRecord? user = Api.Authenticate(store, data, body!.UserInstallID);
-        if (user is null) return Api.Unauthorized();
         if (string.IsNullOrWhiteSpace(body.PrinterName))
             return Api.Refuse(400, "printerName is required.");
 

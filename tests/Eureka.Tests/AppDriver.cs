@@ -15,6 +15,8 @@ public static class AppDriver
 {
     public const string ReaderEmail = "reader@example.com";
     public const string ReaderPassword = "reader-pass";
+    public const string FieldGuideId = "3f2b8c1e-5a47-4d2e-9b61-0c7d4e8a1f01";
+    public const string StudyNotesId = "8d4e2f70-1c3b-4a9e-b5d2-6f0a9c3e7b02";
 
     /// <summary>
     /// Starts the app as a new process would: the app's in-memory caches, which outlive a stop in
@@ -59,6 +61,14 @@ public static class AppDriver
     public static Task ClickAsync(AppHost host, Button button) =>
         host.RunOnUiAsync(() => ((IButtonController)button).SendClicked());
 
+    /// <summary>Clicks the button with this text that is on screen (it and its containers visible); on the UI thread.</summary>
+    public static void Press(Element root, string text) =>
+        ((IButtonController)root.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == text && Shown(b))).SendClicked();
+
+    public static Task ClickAsync(AppHost host, Element root, string text) => host.RunOnUiAsync(() => Press(root, text));
+
+    private static bool Shown(Element e) => e is not VisualElement v || (v.IsVisible && (e.Parent is null || Shown(e.Parent)));
+
     /// <summary>Fills the Windows sign-in view and presses Submit; returns the view.</summary>
     public static async Task<LoginPageView> SubmitSignInAsync(AppHost host, string email, string password, int? vendorIndex)
     {
@@ -88,6 +98,25 @@ public static class AppDriver
         var list = (DocumentsViewModel)page.BindingContext;
         await WaitUntilAsync(() => host.RunOnUiAsync(() => !list.IsBusy && list.Documents.Count == count));
         return await host.RunOnUiAsync(() => list.Documents.ToArray());
+    }
+
+    /// <summary>Taps the document's row, as the list's selection does.</summary>
+    public static async Task TapDocumentAsync(AppHost host, DocumentsPage page, string contentId)
+    {
+        var list = (DocumentsViewModel)page.BindingContext;
+        await WaitUntilAsync(() => host.RunOnUiAsync(() => !list.IsBusy && list.Documents.Any(d => d.DrmDocument.ContentId == Guid.Parse(contentId))));
+        await host.RunOnUiAsync(() => Find<CollectionView>(page, "DocumentsCollectionView").SelectedItem =
+            list.Documents.Single(d => d.DrmDocument.ContentId == Guid.Parse(contentId)));
+    }
+
+    /// <summary>Taps the document's row and returns the viewer page's address once the viewer is loaded.</summary>
+    public static async Task<Uri> OpenViewerAsync(AppHost host, DocumentsPage page, string contentId)
+    {
+        await TapDocumentAsync(host, page, contentId);
+        var viewer = await host.WaitForCurrentPageAsync<PdfViewerPage>();
+        var web = Find<WebView>(viewer, "MyWebView");
+        await WaitUntilAsync(() => host.RunOnUiAsync(() => web.Source is UrlWebViewSource));
+        return new Uri(await host.RunOnUiAsync(() => ((UrlWebViewSource)web.Source).Url));
     }
 
     /// <summary>The row as the list's own template builds it, with its download switch turned by the user.</summary>

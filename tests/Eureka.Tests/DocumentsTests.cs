@@ -9,7 +9,6 @@ namespace Eureka.Tests;
 [Collection(AppCollection.Name)]
 public class DocumentsTests
 {
-    private const string FieldGuideId = "3f2b8c1e-5a47-4d2e-9b61-0c7d4e8a1f01";
 
     private readonly ContentServer _server;
 
@@ -91,13 +90,13 @@ public class DocumentsTests
         await using var host = await AppDriver.StartAsync();
         var page = await AppDriver.SignInAsync(host);
         var row = (await AppDriver.DocumentRowsAsync(host, page, 2))[0];
-        string file = await DocumentFileAsync(host, FieldGuideId);
+        string file = await DocumentFileAsync(host, AppDriver.FieldGuideId);
 
         await AppDriver.ToggleDownloadAsync(host, page, row, true);
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => row.IsDownloaded));
         Assert.Equal(file, row.LocalDocumentPath);
         Assert.StartsWith("%PDF", await File.ReadAllTextAsync(file));
-        Assert.Contains(FieldGuideId, await File.ReadAllTextAsync(Path.Combine(host.DataDir, "secure-storage.json")));
+        Assert.Contains(AppDriver.FieldGuideId, await File.ReadAllTextAsync(Path.Combine(host.DataDir, "secure-storage.json")));
 
         Dialogs.Enqueue("No");
         await AppDriver.ToggleDownloadAsync(host, page, row, false);
@@ -110,7 +109,7 @@ public class DocumentsTests
         await AppDriver.ToggleDownloadAsync(host, page, row, false);
         await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !row.IsDownloaded));
         Assert.False(File.Exists(file));
-        Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
+        Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(AppDriver.FieldGuideId)));
     }
 
     [Fact]
@@ -158,7 +157,7 @@ public class DocumentsTests
             var page = await host.WaitForCurrentPageAsync<DocumentsPage>();
             await AppDriver.DocumentRowsAsync(host, page, 0);
             Assert.False(File.Exists(file));
-            Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
+            Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(AppDriver.FieldGuideId)));
         }
     }
 

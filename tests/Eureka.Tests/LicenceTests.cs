@@ -13,7 +13,6 @@ namespace Eureka.Tests;
 [Collection(AppCollection.Name)]
 public class LicenceTests
 {
-    private const string StudyNotesId = "8d4e2f70-1c3b-4a9e-b5d2-6f0a9c3e7b02";
 
     private readonly ContentServer _server;
 
@@ -88,18 +87,12 @@ public class LicenceTests
         await host.RunOnUiAsync(() => Network.SetOnline(true));
 
         // The open document is withdrawn from the user on the server.
-        var vm = (DocumentsViewModel)documents.BindingContext;
-        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => !vm.IsBusy && vm.Documents.Count == 2));
-        await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(documents, "DocumentsCollectionView").SelectedItem =
-            vm.Documents.Single(d => d.DrmDocument.ContentId == Guid.Parse(StudyNotesId)));
-        // Opened: the viewer page is loaded.
-        var viewer = await host.WaitForCurrentPageAsync<PdfViewerPage>();
-        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => AppDriver.Find<WebView>(viewer, "MyWebView").Source is UrlWebViewSource));
+        await AppDriver.OpenViewerAsync(host, documents, AppDriver.StudyNotesId);
         JsonNode? held = null;
         _server.EditData(d =>
         {
             var list = d["Users"]![0]!["Documents"]!.AsArray();
-            held = list.Single(x => (string)x!["ContentId"]! == StudyNotesId);
+            held = list.Single(x => (string)x!["ContentId"]! == AppDriver.StudyNotesId);
             list.Remove(held);
         });
         try
@@ -155,10 +148,13 @@ public class LicenceTests
             return Task.FromResult(CrashReports(unobserved).Length > 0);
         });
 
-        string offline = Guid.NewGuid().ToString();
+        string offline = Guid.NewGuid().ToString(), online = Guid.NewGuid().ToString();
         await host.RunOnUiAsync(() => Network.SetOnline(false));
         ExceptionHandling.RaiseAppDomainUnhandledExceptionEvent(new InvalidOperationException(offline));
         await host.RunOnUiAsync(() => Network.SetOnline(true));
+        // A report raised later, online, arrives; the offline one never does.
+        ExceptionHandling.RaiseAppDomainUnhandledExceptionEvent(new InvalidOperationException(online));
+        await AppDriver.WaitUntilAsync(() => Task.FromResult(CrashReports(online).Length > 0));
         Assert.Empty(CrashReports(offline));
     }
 

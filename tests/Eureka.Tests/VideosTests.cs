@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Eureka.Services;
 using Eureka.ViewModels;
@@ -88,16 +87,10 @@ public class VideosTests
         return download;
     }
 
-    /// <summary>Presses the button with this text that is on screen (it and its containers visible).</summary>
-    private static void Press(Page page, string text) =>
-        ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == text && Shown(b))).SendClicked();
-
-    private static bool Shown(Element e) => e is not VisualElement v || (v.IsVisible && (e.Parent is null || Shown(e.Parent)));
-
     private static async Task<VideoDownloadViewModel> StartDownloadAsync(AppHost host, VideosPage page, long videoDbId, string quality)
     {
         var download = await OpenDownloadAsync(host, page, videoDbId, quality);
-        await host.RunOnUiAsync(() => Press(download, "Download"));
+        await AppDriver.ClickAsync(host, download, "Download");
         return (VideoDownloadViewModel)download.BindingContext;
     }
 
@@ -233,9 +226,9 @@ public class VideosTests
         // Cancel is pressed while the download is under way (its first request is out).
         await host.RunOnUiAsync(() =>
         {
-            Press(download, "Download");
+            AppDriver.Press(download, "Download");
             Assert.True(vm.IsDownloading);
-            Press(download, "Cancel");
+            AppDriver.Press(download, "Cancel");
         });
         await host.WaitForCurrentPageAsync<VideosPage>();
         Assert.Null(vm.ErrorMessage);
@@ -298,7 +291,7 @@ public class VideosTests
             var download = await OpenDownloadAsync(host, page, Means, "1080p");
             var vm = (VideoDownloadViewModel)download.BindingContext;
             Assert.EndsWith(" GB", vm.Size1080Display);
-            await host.RunOnUiAsync(() => Press(download, "Download"));
+            await AppDriver.ClickAsync(host, download, "Download");
             await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => vm.HasError));
             Assert.Equal($"Not enough storage. Need {vm.Size1080Display} free.", vm.ErrorMessage);
             Assert.False(vm.IsDownloading);
@@ -348,6 +341,8 @@ public class VideosTests
         var source = await OpenPlayerAsync(host, page, Binoculars);
         var settings = await PlayerSettingsAsync(http, source);
         Assert.Equal(("birding-basics-01", 0.0, 1.0), ((string)settings["assetId"]!, (double)settings["startTime"]!, (double)settings["playbackSpeed"]!));
+        // The downloaded subtitles, whose tracks the page adds.
+        Assert.Equal("[\"en-US\"]", settings["subtitleLanguages"]!.ToJsonString());
 
         // As hls.js: the master playlist, the downloaded variant, its key, its segments.
         var master = new Uri(source, "/hls/birding-basics-01.m3u8");
@@ -358,17 +353,12 @@ public class VideosTests
         Assert.Equal("/videokey/birding-basics-01", keyUri);
         byte[] key = await http.GetByteArrayAsync(new Uri(variant, keyUri));
         Assert.Equal(Convert.FromBase64String("PE8aK42eD3prXE0+LxoLnA=="), key);
+        // The local segments are the storage's, as downloaded.
         var segments = lines.Where(l => l.EndsWith(".ts")).ToArray();
         Assert.Equal(3, segments.Length);
-        using var aes = Aes.Create();
-        aes.Key = key;
-        for (int n = 0; n < segments.Length; n++)
-        {
-            byte[] iv = new byte[16];
-            iv[15] = (byte)n;
-            byte[] plain = aes.DecryptCbc(await http.GetByteArrayAsync(new Uri(variant, segments[n])), iv);
-            Assert.All(plain.Where((_, i) => i % 188 == 0), b => Assert.Equal(0x47, b));
-        }
+        foreach (string segment in segments)
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_server.DataDir, "media", "birding-basics-01", "360p", segment)),
+                await http.GetByteArrayAsync(new Uri(variant, segment)));
 
         var saved = await PostProgressAsync(http, source, """{"positionSeconds":7.5,"durationSeconds":12,"ended":false,"subtitleCode":"en-US","playbackSpeed":1.5}""");
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);

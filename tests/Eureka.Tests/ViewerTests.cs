@@ -14,7 +14,6 @@ namespace Eureka.Tests;
 [Collection(AppCollection.Name)]
 public class ViewerTests
 {
-    private const string FieldGuideId = "3f2b8c1e-5a47-4d2e-9b61-0c7d4e8a1f01";
     private const string Xfdf = "<xfdf xmlns=\"http://ns.adobe.com/xfdf/\"><annots>" +
         "<highlight page=\"2\" name=\"hl-1\"><contents>Plover markings</contents></highlight>" +
         "<text page=\"0\" name=\"note-1\"><contents>Check the cover</contents></text>" +
@@ -26,7 +25,7 @@ public class ViewerTests
     public ViewerTests(ContentServer server) => _server = server;
 
     /// <summary>The viewer as the web view has it: its page's address, and the app's controller.</summary>
-    private sealed record Viewer(PdfViewerPage Page, Uri Url)
+    private sealed record Viewer(Uri Url)
     {
         public Task<string> HtmlAsync() => Http.GetStringAsync(Url);
 
@@ -41,22 +40,9 @@ public class ViewerTests
             Http.PostAsync(new Uri(Url, "/eureka/" + path), new StringContent(body));
     }
 
-    /// <summary>Taps the first document's row (Field Guide), as the list's selection does.</summary>
-    private static async Task TapFirstRowAsync(AppHost host, DocumentsPage list)
-    {
-        var row = (await AppDriver.DocumentRowsAsync(host, list, 2))[0];
-        await host.RunOnUiAsync(() => AppDriver.Find<CollectionView>(list, "DocumentsCollectionView").SelectedItem = row);
-    }
-
-    /// <summary>Taps the first document's row and waits for the viewer page to be loaded.</summary>
-    private static async Task<Viewer> OpenAsync(AppHost host, DocumentsPage list)
-    {
-        await TapFirstRowAsync(host, list);
-        var page = await host.WaitForCurrentPageAsync<PdfViewerPage>();
-        var web = AppDriver.Find<WebView>(page, "MyWebView");
-        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => web.Source is UrlWebViewSource));
-        return new Viewer(page, new Uri(await host.RunOnUiAsync(() => ((UrlWebViewSource)web.Source).Url)));
-    }
+    /// <summary>Opens the Field Guide and waits for the viewer page to be loaded.</summary>
+    private static async Task<Viewer> OpenAsync(AppHost host, DocumentsPage list) =>
+        new(await AppDriver.OpenViewerAsync(host, list, AppDriver.FieldGuideId));
 
     /// <summary>The renderer's back button; waits for the documents list.</summary>
     private static async Task<DocumentsPage> BackAsync(AppHost host, Viewer viewer)
@@ -78,7 +64,7 @@ public class ViewerTests
             host.Window.DescendantAdded += Added;
         });
 
-    private string Blob() => Path.Combine(_server.DataDir, "blobs", "annotations", "1", FieldGuideId + ".xfdf");
+    private string Blob() => Path.Combine(_server.DataDir, "blobs", "annotations", "1", AppDriver.FieldGuideId + ".xfdf");
 
     /// <summary>The server forgets the reader's annotations that earlier tests stored.</summary>
     private void DeleteBlob()
@@ -112,20 +98,24 @@ public class ViewerTests
         var viewer = await OpenAsync(host, list);
         Assert.Contains(1.0, progress);
         string pdf = Assert.Single(Directory.GetFiles(DocsFolder(host), "*.pdf", SearchOption.AllDirectories));
-        Assert.Equal(FieldGuideId + ".pdf", Path.GetFileName(pdf));
-        Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(FieldGuideId)));
+        Assert.Equal(AppDriver.FieldGuideId + ".pdf", Path.GetFileName(pdf));
+        Assert.Null(await SecureStorageLocalDocumentIndex.GetDocumentAsync(Guid.Parse(AppDriver.FieldGuideId)));
 
         string html = await viewer.HtmlAsync();
         Assert.Equal("/viewer.html", viewer.Url.AbsolutePath);
-        Assert.Contains($"window.eureka_pdf_id = '{FieldGuideId}';", html);
+        Assert.Contains($"window.eureka_pdf_id = '{AppDriver.FieldGuideId}';", html);
         Assert.Contains("window.eureka_pdf_key = 'A6C0D3F4-2B19-4E57-8D1A-7C3E9F0B2D11';", html);
         Assert.Contains("window.eureka_initial_page = 1;", html);
         Assert.Contains("window.eureka_username = \"reader@example.com\";", html);
         Assert.Contains("window.eureka_enable_full_api = true;", html);
         string pdfUrl = System.Text.RegularExpressions.Regex.Match(html, "window.eureka_pdf_url = '([^']+)';").Groups[1].Value;
         var pdfAddress = new Uri(viewer.Url, pdfUrl);
-        Assert.Equal($"/docs/{FieldGuideId}.pdf", pdfAddress.AbsolutePath);
+        Assert.Equal($"/docs/{AppDriver.FieldGuideId}.pdf", pdfAddress.AbsolutePath);
         Assert.Equal(File.ReadAllBytes(Path.Combine(_server.DataDir, "docs", "field-guide.pdf")), await Http.GetByteArrayAsync(pdfAddress));
+        // A path leaving the copy's folder, to a file that is there, is refused.
+        string outside = Path.GetRelativePath(Path.GetDirectoryName(pdf)!, Path.Combine(host.DataDir, "preferences.json"));
+        Assert.True(File.Exists(Path.Combine(host.DataDir, "preferences.json")));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Http.GetAsync(new Uri(viewer.Url, "/docs/" + Uri.EscapeDataString(outside)))).StatusCode);
 
         // The renderer reports the page shown; the next open starts there.
         await viewer.PostAsync("currentpage/3");
@@ -148,10 +138,10 @@ public class ViewerTests
         await host.RunOnUiAsync(() => Shell.Current.Navigated += (_, _) =>
         {
             if (Shell.Current.CurrentPage is PdfViewerPage page && AppDriver.Find<Grid>(page, "LoadingOverlay").IsVisible)
-                ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Cancel")).SendClicked();
+                AppDriver.Press(page, "Cancel");
         });
 
-        await TapFirstRowAsync(host, list);
+        await AppDriver.TapDocumentAsync(host, list, AppDriver.FieldGuideId);
         await host.WaitForPageAsync<PdfViewerPage>();
         await host.WaitForCurrentPageAsync<DocumentsPage>();
         Assert.Empty(Directory.GetFiles(DocsFolder(host), "*", SearchOption.AllDirectories));
@@ -236,11 +226,13 @@ public class ViewerTests
         Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(editor, "NextButton").IsEnabled));
         await ClickAsync(host, editor, "PrevButton");
         Assert.Equal("Notes - Page 2", await host.RunOnUiAsync(() => editor.Title));
-        await ClickAsync(host, editor, "DeleteButton");
+        // A note saved blank is removed.
+        await TypeAsync(host, editor, "NotesEditor", "");
+        await ClickAsync(host, editor, "SaveButton");
         (await edit).EnsureSuccessStatusCode();
         await host.WaitForCurrentPageAsync<PdfViewerPage>();
 
-        var saved = await FileSystemAnnotationsService.GetDocumentNotes(Guid.Parse(FieldGuideId));
+        var saved = await FileSystemAnnotationsService.GetDocumentNotes(Guid.Parse(AppDriver.FieldGuideId));
         Assert.Equal("Page five: gulls", Assert.Single(saved.PageNotes).Note);
 
         await BackAsync(host, viewer);
@@ -302,7 +294,7 @@ public class ViewerTests
         DeleteBlob();
         await using var host = await AppDriver.StartAsync();
         var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
-        await FileSystemAnnotationsService.SavePageNotesAsync(Guid.Parse(FieldGuideId),
+        await FileSystemAnnotationsService.SavePageNotesAsync(Guid.Parse(AppDriver.FieldGuideId),
             [new PageNote { Id = "pn-1", PageNumber = 2, Note = "Terns nest here", EditDate = DateTime.UtcNow }]);
         // The renderer's annotations as viewer.html lists them from the XFDF.
         const string annotations = "[{\"id\":\"hl-1\",\"pageNumber\":3,\"contents\":\"Plover markings\",\"annotationType\":\"highlight\"}," +
@@ -330,8 +322,7 @@ public class ViewerTests
         // Done: nowhere to go.
         request = viewer.ButtonAsync("annotationlist", "[]");
         listPage = await host.WaitForCurrentPageAsync<AnnotationsPage>();
-        var done = await host.RunOnUiAsync(() => listPage.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Done" && b.IsVisible));
-        await AppDriver.ClickAsync(host, done);
+        await AppDriver.ClickAsync(host, listPage, "Done");
         Assert.Equal("null", await (await request).Content.ReadAsStringAsync());
         await host.WaitForCurrentPageAsync<PdfViewerPage>();
         await BackAsync(host, viewer);

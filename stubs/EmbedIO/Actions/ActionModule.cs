@@ -19,7 +19,7 @@ namespace EmbedIO.Actions
 
         protected override async Task OnRequestAsync(IHttpContext context)
         {
-            if (_verb != HttpVerbs.Any && !string.Equals(context.Request.HttpMethod, _verb.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(context.Request.HttpMethod, _verb.ToString(), StringComparison.OrdinalIgnoreCase))
                 return;
             ((HttpContextImpl)context).SetHandled();
             await _handler(context).ConfigureAwait(false);

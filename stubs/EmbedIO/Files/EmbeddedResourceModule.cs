@@ -11,8 +11,8 @@ namespace EmbedIO.Files
     }
 
     /// <summary>
-    /// "/a/b.js" is looked up as "prefix.a.b.js", then as "prefix.b.js" (a flat resource folder).
-    /// GET and HEAD only; a name with no resource goes on to the next module.
+    /// "/a/b.js" is looked up as "prefix.a.b.js". GET only; a name with no resource goes on to the
+    /// next module.
     /// </summary>
     internal sealed class EmbeddedResourceModule : WebModuleBase
     {
@@ -30,41 +30,25 @@ namespace EmbedIO.Files
 
         protected override async Task OnRequestAsync(IHttpContext context)
         {
-            var method = context.Request.HttpMethod;
-            var isHead = string.Equals(method, "HEAD", StringComparison.OrdinalIgnoreCase);
-            if (!isHead && !string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase)) return;
+            if (!string.Equals(context.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase)) return;
 
             var path = context.RequestedPath.Trim('/');
             if (path.Length == 0) return;
-            var fileName = path[(path.LastIndexOf('/') + 1)..];
 
-            await using var stream = _assembly.GetManifestResourceStream(_prefix + path.Replace('/', '.'))
-                ?? _assembly.GetManifestResourceStream(_prefix + fileName);
+            await using var stream = _assembly.GetManifestResourceStream(_prefix + path.Replace('/', '.'));
             if (stream == null) return;
 
             ((HttpContextImpl)context).SetHandled();
-            context.Response.ContentType = ContentTypeFor(fileName);
+            context.Response.ContentType = ContentTypeFor(path);
             context.Response.ContentLength64 = stream.Length;
-            if (!isHead)
-                await stream.CopyToAsync(context.OpenResponseStream()).ConfigureAwait(false);
+            await stream.CopyToAsync(context.OpenResponseStream()).ConfigureAwait(false);
         }
 
         private static string ContentTypeFor(string fileName) => Path.GetExtension(fileName).ToLowerInvariant() switch
         {
-            ".html" or ".htm" => "text/html; charset=utf-8",
-            ".js" or ".mjs" => "application/javascript; charset=utf-8",
-            ".css" => "text/css; charset=utf-8",
-            ".json" or ".map" => "application/json; charset=utf-8",
-            ".txt" => "text/plain; charset=utf-8",
+            ".html" => "text/html; charset=utf-8",
+            ".js" => "application/javascript; charset=utf-8",
             ".svg" => "image/svg+xml",
-            ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
-            ".gif" => "image/gif",
-            ".ico" => "image/x-icon",
-            ".woff" => "font/woff",
-            ".woff2" => "font/woff2",
-            ".wasm" => "application/wasm",
-            ".pdf" => "application/pdf",
             _ => "application/octet-stream",
         };
     }

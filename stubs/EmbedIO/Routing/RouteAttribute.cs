@@ -2,7 +2,7 @@
 // the verb and the route (relative to the web API's base route) it answers.
 namespace EmbedIO.Routing
 {
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Method)]
     public sealed class RouteAttribute : Attribute
     {
         /// <param name="route">A path starting with '/', whose segments are literals or "{name}" parameters.</param>

@@ -49,7 +49,7 @@ namespace EmbedIO.WebApi
             var segments = Split(context.RequestedPath);
             foreach (var endpoint in _endpoints)
             {
-                if (endpoint.Verb != HttpVerbs.Any && !string.Equals(endpoint.Verb.ToString(), context.Request.HttpMethod, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(endpoint.Verb.ToString(), context.Request.HttpMethod, StringComparison.OrdinalIgnoreCase))
                     continue;
                 var values = Match(endpoint.Segments, segments);
                 if (values == null) continue;
@@ -67,7 +67,7 @@ namespace EmbedIO.WebApi
             try
             {
                 var args = endpoint.Method.GetParameters()
-                    .Select(p => values.TryGetValue(p.Name!, out var v) ? Convert(v, p.ParameterType) : p.HasDefaultValue ? p.DefaultValue : null)
+                    .Select(p => values.TryGetValue(p.Name!, out var v) ? Convert(v, p.ParameterType) : null)
                     .ToArray();
                 object? result;
                 try
