@@ -15,7 +15,7 @@ namespace EmbedIO
             BaseRoute = baseRoute.Length > 1 ? baseRoute.TrimEnd('/') : baseRoute;
         }
 
-        public string BaseRoute { get; }
+        private string BaseRoute { get; }
 
         public abstract bool IsFinalHandler { get; }
 
