@@ -104,9 +104,10 @@ public static class AppDriver
     public static async Task TapDocumentAsync(AppHost host, DocumentsPage page, string contentId)
     {
         var list = (DocumentsViewModel)page.BindingContext;
-        await WaitUntilAsync(() => host.RunOnUiAsync(() => !list.IsBusy && list.Documents.Any(d => d.DrmDocument.ContentId == Guid.Parse(contentId))));
+        var id = Guid.Parse(contentId);
+        await WaitUntilAsync(() => host.RunOnUiAsync(() => !list.IsBusy && list.Documents.Any(d => d.DrmDocument.ContentId == id)));
         await host.RunOnUiAsync(() => Find<CollectionView>(page, "DocumentsCollectionView").SelectedItem =
-            list.Documents.Single(d => d.DrmDocument.ContentId == Guid.Parse(contentId)));
+            list.Documents.Single(d => d.DrmDocument.ContentId == id));
     }
 
     /// <summary>Taps the document's row and returns the viewer page's address once the viewer is loaded.</summary>

@@ -9,7 +9,6 @@ namespace Eureka.Tests;
 [Collection(AppCollection.Name)]
 public class DocumentsTests
 {
-
     private readonly ContentServer _server;
 
     public DocumentsTests(ContentServer server) => _server = server;

@@ -13,7 +13,6 @@ namespace Eureka.Tests;
 [Collection(AppCollection.Name)]
 public class LicenceTests
 {
-
     private readonly ContentServer _server;
 
     public LicenceTests(ContentServer server) => _server = server;

@@ -113,9 +113,10 @@ public class ViewerTests
         Assert.Equal($"/docs/{AppDriver.FieldGuideId}.pdf", pdfAddress.AbsolutePath);
         Assert.Equal(File.ReadAllBytes(Path.Combine(_server.DataDir, "docs", "field-guide.pdf")), await Http.GetByteArrayAsync(pdfAddress));
         // A path leaving the copy's folder, to a file that is there, is refused.
-        string outside = Path.GetRelativePath(Path.GetDirectoryName(pdf)!, Path.Combine(host.DataDir, "preferences.json"));
-        Assert.True(File.Exists(Path.Combine(host.DataDir, "preferences.json")));
-        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Http.GetAsync(new Uri(viewer.Url, "/docs/" + Uri.EscapeDataString(outside)))).StatusCode);
+        string outside = Path.Combine(host.DataDir, "preferences.json");
+        Assert.True(File.Exists(outside));
+        string escape = Uri.EscapeDataString(Path.GetRelativePath(Path.GetDirectoryName(pdf)!, outside));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Http.GetAsync(new Uri(viewer.Url, "/docs/" + escape))).StatusCode);
 
         // The renderer reports the page shown; the next open starts there.
         await viewer.PostAsync("currentpage/3");
