@@ -46,8 +46,8 @@ public class EnhancedEmbeddedResourceModule : WebModuleBase
         // application/octet-stream.
         context.Response.ContentType = GetMimeType(Path.GetFileName(path));
 
-        // If this is a Brotli file, set the proper header.
-        if (path.Contains(".br.", StringComparison.OrdinalIgnoreCase))
+        // If this is a Brotli file ("app.js.br"), set the proper header.
+        if (path.EndsWith(".br", StringComparison.OrdinalIgnoreCase))
         {
             context.Response.Headers["Content-Encoding"] = "br";
         }

@@ -66,10 +66,9 @@ public class DrmVideo
     public DateTime Expiration { get; set; }
     public int DurationSeconds { get; set; }
     /// <summary>
-    /// Minutes are not wrapped into hours, but the format does not show hours, so 3725 seconds
-    /// displays as "2:05".
+    /// An hour or more shows its hours, so 3725 seconds displays as "1:02:05".
     /// </summary>
-    public string DurationDisplay => TimeSpan.FromSeconds(DurationSeconds).ToString(@"m\:ss");
+    public string DurationDisplay => TimeSpan.FromSeconds(DurationSeconds).ToString(DurationSeconds >= 3600 ? @"h\:mm\:ss" : @"m\:ss");
     public int? VideoOrder { get; set; }
     public string? DownloadVariant { get; set; }
     public List<string> SubtitleLanguages { get; set; } = new();

@@ -41,8 +41,8 @@ public static class Result
 public class ApiResponse<T> : Result<T>
 {
     /// <summary>
-    /// The status goes into the hiding StatusCode below, not the base one, so code holding a
-    /// Result&lt;T&gt; reads a null base StatusCode.
+    /// The status goes into the hiding StatusCode below, which keeps it in the base one too, so
+    /// code holding a Result&lt;T&gt; reads the same status.
     /// </summary>
     public ApiResponse(HttpStatusCode? statusCode, bool success, T? body, string message) : base(success, body, message)
     {
@@ -50,10 +50,9 @@ public class ApiResponse<T> : Result<T>
     }
 
     /// <summary>
-    /// The new modifier hides the base property; which one is read depends on the static type of
-    /// the variable.
+    /// The new modifier hides the base property's public setter; both read the same value.
     /// </summary>
-    public new HttpStatusCode? StatusCode { get; protected set; }
+    public new HttpStatusCode? StatusCode { get => base.StatusCode; protected set => base.StatusCode = value; }
 }
 
 public static class ApiResponse

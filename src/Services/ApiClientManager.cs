@@ -74,15 +74,15 @@ namespace Eureka.Services
                 Logger.Debug("Initializing API client manager");
 
                 // Without internet the key fetch is skipped. EnsureCertificatePublicKey also
-                // catches its own errors, so the flag below is set whether or not a key was
-                // obtained.
+                // catches its own errors; with pinning on, the flag below is set only once a key
+                // is held, so a later request (or a reconnection) fetches it again.
                 if (Connectivity.Current.NetworkAccess == NetworkAccess.Internet)
                 {
                     await EnsureCertificatePublicKey();
                 }
 
                 Logger.Debug("API client manager initialized");
-                isInitialized = true;
+                isInitialized = !AppConfig.EnableCertificatePinning || _serverCertPublicKey != null;
             }
             finally
             {

@@ -21,14 +21,18 @@ namespace Eureka.Services
     {
         /// <summary>
         /// When offline, feedback goes straight to the local annotations file. When online, the API
-        /// is tried first and the local file is the fallback. An exception is thrown only when both
-        /// fail, carrying the local save's message.
+        /// is tried first and the local file is the fallback. An exception is thrown when the local
+        /// save is needed and fails, carrying its message.
         /// </summary>
         public static async Task SubmitFeedback(Guid contentId, int pageNumber, string feedback)
         {
             if (ConnectivityOfflineAware.IsOffline)
             {
-                await SaveFeedbackToLocalAnnotations(contentId, pageNumber, feedback);
+                Result<bool> saved = await SaveFeedbackToLocalAnnotations(contentId, pageNumber, feedback);
+                if (!saved.Succeeded)
+                {
+                    throw new Exception(saved.Message);
+                }
                 return;
             }
 

@@ -134,7 +134,7 @@ namespace Eureka.Services
                     return Result.Succeeded(false);
                 }
 
-                // Get and submit feedback, if any exists, under the pending lock. The annotations go up in a
+                // Get feedback, if any exists, and submit it under the pending lock. The annotations go up in a
                 // second locked section below, once the submitted feedback is cleared from them.
                 DocumentFeedback docFeedback = await annotations.GetDocumentFeedback();
                 // Captured by the lambda below. It stays true once feedback is accepted, even if
@@ -177,7 +177,7 @@ namespace Eureka.Services
                 {
                     try
                     {
-                        await annotations.ClearFeedback();
+                        await annotations.ClearFeedback(docFeedback.PageFeedback);
                         AppLogger.Logger.Info("Cleared feedback from local annotations");
                     }
                     catch (Exception ex)

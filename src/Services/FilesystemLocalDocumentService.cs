@@ -332,8 +332,7 @@ namespace Eureka.Services
             var localDocsById = localDocs
                 .ToDictionary(d => d.Document.ContentId);
             bool changed = false;
-            // A null list is treated as empty here, but the Any call below still dereferences
-            // documents.
+            // A null list is treated as empty, here and in the stale check below.
             foreach (DrmDocument serverDoc in documents ?? Enumerable.Empty<DrmDocument>())
             {
                 if (localDocsById.ContainsKey(serverDoc.ContentId))
@@ -345,7 +344,7 @@ namespace Eureka.Services
 
             foreach (LocalDocument staleDoc in localDocsById.Values)
             {
-                if (!documents.Any((DrmDocument doc) => doc.ContentId == staleDoc.Document.ContentId))
+                if (documents?.Any((DrmDocument doc) => doc.ContentId == staleDoc.Document.ContentId) != true)
                 {
                     // The false argument defers the save, so all removals are written once by
                     // SaveAsync below.

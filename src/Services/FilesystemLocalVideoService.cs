@@ -140,6 +140,8 @@ namespace Eureka.Services
                 await file.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(continueOnCapturedContext: false);
             }
             await file.FlushAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            // Closed before the move: an open handle without sharing blocks it on Windows.
+            await file.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
             try
             {
                 // Another writer may have committed first. That copy is kept and ours is dropped.

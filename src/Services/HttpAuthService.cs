@@ -26,8 +26,8 @@ namespace Eureka.Services
                 // Starts at one day; document fetches later replace it with the smallest
                 // per-document limit.
                 var maxDaysOffline = 1;
-                // The request id goes in as the third value and a fresh GUID as the install id, so
-                // each successful login issues a new install id.
+                // The request id, the one the server received, goes in as the install id (the token
+                // of later calls), and a fresh GUID as the auth token that marks the user signed in.
                 await SecureStorageCredentialsStore.UpdateCurrentCredentialsAsync(new UserCredentials(
                     request.Login, request.Company, request.Id, newInstallId,
                     DateTime.Now, maxDaysOffline));

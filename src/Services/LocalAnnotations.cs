@@ -308,13 +308,19 @@ public class LocalAnnotations
         }
     }
 
-    public async Task ClearFeedback()
+    /// <summary>
+    /// Clears the feedback that was submitted; feedback added since it was read stays.
+    /// </summary>
+    public async Task ClearFeedback(List<PageNote> submitted)
     {
         AppLogger.Logger.Info("Clearing page feedback");
         try
         {
             var doc = await GetXmlDoc();
-            UpdatePageFeedback(new List<PageNote>(), doc);
+            var kept = (await GetDocumentFeedback()).PageFeedback;
+            foreach (var note in submitted)
+                kept.Remove(kept.FirstOrDefault(k => k.PageNumber == note.PageNumber && k.Note == note.Note));
+            UpdatePageFeedback(kept, doc);
             await SaveToPendingFile(doc, "page feedback");
         }
         catch (Exception ex)
@@ -532,9 +538,9 @@ public class LocalAnnotations
         }
         catch (Exception ex)
         {
-            // Unlike the other save methods this one does not rethrow, so a caller cannot tell the
-            // save failed.
+            // Rethrown like the other save methods, so a caller can tell the save failed.
             AppLogger.Logger.Error(ex, "Failed to save feedback for page {0}", pageNumber);
+            throw;
         }
     }
 
@@ -600,53 +606,54 @@ public class LocalAnnotations
         if (_doc != null)
             return _doc;
 
-        // _doc is set before loading, so a concurrent caller can receive it while it is still
-        // empty or half loaded.
-        _doc = new XmlDocument();
+        // Loaded into a local document and cached only once whole, under the lock, so a
+        // concurrent caller waits for it and then takes the cached one.
+        var doc = new XmlDocument();
             
         // ensure no process modifies the pending file while reading from the base file
         using (await (_sourcePath == PendingFilePath ? _locks.PendingFileLock : _locks.FileLock).LockAsync())
         {
+            if (_doc != null)
+                return _doc;
+
             if (!File.Exists(_sourcePath))
             {
                 // A missing file is treated as no annotations yet; nothing is written to disk
                 // until something is saved.
-                _doc.LoadXml(EmptyXml);
-                return _doc;
+                doc.LoadXml(EmptyXml);
+                return _doc = doc;
             }
 
             try
             {
                 // Load existing file and ensure required structure exists
-                _doc.Load(_sourcePath);
+                doc.Load(_sourcePath);
 
-                if (_doc.DocumentElement?.LocalName != "annotations")
+                if (doc.DocumentElement?.LocalName != "annotations")
                 {
-                    AppLogger.Logger.Warn("Unexpected root element {0} of {1}. Loading empty annotations.", _doc.DocumentElement?.LocalName, Path.GetFileName(_sourcePath));
+                    AppLogger.Logger.Warn("Unexpected root element {0} of {1}. Loading empty annotations.", doc.DocumentElement?.LocalName, Path.GetFileName(_sourcePath));
                     // A foreign root such as <xfdf> is replaced by the empty template, so its
                     // content is no longer reachable through this instance.
-                    _doc.LoadXml(EmptyXml);
+                    doc.LoadXml(EmptyXml);
                 }
             
                 // Older files may lack these sections. Adding them here lets the update methods
                 // that need them always find an element.
-                if (_doc.SelectSingleNode("/annotations/user-bookmarks") == null)
-                    _doc.DocumentElement?.AppendChild(_doc.CreateElement("user-bookmarks"));
+                if (doc.SelectSingleNode("/annotations/user-bookmarks") == null)
+                    doc.DocumentElement?.AppendChild(doc.CreateElement("user-bookmarks"));
                             
-                if (_doc.SelectSingleNode("/annotations/user-feedback") == null)
-                    _doc.DocumentElement?.AppendChild(_doc.CreateElement("user-feedback"));
+                if (doc.SelectSingleNode("/annotations/user-feedback") == null)
+                    doc.DocumentElement?.AppendChild(doc.CreateElement("user-feedback"));
             }
             catch (Exception ex)
             {
-                // If loading fails, reset to an empty document and rethrow
+                // If loading fails, nothing is cached and the error is rethrown, so a later call
+                // loads the file again rather than saving an empty document over it.
                 AppLogger.Logger.Error(ex, "Failed to load annotations XML file {0}", Path.GetFileName(_sourcePath));
-                // The empty template stays cached after the rethrow, so later calls on this
-                // instance see no annotations rather than failing again.
-                _doc.LoadXml(EmptyXml);
                 throw;
             }
 
-            return _doc;
+            return _doc = doc;
         }
     }
 }

@@ -50,9 +50,9 @@ public static class SecureStorageLocalVideoIndex
 
     public static async Task SaveAsync()
     {
-        // If nothing has been loaded yet, an empty index is written, which clears whatever was
-        // stored for the current install.
-        var videos = _byVideoDbId ?? new();
+        // The current install's index: loaded first when nothing (or another install's) is cached,
+        // so a save never writes an empty or foreign index over it.
+        var videos = await GetIndex();
         var json = JsonConvert.SerializeObject(videos);
         UserCredentials user = await SecureStorageCredentialsStore.GetCurrentCredentialsAsync();
         // With no current credentials the key falls back to Guid.Empty, so data is saved under

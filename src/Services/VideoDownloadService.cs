@@ -139,10 +139,12 @@ namespace Eureka.Services
                     assetId, variantRest, Encoding.UTF8.GetBytes(variantRewritten), ct).ConfigureAwait(false);
 
                 var segments = ParseSegmentLines(variantRewritten);
-                // An empty segment list returns without cleanup, leaving the saved playlists on
-                // disk.
+                // An empty segment list deletes the saved playlists, as the other failures do.
                 if (segments.Count == 0)
+                {
+                    try { await FilesystemLocalVideoService.DeleteAssetAsync(assetId).ConfigureAwait(false); } catch { }
                     return new Result<DrmVideo>(false, null, "Variant playlist contained no segments.");
+                }
 
                 // Progress weights: master(1) + variant(1) + segments(N) + subtitles(M)
                 var totalUnits = 2 + segments.Count + subtitleCodes.Count;
@@ -234,8 +236,7 @@ namespace Eureka.Services
                 if (string.IsNullOrWhiteSpace(video.EncryptionKey))
                     AppLogger.Logger.Warn("[VideoDownload] EncryptionKey missing for '{0}'; offline playback may fail.", video.Title);
 
-                // When persist is false, this block is skipped but the index is still updated and
-                // saved below, together with DownloadedBytes.
+                // When persist is false, the index is neither updated here nor below.
                 if (persist)
                 {
                     await SecureStorageLocalVideoIndex.AddOrUpdateAsync(video).ConfigureAwait(false);
@@ -250,13 +251,17 @@ namespace Eureka.Services
                 // and segments.
                 video.DownloadedBytes = await FilesystemLocalVideoService.GetAssetSizeBytesAsync(video.AssetId);
 
-                await SecureStorageLocalVideoIndex.AddOrUpdateAsync(video);
-                await SecureStorageLocalVideoIndex.SaveAsync();
+                if (persist)
+                {
+                    await SecureStorageLocalVideoIndex.AddOrUpdateAsync(video);
+                    await SecureStorageLocalVideoIndex.SaveAsync();
+                }
 
                 progress?.Report(1);
                 return Result.Succeeded(video);
             }
-            catch (OperationCanceledException)
+            // Only the caller's cancellation; a request's own timeout is a failure like any other.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 AppLogger.Logger.Info("[VideoDownload] Canceled '{0}'", video.Title);
 

@@ -13,8 +13,9 @@ public static class VideoVariantEstimator
     private static readonly HttpClient _http = new();
 
     // Cache: key = "assetId/variant" (e.g. "361_teacher/720p")
-    // subsequent opens return instantly without any network calls
-    private static readonly Dictionary<string, long> _sizeCache =
+    // subsequent opens return instantly without any network calls. Concurrent, as estimates for
+    // different keys read and write it at once.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> _sizeCache =
         new(StringComparer.OrdinalIgnoreCase);
 
     // Prevent duplicate concurrent sampling for the same asset/variant
