@@ -17,6 +17,7 @@ public class AnnotationsViewModel : BaseViewModel
 	private readonly TaskCompletionSource<AnnotationItem> _modalResult;
 	private List<AnnotationItem> _documentAnnotations;
 	private List<AnnotationGroup> _annotations;
+	private bool _closing;
 
 	public AnnotationsViewModel()
 	{
@@ -52,6 +53,9 @@ public class AnnotationsViewModel : BaseViewModel
 
 	private async void ExecuteCancel(object obj)
 	{
+		// The first pick or cancel closes the page; a later one (a second tap) does nothing.
+		if (_closing) return;
+		_closing = true;
 		// The page closes before the result is set, so the awaiting caller resumes after the modal
 		// is gone.
 		await Shell.Current.GoToAsync("..");
@@ -60,6 +64,8 @@ public class AnnotationsViewModel : BaseViewModel
 
 	private async void ExecuteSelectAnnotation(AnnotationItem annotationItem)
 	{
+		if (_closing) return;
+		_closing = true;
 		await Shell.Current.GoToAsync("..");
 		_modalResult.SetResult(annotationItem);
 	}

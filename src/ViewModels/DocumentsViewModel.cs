@@ -283,12 +283,9 @@ namespace Eureka.ViewModels
                 else
                 {
                     ApiResponse<string> urlResult = await HttpDocumentsService.GetDocumentUrlAsync(contentId);
-                    if (urlResult.Succeeded)
-                    {
-                        // A failed URL request leaves PdfUri unchanged, so a stale PdfUri from an
-                        // earlier open still lets the viewer open.
-                        documentVm.PdfUri = new Uri(urlResult.Value);
-                    }
+                    // A failed URL request clears PdfUri, so an earlier open's address is not
+                    // reused and the list is refreshed below.
+                    documentVm.PdfUri = urlResult.Succeeded ? new Uri(urlResult.Value) : null;
                 }
 
                 //If we have our PdfUri

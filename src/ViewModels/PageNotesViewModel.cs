@@ -262,9 +262,10 @@ namespace Eureka.ViewModels
             // came from.
             await this.TryPromptForSaveChanges();
    
-            // Clamped at the last index, so at the end the same page reloads rather than going out
-            // of range.
-            int nextIndex = (currentIndex < _notesByPageNumber.Count - 1) ? currentIndex + 1 : currentIndex;
+            // A note the prompt removed moves the later ones down to its index. Clamped at the last
+            // index, so at the end the same page reloads rather than going out of range.
+            int nextIndex = !_notesByPageNumber.ContainsKey(this.PageNumber) ? currentIndex
+                : (currentIndex < _notesByPageNumber.Count - 1) ? currentIndex + 1 : currentIndex;
             int pageNumber = _notesByPageNumber.Keys[nextIndex];
 
             UpdatePageNumber(pageNumber);

@@ -118,7 +118,7 @@ namespace Eureka.ViewModels
                 AppLogger.Logger.Info("Document not found or expired. Downloading document {0}", DrmDocument.ContentId);
 
                 var downloadResult = await FilesystemLocalDocumentService.DownloadDocumentAsync(
-                    DrmDocument!, false, cancellationToken, progress);
+                    DrmDocument!, false, this.DownloadCancellationTokenSource.Token, progress);
 
                 if (downloadResult.Succeeded)
                 {

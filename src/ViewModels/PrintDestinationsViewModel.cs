@@ -46,9 +46,10 @@ namespace Eureka.ViewModels
         }
         private async Task CloseModal(PrintDestination? result)
         {
-            // The result goes to the shared coordination source, not to _modalResult, so
-            // ModalResult never completes. TrySetResult ignores a second close.
+            // The result goes to the shared coordination source and to ModalResult. TrySetResult
+            // ignores a second close.
             AppShellCoordinationService<PrintDestination?>.ResultSource.TrySetResult(result);
+            _modalResult.TrySetResult(result);
             await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 // The GoToAsync task is not awaited, so the catch only handles exceptions thrown

@@ -227,16 +227,19 @@ namespace Eureka.ViewModels
 
 		private async Task StartDownloadAsync()
 		{
-			if (SelectedVariant == null)
+			if (SelectedVariant == null || IsDownloading)
 			{
 				return;
 			}
 
+			// Set before the checks' awaits, so a second tap meanwhile starts no second download.
+			IsDownloading = true;
 			var downloadedCount = await SecureStorageLocalVideoIndex.GetDownloadedCountAsync();
 			if (downloadedCount >= MaxDownloadedVideosPerUser)
 			{
 				ErrorMessage = $"You already have {MaxDownloadedVideosPerUser} videos downloaded. " +
 							   "Delete a video before downloading another.";
+				IsDownloading = false;
 				return;
 			}
 
@@ -256,12 +259,12 @@ namespace Eureka.ViewModels
 				if (free is { } f && f < estimated.Value + StorageBufferBytes)
 				{
 					ErrorMessage = "Not enough storage. Need " + VideoVariantEstimator.FormatBytes(estimated.Value) + " free.";
+					IsDownloading = false;
 					return;
 				}
 			}
 
 			ErrorMessage = null;
-			IsDownloading = true;
 			DownloadProgress = 0;
 
 			_cts = new CancellationTokenSource();

@@ -138,10 +138,10 @@ public class VideosViewModel : BindableObject
         OnPropertyChanged(nameof(IsAllVideos));
 
         IsOffline = ConnectivityOfflineAware.IsOffline;
-        await LoadVideosAsync();
-        // Subscribed after the first load and removed in OnDisappearing. Without the removal, each
-        // appearance would add another handler.
+        // Subscribed before the first load's await, so an OnDisappearing during the load removes
+        // it. Without the removal, each appearance would add another handler.
         ConnectivityOfflineAware.ConnectionStatusChanged += IsOfflineChanged;
+        await LoadVideosAsync();
     }
 
     public void OnDisappearing()

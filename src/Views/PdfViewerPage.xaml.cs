@@ -161,6 +161,9 @@ public partial class PdfViewerPage : ContentPage, IEditPageNotesHandler, ISubmit
             var isDesktop = platform == DevicePlatform.WinUI || platform == DevicePlatform.MacCatalyst;
             var isMobile = platform == DevicePlatform.iOS || platform == DevicePlatform.Android;
 
+            // '<' and '>' are escaped in the JSON values, so no text in them can close the script
+            // block they are injected in.
+            var inScript = new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml };
             var startJs =
                 "window.pdftron_key = '" + PdftronLicenseKey + "';" +
                 "window.eureka_pdf_url = '" + docUrl + "';" +
@@ -171,10 +174,10 @@ public partial class PdfViewerPage : ContentPage, IEditPageNotesHandler, ISubmit
                 "window.eureka_annotations_list_icon = " + iconAnnotationListData + ";" +
                 "window.eureka_submit_feedback_icon = " + iconSubmitFeedbackData + ";" +
                 $"window.eureka_initial_page = {(_viewModel.InitialPage < 1 ? 1 : _viewModel.InitialPage)};" +
-                $"window.eureka_username = {JsonConvert.SerializeObject(user.Email ?? "")};" +
-                $"window.eureka_bookmarks_json = {JsonConvert.SerializeObject(_viewModel.PdfBookmarksJson ?? "")};" +
-                $"window.eureka_pdf_notes = {JsonConvert.SerializeObject(new { _viewModel.PageNotesXfdf })};" +
-                $"window.eureka_pdf_annotations = {JsonConvert.SerializeObject(new { _viewModel.PdfAnnotationsXfdf })};" +
+                $"window.eureka_username = {JsonConvert.SerializeObject(user.Email ?? "", inScript)};" +
+                $"window.eureka_bookmarks_json = {JsonConvert.SerializeObject(_viewModel.PdfBookmarksJson ?? "", inScript)};" +
+                $"window.eureka_pdf_notes = {JsonConvert.SerializeObject(new { _viewModel.PageNotesXfdf }, inScript)};" +
+                $"window.eureka_pdf_annotations = {JsonConvert.SerializeObject(new { _viewModel.PdfAnnotationsXfdf }, inScript)};" +
                 $"window.eureka_enable_full_api = {(isDesktop ? "true" : "false")};" +
                 $"window.eureka_is_mobile = {(isMobile ? "true" : "false")};";
 
@@ -304,7 +307,9 @@ window.oncontextmenu = function(e) {
                 AppLogger.Logger.Debug("[PdfViewerPage] Initial document load.");
                 await TryLoadDoc();
             }
-            TimerAnnotationsUploader.Start();
+            // A load cancelled or failed has already left the page; its uploader stays stopped.
+            if (_hasLoadedViewer)
+                TimerAnnotationsUploader.Start();
         }
         catch (OperationCanceledException)
         {

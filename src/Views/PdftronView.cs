@@ -86,10 +86,12 @@ namespace Eureka.Views
 
         public void FlushDocumentEdited()
         {
-            // The pending value is kept after flushing, so a second flush raises the same merged
-            // edit again and later edits keep merging into it.
+            // The pending value is cleared once raised, so a later edit starts a new merge.
             if (_documentEditedEventArg != null)
+            {
                 DocumentEdited?.Invoke(this, _documentEditedEventArg);
+                _documentEditedEventArg = null;
+            }
         }
 
         public void OnDocumentEdited(DocumentEditedEventArgs documentEditEventArg)

@@ -15,7 +15,8 @@ public partial class PrintDestinationsPage : ContentPage
 
     private void PlatformInitialize()
     {
-        PlatformViewContainer.Content = new PrintDestinationsView();
+        // The view binds to the page's view model, whose result ModalResult hands on.
+        PlatformViewContainer.Content = new PrintDestinationsView { BindingContext = _viewModel };
     }
 
     public PrintDestinationsPage()

@@ -37,8 +37,8 @@ namespace Eureka.Views
             // while the player is on screen.
             TimerValidateLicenseService.SetCurrentVideo(_viewModel.DrmVideo);
 
-            // OnAppearing fires again whenever the page reappears, so this flag keeps the server
-            // from being restarted and the source from being reset mid-playback.
+            // The flag keeps a loaded player from being started twice; the cleanup when another
+            // page covers the player clears it, so the player loads again when it reappears.
             if (!_hasLoadedViewer)
             {
                 await TryLoadVideo();
@@ -149,6 +149,7 @@ namespace Eureka.Views
 
         private async Task CleanupOnlyAsync()
         {
+            _hasLoadedViewer = false;
             await SafeEvalAsync("window.__eurekaDispose && window.__eurekaDispose();");
             await NavigateToBlankAsync(250);
             try { await _webServer.StopAsync(); } catch { /* ignore */ }

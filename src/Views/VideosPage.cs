@@ -62,7 +62,8 @@ public partial class VideosPage : ContentPage
 	{
 		if (sender is SearchBar searchBar)
 		{
-			// Forza la pérdida de foco y cierra el teclado
+			// Dismisses the keyboard once search is submitted; filtering runs through the SearchText
+			// binding.
 			searchBar.Unfocus();
 		}
 	}

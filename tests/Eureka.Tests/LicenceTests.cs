@@ -21,7 +21,7 @@ public class LicenceTests
         typeof(App).Assembly.GetType("Eureka.Services." + service)!.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!;
 
     /// <summary>The offline licence check, as the licence timer's tick starts it (the timer polls each minute).</summary>
-    private static Task CheckOfflineLicenceAsync(AppHost host) =>
+    internal static Task CheckOfflineLicenceAsync(AppHost host) =>
         host.RunOnUiAsync(() => (Task)TimerMethod("TimerLicenseCheckService", "CheckLicenseAndNotifyAsync").Invoke(null, [CancellationToken.None])!);
 
     /// <summary>One tick of the validate-licence timer on the UI thread, as its dispatcher timer runs it each minute.</summary>

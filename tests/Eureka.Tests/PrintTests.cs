@@ -45,6 +45,8 @@ public class PrintTests : IDisposable
         if (type != null)
             await host.RunOnUiAsync(() => Pick(AppDriver.Find<Picker>(view, "Picker"), type));
         await AppDriver.ClickAsync(host, view, type == null ? "Cancel" : "OK");
+        // The page's own result completes with the choice too.
+        Assert.Equal(type == null, await page.ModalResult.WaitAsync(AppHost.DefaultTimeout) == null);
     }
 
     private static void Pick(Picker picker, string label) => picker.SelectedIndex = picker.Items.IndexOf(label);

@@ -360,6 +360,19 @@ public class VideosTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(_server.DataDir, "media", "birding-basics-01", "360p", segment)),
                 await http.GetByteArrayAsync(new Uri(variant, segment)));
 
+        // Too long offline: the licence page covers the player, which stops; reconnected, the player loads again.
+        await host.RunOnUiAsync(() => Network.SetOnline(false));
+        await HttpAuthService.UpdateLicenseInfo(DateTime.Now.AddDays(-30), null);
+        await LicenceTests.CheckOfflineLicenceAsync(host);
+        await host.WaitForCurrentPageAsync<LicenseCheckRequiredPage>();
+        await AppDriver.WaitUntilAsync(async () => { try { await http.GetAsync(source); return false; } catch (HttpRequestException) { return true; } });
+        await host.RunOnUiAsync(() => Network.SetOnline(true));
+        var player = await host.WaitForCurrentPageAsync<VideoPlayerPage>();
+        string PlayerUrl() => ((UrlWebViewSource)AppDriver.Find<WebView>(player, "MyWebView").Source).Url;
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => PlayerUrl().StartsWith("http")));
+        source = new Uri(await host.RunOnUiAsync(PlayerUrl));
+        Assert.Equal("birding-basics-01", (string)(await PlayerSettingsAsync(http, source))["assetId"]!);
+
         var saved = await PostProgressAsync(http, source, """{"positionSeconds":7.5,"durationSeconds":12,"ended":false,"subtitleCode":"en-US","playbackSpeed":1.5}""");
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
 

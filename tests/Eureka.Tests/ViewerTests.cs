@@ -19,6 +19,8 @@ public class ViewerTests
         "<text page=\"0\" name=\"note-1\"><contents>Check the cover</contents></text>" +
         "<ink page=\"1\" name=\"ink-1\"/></annots></xfdf>";
 
+    private const string Bookmarks = "{\"3\":\"Waders\",\"5\":\"Terns </script> gulls\"}";
+
     private static readonly HttpClient Http = new();
     private readonly ContentServer _server;
 
@@ -158,7 +160,7 @@ public class ViewerTests
         {
             var viewer = await OpenAsync(host, await AppDriver.SignInAsync(host));
             await viewer.PostAsync("annotations", Xfdf);
-            await viewer.PostAsync("bookmarks", "{\"3\":\"Waders\"}");
+            await viewer.PostAsync("bookmarks", Bookmarks);
             string pending = Assert.Single(Directory.GetFiles(Path.Combine(host.DataDir, "appdata", "annotations"), "*.pending.xml", SearchOption.AllDirectories));
             Assert.Contains("Plover markings", File.ReadAllText(pending));
             Assert.Contains("Waders", File.ReadAllText(pending));
@@ -184,7 +186,11 @@ public class ViewerTests
             string html = await viewer.HtmlAsync();
             Assert.Contains("Sandpiper markings", html);
             Assert.DoesNotContain("Plover", html);
-            Assert.Contains("window.eureka_bookmarks_json = \"{\\\"3\\\":\\\"Waders\\\"}\";", html);
+            // The settings script holds every setting, whatever their text: it ends after the last one.
+            string settings = html[html.IndexOf("window.pdftron_key", StringComparison.Ordinal)..];
+            Assert.Contains("window.eureka_is_mobile", settings[..settings.IndexOf("</script>", StringComparison.Ordinal)]);
+            string bookmarks = System.Text.RegularExpressions.Regex.Match(html, "window.eureka_bookmarks_json = (\"[^\"]*\");").Groups[1].Value;
+            Assert.Equal(Bookmarks, System.Text.Json.JsonSerializer.Deserialize<string>(bookmarks));
             await BackAsync(host, viewer);
             Assert.Empty(host.UnhandledExceptions);
         }
@@ -205,7 +211,7 @@ public class ViewerTests
             return notes;
         }
 
-        foreach (var (page, text) in new[] { (2, "Page two: terns"), (5, "Page five: gulls") })
+        foreach (var (page, text) in new[] { (2, "Page two: terns"), (5, "Page five: gulls"), (8, "Page eight: skuas") })
         {
             var request = viewer.ButtonAsync($"pagenotes/{page}");
             var notes = await NotesPageAsync(page);
@@ -224,9 +230,18 @@ public class ViewerTests
         await ClickAsync(host, editor, "NextButton");
         Assert.Equal("Notes - Page 5", await host.RunOnUiAsync(() => editor.Title));
         Assert.Equal("Page five: gulls", await host.RunOnUiAsync(() => AppDriver.Find<Editor>(editor, "NotesEditor").Text));
-        Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(editor, "NextButton").IsEnabled));
         await ClickAsync(host, editor, "PrevButton");
         Assert.Equal("Notes - Page 2", await host.RunOnUiAsync(() => editor.Title));
+        // Cleared and left with Next, saving at the prompt: the note is removed and the next one shown.
+        await TypeAsync(host, editor, "NotesEditor", "");
+        Dialogs.Enqueue("Yes");
+        await ClickAsync(host, editor, "NextButton");
+        await Dialogs.WaitForAsync(d => d.Message == "Would you like to save your changes?");
+        await AppDriver.WaitUntilAsync(() => host.RunOnUiAsync(() => editor.Title != "Notes - Page 2"));
+        Assert.Equal("Notes - Page 5", await host.RunOnUiAsync(() => editor.Title));
+        await ClickAsync(host, editor, "NextButton");
+        Assert.Equal("Notes - Page 8", await host.RunOnUiAsync(() => editor.Title));
+        Assert.False(await host.RunOnUiAsync(() => AppDriver.Find<Button>(editor, "NextButton").IsEnabled));
         // A note saved blank is removed.
         await TypeAsync(host, editor, "NotesEditor", "");
         await ClickAsync(host, editor, "SaveButton");
@@ -240,7 +255,7 @@ public class ViewerTests
         await AppDriver.WaitUntilAsync(() => Task.FromResult(File.Exists(Blob()) && File.ReadAllText(Blob()).Contains("Page five: gulls")));
         Assert.Contains("Sandpiper markings", File.ReadAllText(Blob()));
         Assert.DoesNotContain("Page two", File.ReadAllText(Blob()));
-        Assert.Empty(Dialogs.Shown);
+        Assert.Equal(["Would you like to save your changes?"], Dialogs.Shown.Select(d => d.Message));
         Assert.Empty(host.UnhandledExceptions);
     }
 
@@ -314,8 +329,13 @@ public class ViewerTests
             ("Page 3", "Highlight:Plover markings"),
         }, groups);
 
-        // A tap on the highlight's row: the viewer is told to go to it.
-        await host.RunOnUiAsync(() => listPage.GetVisualTreeDescendants().OfType<ListView>().Single().NotifyRowTapped(2, 0, null));
+        // A quick double tap on the highlight's row: the viewer is told to go to it, once.
+        await host.RunOnUiAsync(() =>
+        {
+            var rows = listPage.GetVisualTreeDescendants().OfType<ListView>().Single();
+            rows.NotifyRowTapped(2, 0, null);
+            rows.NotifyRowTapped(2, 0, null);
+        });
         var reply = await request;
         Assert.Equal("{\"pageNumber\":3,\"annotationId\":\"hl-1\"}", await reply.Content.ReadAsStringAsync());
         await host.WaitForCurrentPageAsync<PdfViewerPage>();

@@ -47,7 +47,7 @@ public static class PdfNotesBuilder
         }
         finally
         {
-            UIGraphics.EndPDFContent();
+            UIGraphics.EndPDFContext();
         }
         return outputData;
     }

@@ -72,15 +72,18 @@ public partial class LoginPageView : ContentView
             PasswordErrorLabel.Text = _viewModel.Errors["Password"];
             VendorErrorLabel.Text = _viewModel.Errors["SelectedVendor"];
             LoginErrorLabel.Text = _viewModel.LoginError;
-
-            LoadingIndicator.IsVisible = false;
-            LoadingIndicator.IsRunning = false;
-            SubmitButton.IsEnabled = true;
-            SubmitButton.Text = "Submit";
         }
         catch (Exception ex)
         {
             AppLogger.Logger.Error(ex);
+        }
+        finally
+        {
+            // Restored however the sign-in ended, so the user can try again.
+            LoadingIndicator.IsVisible = false;
+            LoadingIndicator.IsRunning = false;
+            SubmitButton.IsEnabled = true;
+            SubmitButton.Text = "Submit";
         }
     }
 }

@@ -38,25 +38,24 @@ public partial class LoginPageView : ContentView
             
             SubmitButton.Text = "Signing in...";
             
-            // The busy state is restored only after this returns; if it or the lines below throw,
-            // the catch only logs, so the spinner keeps running and Submit stays disabled.
+            // The busy state is restored in the finally, even if this or the lines below throw.
             await _viewModel.ExecuteLogin();
                 
-            // These indexers assume the view model's Errors always holds all three keys; a missing
-            // key throws and leaves the form stuck busy.
             UsernameErrorLabel.Text = _viewModel.Errors["Username"];
             PasswordErrorLabel.Text = _viewModel.Errors["Password"];
             VendorErrorLabel.Text = _viewModel.Errors["SelectedVendor"];
             LoginErrorLabel.Text = _viewModel.LoginError;
-                
-            LoadingIndicator.IsVisible = false;
-            LoadingIndicator.IsRunning = false;
-            SubmitButton.IsEnabled = true;
-            SubmitButton.Text = "Submit";
         }
         catch (Exception exception)
         {
             AppLogger.Logger.Error(exception);
+        }
+        finally
+        {
+            LoadingIndicator.IsVisible = false;
+            LoadingIndicator.IsRunning = false;
+            SubmitButton.IsEnabled = true;
+            SubmitButton.Text = "Submit";
         }
     }
 

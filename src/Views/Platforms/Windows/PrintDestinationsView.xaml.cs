@@ -11,8 +11,8 @@ public partial class PrintDestinationsView : ContentView
     public PrintDestinationsView()
     {
         InitializeComponent();
-        // The view creates and owns its view model, so the XAML bindings for destinations,
-        // selection and both commands always resolve against this instance.
+        // The view creates its own view model; a page that holds one (PrintDestinationsPage) sets
+        // that as the binding context instead, so the XAML bindings resolve against the page's.
         BindingContext = _viewModel = new PrintDestinationsViewModel();
     }
 }

@@ -43,7 +43,7 @@ public partial class LoginPageView : ContentView
     
     /// <summary>
     /// async void because it is an event handler; exceptions from ExecuteLogin are not caught here,
-    /// so the reset of the spinner and button below only runs when login returns normally.
+    /// but the reset of the spinner and button below runs however login ends.
     /// </summary>
     private async void OnLoginClicked(object sender, EventArgs e)
     {
@@ -55,20 +55,25 @@ public partial class LoginPageView : ContentView
         SubmitButton.IsEnabled = false;
         SubmitButton.Text = "Signing in...";
 
-        // Run login logic
-        await _viewModel.ExecuteLogin();
+        try
+        {
+            // Run login logic
+            await _viewModel.ExecuteLogin();
 
-        // Update UI
-        UsernameErrorLabel.Text = _viewModel.Errors["Username"];
-        PasswordErrorLabel.Text = _viewModel.Errors["Password"];
-        VendorErrorLabel.Text = _viewModel.Errors["SelectedVendor"];
-        LoginErrorLabel.Text = _viewModel.LoginError;
-
-        // Hide loading UI
-        LoadingIndicator.IsVisible = false;
-        LoadingIndicator.IsRunning = false;
-        SubmitButton.IsEnabled = true;
-        SubmitButton.Text = "Submit";
+            // Update UI
+            UsernameErrorLabel.Text = _viewModel.Errors["Username"];
+            PasswordErrorLabel.Text = _viewModel.Errors["Password"];
+            VendorErrorLabel.Text = _viewModel.Errors["SelectedVendor"];
+            LoginErrorLabel.Text = _viewModel.LoginError;
+        }
+        finally
+        {
+            // Hide loading UI
+            LoadingIndicator.IsVisible = false;
+            LoadingIndicator.IsRunning = false;
+            SubmitButton.IsEnabled = true;
+            SubmitButton.Text = "Submit";
+        }
     }
     
 }
