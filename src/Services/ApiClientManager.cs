@@ -147,11 +147,11 @@ namespace Eureka.Services
         {
             try
             {
-                string content = JsonConvert.SerializeObject(body);
+                string json = JsonConvert.SerializeObject(body);
 
-                var cont = new StringContent(content, Encoding.UTF8, "application/json");
+                var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await (await GetNewClient()).PostAsync(requestUri, cont);
+                var response = await (await GetNewClient()).PostAsync(requestUri, content);
 
                 if (!response.IsSuccessStatusCode)
                 {

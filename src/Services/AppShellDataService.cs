@@ -12,7 +12,7 @@ namespace Eureka.Services
         public static DocumentViewModel CurrentDocument { get; set; }
         public static VideoViewModel CurrentVideo { get; set; }
         public static PrintDestination? PrintType { get; set; }
-        public static PrintStatus IsPrinting { get; set; }
+        public static PrintStatus PrintingStatus { get; set; }
         public static List<PrinterInfo> AvailablePrinters { get; set; }
         public static int? CurrentPage { get; set; }
         public static int? MaxPages { get; set; }

@@ -23,7 +23,7 @@ public class DocumentPrintingHandler : ISelectPrintTypeHandler, ISelectPrintSett
     {
         var service = Application.Current?.Handler?.MauiContext?.Services.GetService(typeof(IPrintService)) as IPrintService;
         // Printing while the modals cover the viewer, so it stays loaded (PdfViewerPage.OnDisappearing).
-        AppShellDataService.IsPrinting = PrintStatus.Printing;
+        AppShellDataService.PrintingStatus = PrintStatus.Printing;
         try
         {
             var destination = await SelectPrintTypeAsync();
@@ -50,7 +50,7 @@ public class DocumentPrintingHandler : ISelectPrintTypeHandler, ISelectPrintSett
         }
         finally
         {
-            AppShellDataService.IsPrinting = PrintStatus.FinishedPrinting;
+            AppShellDataService.PrintingStatus = PrintStatus.FinishedPrinting;
         }
     }
 

@@ -21,7 +21,7 @@ namespace Eureka.Services
             var response = await ApiClientManager.PostJsonAsync<string>("eureka/login", request);
             if (response.Succeeded)
             {
-                string newInstallId = Guid.NewGuid().ToString();
+                string newAuthToken = Guid.NewGuid().ToString();
 
                 // Starts at one day; document fetches later replace it with the smallest
                 // per-document limit.
@@ -29,7 +29,7 @@ namespace Eureka.Services
                 // The request id, the one the server received, goes in as the install id (the token
                 // of later calls), and a fresh GUID as the auth token that marks the user signed in.
                 await SecureStorageCredentialsStore.UpdateCurrentCredentialsAsync(new UserCredentials(
-                    request.Login, request.Company, request.Id, newInstallId,
+                    request.Login, request.Company, request.Id, newAuthToken,
                     DateTime.Now, maxDaysOffline));
             }
             else if (response.Message.Contains("Invalid Credentials"))

@@ -415,7 +415,7 @@ public class LocalAnnotations
             var xfdfNode = doc.SelectSingleNode("/annotations/user-xfdf");
             using (var memStream = new MemoryStream())
             {
-                await exporter.ExportXdfAsync(memStream);
+                await exporter.ExportXfdfAsync(memStream);
                 memStream.Position = 0;
                 using (var reader = new StreamReader(memStream))
                 {

@@ -403,11 +403,11 @@ namespace Eureka.Services
             // Replaces the absolute key prefix first; the shorter "/videos/keys/" pass then
             // catches relative or other-host key URLs.
             if (string.IsNullOrWhiteSpace(playlist)) return playlist;
-            var s = playlist.Replace("https://www.learning-portal.example/videos/keys/", "/videokey/")
-                            .Replace("/videos/keys/", "/videokey/");
+            var rewritten = playlist.Replace("https://www.learning-portal.example/videos/keys/", "/videokey/")
+                                    .Replace("/videos/keys/", "/videokey/");
             // Multiline mode strips a "./" at the start of any line, so saved relative URIs
             // resolve against the local folder.
-            return Regex.Replace(s, @"(?m)^\./", "");
+            return Regex.Replace(rewritten, @"(?m)^\./", "");
         }
 
         /// <summary>
@@ -422,10 +422,10 @@ namespace Eureka.Services
 
             foreach (var raw in lines)
             {
-                var l = raw.Trim();
-                if (string.IsNullOrWhiteSpace(l) || l.StartsWith("#")) continue;
-                if (l.StartsWith("./")) l = l[2..];
-                if (l.EndsWith(".ts", StringComparison.OrdinalIgnoreCase)) segs.Add(l);
+                var line = raw.Trim();
+                if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#")) continue;
+                if (line.StartsWith("./")) line = line[2..];
+                if (line.EndsWith(".ts", StringComparison.OrdinalIgnoreCase)) segs.Add(line);
             }
             return segs;
         }

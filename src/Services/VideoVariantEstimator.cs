@@ -225,11 +225,11 @@ public static class VideoVariantEstimator
 
             if (quality is null) continue;
 
-            var bwMatch = TryParseBandwidth(attrs);
-            if (bwMatch is null) continue;
+            var bandwidth = TryParseBandwidth(attrs);
+            if (bandwidth is null) continue;
 
             // When two entries share a quality, the later one replaces the earlier.
-            result[quality] = bwMatch.Value;
+            result[quality] = bandwidth.Value;
         }
 
         return result;

@@ -280,25 +280,25 @@ namespace Eureka.Services
             return null;
         }
 
-        private string TryGetDocFolder(PdfViewerViewModel formsView)
+        private string TryGetDocFolder(PdfViewerViewModel viewModel)
         {
-            return Path.GetDirectoryName(formsView.PdfUri.LocalPath);
+            return Path.GetDirectoryName(viewModel.PdfUri.LocalPath);
         }
     }
 
     public class ViewerController : WebApiController
     {
-        private readonly PdfViewerViewModel _formsView;
+        private readonly PdfViewerViewModel _viewModel;
 
-        public ViewerController(PdfViewerViewModel formsView)
+        public ViewerController(PdfViewerViewModel viewModel)
         {
-            _formsView = formsView;
+            _viewModel = viewModel;
         }
 
         [Route(HttpVerbs.Get, "/")]
         public async Task ServeInjectedHtml()
         {
-            string injectedJavaScript = _formsView.StartJs;
+            string injectedJavaScript = _viewModel.StartJs;
 
             // Path to the embedded file
             string resourceName = $"Eureka.wwwroot.viewer.html";

@@ -18,7 +18,7 @@ namespace Eureka.Services
             _xfdf = xfdf;
         }
 
-        public async Task ExportXdfAsync(Stream stream)
+        public async Task ExportXfdfAsync(Stream stream)
         {
             // leaveOpen keeps the caller's stream usable after the writer is disposed; disposing
             // the writer flushes the text into it.
@@ -30,6 +30,6 @@ namespace Eureka.Services
         /// <summary>
         /// Returns the XFDF string passed to the constructor as is, with no conversion.
         /// </summary>
-        public string ExportXdfToString() => _xfdf;
+        public string ExportXfdfToString() => _xfdf;
     }
 }

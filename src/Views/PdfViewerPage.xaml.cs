@@ -347,7 +347,7 @@ window.oncontextmenu = function(e) {
                 NavigationStateService.ClearNavigationState();
             }
 
-            if (AppShellDataService.IsPrinting == PrintStatus.Printing)
+            if (AppShellDataService.PrintingStatus == PrintStatus.Printing)
             {
                 if (!_isNavigatingBack)
                 {
@@ -361,12 +361,12 @@ window.oncontextmenu = function(e) {
 
                 // User navigated away while still marked as "Printing" – something wrong.
                 AppLogger.Logger.Warn("[PdfViewerPage] Navigated away mid-print — resetting print state.");
-                AppShellDataService.IsPrinting = PrintStatus.NotPrinting;
+                AppShellDataService.PrintingStatus = PrintStatus.NotPrinting;
             }
-            else if (AppShellDataService.IsPrinting == PrintStatus.FinishedPrinting)
+            else if (AppShellDataService.PrintingStatus == PrintStatus.FinishedPrinting)
             {
                 AppLogger.Logger.Debug("[PdfViewerPage] OnDisappearing: Finished printing — resetting state.");
-                AppShellDataService.IsPrinting = PrintStatus.NotPrinting;
+                AppShellDataService.PrintingStatus = PrintStatus.NotPrinting;
             }
 
             // Upload any pending annotation changes before tearing everything down.
@@ -505,7 +505,7 @@ window.oncontextmenu = function(e) {
     {
         MainThread.BeginInvokeOnMainThread(async () =>
         {
-            if (_isReturningFromPrintModal || AppShellDataService.IsPrinting == PrintStatus.Printing)
+            if (_isReturningFromPrintModal || AppShellDataService.PrintingStatus == PrintStatus.Printing)
             {
                 return;
             }
