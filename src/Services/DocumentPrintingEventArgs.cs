@@ -10,7 +10,7 @@ namespace Eureka.Services
     public class DocumentPrintingEventArgs : EventArgs
     {
         /// <summary>
-        /// If set, the app must supply the file that will be printed as a byte array of an OioPDF file.
+        /// If set, the app must supply the file that will be printed as a byte array of a PDF file.
         /// If not set, the file to print must be supplied by the implementing DocumentPrintingDelegate
         /// through the PrintWorkflow object.
         /// </summary>

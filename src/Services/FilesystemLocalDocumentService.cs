@@ -38,7 +38,6 @@ namespace Eureka.Services
         {
             string tempPath = null;
             string finalPath = null;
-            bool movedToFinal = false;
             int attempts = 0;
 
             while (attempts < MaxDownloadRetries)
@@ -164,9 +163,6 @@ namespace Eureka.Services
                     }
 
                     File.Move(tempPath, finalPath);
-                    // Nothing reads this flag. The temp file is already gone after a successful
-                    // move.
-                    movedToFinal = true;
 
                     LocalDocument localDoc = new LocalDocument(doc, finalPath);
                     if (persist)
@@ -251,26 +247,26 @@ namespace Eureka.Services
         public static async Task<List<LocalDocument>> GetLocalDocumentsAsync()
         {
             string docPath = await GetDocumentsDirectoryPath();
-            var localFiles = Directory.EnumerateFiles(docPath, "*.pdf")
+            var parsedFiles = Directory.EnumerateFiles(docPath, "*.pdf")
                 .Select<string, (Guid, string)?>(file => ((!Guid.TryParse(Path.GetFileNameWithoutExtension(file), out var contentId)) ? ((Guid, string)?)null : (contentId, file)))
                 .Where(localDoc => localDoc.HasValue)
                 .ToList();
 
-            List<(Guid contentId, string path)> localFiles2 = localFiles.Select(((Guid contentId, string path)? localDoc) => localDoc.Value).ToList();
+            List<(Guid contentId, string path)> localFiles = parsedFiles.Select(((Guid contentId, string path)? localDoc) => localDoc.Value).ToList();
             // ToDictionary throws if the index ever holds two entries with the same ContentId.
             var localDocsById = (await SecureStorageLocalDocumentIndex.GetDocumentsAsync())
                 .ToDictionary(d => d.ContentId);
 
             // An empty index while files exist may mean secure storage failed to load, not that
             // every file is orphaned. In that case, files are kept rather than wiped.
-            bool skipCleanup = localDocsById.Count == 0 && localFiles2.Count > 0;
+            bool skipCleanup = localDocsById.Count == 0 && localFiles.Count > 0;
             if (skipCleanup)
             {
-                AppLogger.Logger.Warn("Local document index came back empty while {0} document file(s) are on disk. Skipping cleanup and leaving the files in place.", localFiles2.Count);
+                AppLogger.Logger.Warn("Local document index came back empty while {0} document file(s) are on disk. Skipping cleanup and leaving the files in place.", localFiles.Count);
             }
 
             List<LocalDocument> localDocs = new List<LocalDocument>();
-            foreach (var fileDoc in localFiles2)
+            foreach (var fileDoc in localFiles)
             {
                 if (localDocsById.TryGetValue(fileDoc.contentId, out var metaDoc))
                 {
@@ -285,7 +281,7 @@ namespace Eureka.Services
 
             foreach (var indexedDoc in localDocsById.Values)
             {
-                bool fileExists = localFiles2.Any(lf => lf.contentId == indexedDoc.ContentId);
+                bool fileExists = localFiles.Any(lf => lf.contentId == indexedDoc.ContentId);
                 if (!fileExists)
                 {
                     AppLogger.Logger.Warn("Deleting index entry {0} with no matching file on disk", indexedDoc.ContentId);

@@ -135,8 +135,7 @@ namespace Eureka.Services
                     licenseID = contentId
                 };
 
-                var response = await ApiClientManager.PostJsonAsync<int>(apiPath, request);
-                return response;
+                return await ApiClientManager.PostJsonAsync<int>(apiPath, request);
             }
             catch (Exception ex)
             {
@@ -166,8 +165,7 @@ namespace Eureka.Services
                     printerPort = printResponse.PrinterPort
                 };
 
-                var response = await ApiClientManager.PostJsonAsync<string>("eureka/RecordPrintJob", request);
-                return response;
+                return await ApiClientManager.PostJsonAsync<string>("eureka/RecordPrintJob", request);
             }
             catch (Exception ex)
             {
@@ -190,8 +188,7 @@ namespace Eureka.Services
                     printerName = request.PrinterName,
                     printerPort = request.PrinterPort
                 };
-                var response = await ApiClientManager.PostJsonAsync<IsPrinterAllowedResponse>("eureka/ValidatePrinter", req);
-                return response;
+                return await ApiClientManager.PostJsonAsync<IsPrinterAllowedResponse>("eureka/ValidatePrinter", req);
             }
             catch (Exception ex)
             {
@@ -214,8 +211,7 @@ namespace Eureka.Services
                     feedback = f.Feedback
                 }).ToList();
 
-                var response = await ApiClientManager.PostJsonAsync<string>("eureka/RecordFeedback", request);
-                return response;
+                return await ApiClientManager.PostJsonAsync<string>("eureka/RecordFeedback", request);
             }
             catch (Exception ex)
             {
