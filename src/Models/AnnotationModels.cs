@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Eureka.Services;
 
 namespace Eureka.Models;
 
@@ -24,20 +25,19 @@ public class AnnotationItem
     {
         get
         {
-            // Each value maps to a Font Awesome glyph; the sticky note and page note codes match
-            // CommentAlt and StickyNote in FontAwesomeIcons.
+            // Each value maps to a Font Awesome glyph.
             switch (AnnotationType)
             {
                 case AnnotationType.PageNote:
-                    return "\uf249";
+                    return FontAwesomeIcons.StickyNote;
                 case AnnotationType.StickyNote:
-                    return "\uf27A";
+                    return FontAwesomeIcons.CommentAlt;
                 case AnnotationType.Underline:
-                    return "\uf0cd";
+                    return FontAwesomeIcons.Underline;
                 case AnnotationType.Highlight:
-                    return "\uf591";
+                    return FontAwesomeIcons.Highlighter;
                 case AnnotationType.Strikethrough:
-                    return "\uf0cc";
+                    return FontAwesomeIcons.Strikethrough;
             };
             // Any value outside the switch gets an empty glyph.
             return "";
