@@ -1,6 +1,6 @@
 // Stand-in for the Eureka content server, written from the app's calls: the shapes of its data
 // file, of the request bodies the app sends (Services/Http*Service.cs, HttpAppErrorListener) and of
-// the replies the app parses with Newtonsoft (Models/Ebook.cs, Models/IsPrinterAllowedResponse.cs).
+// the replies the app parses with Newtonsoft (Models/DrmDocument.cs, Models/IsPrinterAllowedResponse.cs).
 using System.Text.Json;
 
 namespace Eureka.Server;
@@ -161,7 +161,7 @@ public sealed class CrashReportBody
     public string? StackTrace { get; set; }
 }
 
-// ---- Replies, named as the app's models (Models/Ebook.cs) ----
+// ---- Replies, named as the app's models (Models/DrmDocument.cs) ----
 
 public sealed class DrmDocumentReply
 {
