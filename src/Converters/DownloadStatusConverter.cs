@@ -1,8 +1,7 @@
+using Eureka.Services;
 using Eureka.ViewModels;
 using System;
 using System.Globalization;
-using System.Reflection.Metadata.Ecma335;
-using System.Reflection.PortableExecutable;
 
 namespace Eureka.Converters
 {
@@ -18,20 +17,20 @@ namespace Eureka.Converters
 
             if (document == null)
             {
-                return "\uF059"; // fa-circle-question
+                return FontAwesomeIcons.QuestionCircle;
             }
 
             if (document.IsBusy)
             {
-                return "\uF1CE"; // fa-circle-notch
+                return FontAwesomeIcons.CircleNotch;
             }
 
             if (!document.IsDownloaded)
             {
-                return "\uF358"; // fa-cloud-arrow-down
+                return FontAwesomeIcons.ArrowAltCircleDown;
             }
 
-            return "\uF058"; // fa-circle-check
+            return FontAwesomeIcons.CheckCircle;
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Eureka.ViewModels
 		private double _downloadProgress;
 		private bool _isComplete;
 		private string _errorMessage;
-		private string _selectedVariant = "360p";
+		private string _selectedVariant = Variant360p;
 
 		private string _size360Display = "...";
 		private string _size720Display = "...";

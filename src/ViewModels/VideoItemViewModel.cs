@@ -206,13 +206,12 @@ public class VideoItemViewModel : BindableObject
 
         // Block downloads at the download limit.
         int currentCount = await SecureStorageLocalVideoIndex.GetDownloadedCountAsync();
-        // The cap of 20 counts entries in the local index. It matches the limit in
-        // VideosViewModel, so change both together.
-        if (currentCount >= 20)
+        // The cap counts entries in the local index.
+        if (currentCount >= VideoDownloadService.MaxDownloadedVideos)
         {
             await Shell.Current.DisplayAlert(
                 "Download Limit Reached",
-                $"You can have up to {20} videos downloaded at a time. " +
+                $"You can have up to {VideoDownloadService.MaxDownloadedVideos} videos downloaded at a time. " +
                 "Please delete a downloaded video before downloading another.",
                 "OK");
             return;

@@ -438,10 +438,10 @@ public class VideosViewModel : BindableObject
     }
 
     // Display text for "Downloaded: X / 20"
-    public string DownloadLimitDisplay => $"Downloaded: {DownloadedVideoCount} / {20}";
+    public string DownloadLimitDisplay => $"Downloaded: {DownloadedVideoCount} / {VideoDownloadService.MaxDownloadedVideos}";
 
     // True if user has reached or exceeded the cap
-    public bool IsAtDownloadLimit => DownloadedVideoCount >= 20;
+    public bool IsAtDownloadLimit => DownloadedVideoCount >= VideoDownloadService.MaxDownloadedVideos;
 
     public void RefreshDownloadedCount(int newCount)
     {
