@@ -12,11 +12,9 @@ namespace Eureka.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
 
-            if (value is bool)
+            if (value is bool isDownloaded)
             {
-                bool color = (bool)value;
-
-                if (!color)
+                if (!isDownloaded)
                 {
                     return Microsoft.Maui.Graphics.Colors.Red;
                 }
@@ -33,7 +31,7 @@ namespace Eureka.Converters
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
 
-            return value?.ToString() == "Green" ? true : false;
+            return value?.ToString() == "Green";
         }
     }
 }

@@ -132,7 +132,7 @@ namespace Eureka.Services
             try
             {
                 // Kept as the pending edit, so leaving the viewer flushes the latest one again.
-                _viewModel._documentEditedEventArg = args;
+                _viewModel.PendingDocumentEdit = args;
                 await _viewModel.OnDocumentEdited(args);
             }
             catch (Exception ex)

@@ -12,14 +12,14 @@ namespace Eureka.ViewModels
     {
         public string AppVersionString => App.AppVersionLabel;
 
-        public ICommand OpenWebCommand { get; }
+        public ICommand GoBackCommand { get; }
 
         public AboutViewModel()
         {
             Title = "About";
             // Navigation is marshalled to the main thread. Errors are logged rather than thrown,
             // because nothing awaits an async command lambda.
-            OpenWebCommand = new Command(async () =>
+            GoBackCommand = new Command(async () =>
             {
                 try
                 {

@@ -26,14 +26,14 @@ public static class AnnotationsViewModelHelper
 			}
 
 			// do download
-			var d2 = await FileSystemAnnotationsService.DownloadAnnotationsAsync(contentId);
+			var downloadResult = await FileSystemAnnotationsService.DownloadAnnotationsAsync(contentId);
 			// A successful download with a null value keeps the local annotations and still
 			// returns success.
-			if (d2.Succeeded && d2.Value != null)
+			if (downloadResult.Succeeded && downloadResult.Value != null)
 			{
-				annotations = d2.Value;
+				annotations = downloadResult.Value;
 			}
-			else if (!d2.Succeeded)
+			else if (!downloadResult.Succeeded)
 			{
 				// Both failure results carry no annotations. The message only tells whether a
 				// local copy exists.

@@ -24,7 +24,7 @@ namespace Eureka.ViewModels
         /// page; cleared on OnAppearing, on a missing PdfUri and on failure.
         /// </summary>
         private bool _isOpeningPdfPage;
-        private string _listHeader;
+        private string _loadResultMessage;
 
         public DocumentsViewModel()
         {
@@ -86,8 +86,8 @@ namespace Eureka.ViewModels
 
         public string LoadResultMessage
         {
-            get => _listHeader;
-            set => SetProperty(ref _listHeader, value);
+            get => _loadResultMessage;
+            set => SetProperty(ref _loadResultMessage, value);
         }
 
         public bool IsOffline
@@ -587,8 +587,8 @@ namespace Eureka.ViewModels
         public Uri PdfUri { get; set; }
 
         public string DownloadStatusIcon => IsDownloaded
-                                                    ? "\xf058"
-                                                    : "\xf358";
+                                                    ? FontAwesomeIcons.CheckCircle
+                                                    : FontAwesomeIcons.ArrowAltCircleDown;
 
         public Color DownloadStatusColor => IsDownloaded
                                                     ? Colors.Green

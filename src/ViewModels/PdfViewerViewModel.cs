@@ -13,7 +13,7 @@ namespace Eureka.ViewModels
     {
         public DocumentViewModel? SourceDocumentViewModel { get; set; }
 
-        public DocumentEditedEventArgs? _documentEditedEventArg;
+        public DocumentEditedEventArgs? PendingDocumentEdit;
 
 
         private class LoadedAnnotations
@@ -288,9 +288,9 @@ namespace Eureka.ViewModels
         {
             // Raises DocumentEdited only when an edit is pending; the stored args are not cleared,
             // so calling again raises it again.
-            if(_documentEditedEventArg != null)
+            if(PendingDocumentEdit != null)
             {
-                this.DocumentEdited?.Invoke(this, _documentEditedEventArg);
+                this.DocumentEdited?.Invoke(this, PendingDocumentEdit);
             }
         }
     }

@@ -41,8 +41,7 @@ namespace Eureka.Views
 
                 if (BindingContext == null)
                 {
-                    var viewModel = _viewModel;
-                    BindingContext = viewModel;
+                    BindingContext = _viewModel;
                 }
 
                 if (DocumentsCollectionView == null)

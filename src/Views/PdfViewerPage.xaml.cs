@@ -259,7 +259,7 @@ window.oncontextmenu = function(e) {
         await MyWebView.EvaluateJavaScriptAsync(disableContextMenuCode);
     }
 
-    private async Task<bool> StartWebServer(PdfViewerViewModel formsView)
+    private async Task<bool> StartWebServer(PdfViewerViewModel viewModel)
     {
         try
         {
@@ -269,7 +269,7 @@ window.oncontextmenu = function(e) {
         catch (Exception ex)
         {
             AppLogger.Logger.Error(ex, "Failed to start web server");
-            await formsView.ShowDocumentLoadError("An error occurred starting the local document server.");
+            await viewModel.ShowDocumentLoadError("An error occurred starting the local document server.");
             return false;
         }
     }
@@ -454,7 +454,7 @@ window.oncontextmenu = function(e) {
 
         if (!WebViewRecovery.TryBeginRecovery(out var restartAttempt))
         {
-            HandleBootFailureAsync("Eureka Document Viewer ran out of memory and restarted repeatedly. Please contact support if the problem persists.");
+            HandleBootFailure("Eureka Document Viewer ran out of memory and restarted repeatedly. Please contact support if the problem persists.");
             return;
         }
 
@@ -471,7 +471,7 @@ window.oncontextmenu = function(e) {
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "[PdfViewerPage] Recovery reload failed");
-                HandleBootFailureAsync("Eureka Document Viewer error occurred. Please contact support if the problem persists.");
+                HandleBootFailure("Eureka Document Viewer error occurred. Please contact support if the problem persists.");
             }
         });
     }
@@ -481,7 +481,7 @@ window.oncontextmenu = function(e) {
         _isNavigatingBack = true;
     }
 
-    void HandleBootFailureAsync(string msg)
+    void HandleBootFailure(string msg)
     {
         MainThread.BeginInvokeOnMainThread(async () =>
         {
@@ -548,7 +548,7 @@ window.oncontextmenu = function(e) {
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "[PdfViewerPage] WebView recovery failed.");
-                HandleBootFailureAsync("Eureka Document Viewer error occurred. Please contact support if the problem persists.");
+                HandleBootFailure("Eureka Document Viewer error occurred. Please contact support if the problem persists.");
             }
             finally
             {
