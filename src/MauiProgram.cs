@@ -23,7 +23,7 @@ public static class MauiProgram
     /// <summary>
     /// Configures the platform lifecycle events for the application.
     /// </summary>
-    private static void ConfigurePlatformLifecycle(Microsoft.Maui.LifecycleEvents.ILifecycleBuilder events)
+    private static void ConfigurePlatformLifecycle(ILifecycleBuilder events)
     {
 #if WINDOWS
         events.AddWindows(

@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Xaml;
 using Eureka.ViewModels;
 using Eureka.Models;
 using Eureka.Utils;
 
 namespace Eureka.Views.Platforms.Android;
 
-[XamlFilePath("Views\\Platforms\\Android\\LoginPageView.xaml")]
 public partial class LoginPageView : ContentView
 {
 	private readonly LoginViewModel _viewModel;
