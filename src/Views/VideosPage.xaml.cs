@@ -15,7 +15,7 @@ public partial class VideosPage : ContentPage
 	{
 		InitializeComponent();
 		VideosCollection.GroupHeaderTemplate = CreateGroupHeaderTemplate();
-		VideosCollection.ItemTemplate = new DataTemplate(LoadDataTemplate);
+		VideosCollection.ItemTemplate = new DataTemplate(CreateVideoCard);
 		BindingContext = _vm;
 	}
 

@@ -1,3 +1,4 @@
+using Eureka.Services;
 using Eureka.ViewModels;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -93,7 +94,7 @@ public partial class VideosPage : ContentPage
                 FontSize = 11,
                 Opacity = 0.6,
                 Style = FindStyle("FontAwesomeSolidLabel"),
-                Text = "\uF008",
+                Text = FontAwesomeIcons.Film,
                 VerticalTextAlignment = TextAlignment.Center
             });
             var countLabel = new Label
@@ -118,7 +119,7 @@ public partial class VideosPage : ContentPage
                 FontSize = 11,
                 Opacity = 0.5,
                 Style = FindStyle("FontAwesomeSolidLabel"),
-                Text = "\uF073",
+                Text = FontAwesomeIcons.CalendarAlt,
                 VerticalTextAlignment = TextAlignment.Center
             });
             var expirationLabel = new Label

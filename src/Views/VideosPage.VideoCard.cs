@@ -1,3 +1,4 @@
+using Eureka.Services;
 using Eureka.ViewModels;
 using Microsoft.Maui.Controls.Shapes;
 
@@ -12,7 +13,7 @@ namespace Eureka.Views
         /// against the item's view model set as the card's BindingContext by the list that uses
         /// this template.
         /// </summary>
-        static private object LoadDataTemplate()
+        static private object CreateVideoCard()
         {
             Border rootBorder = new Border
             {
@@ -86,7 +87,7 @@ namespace Eureka.Views
                 FontSize = 11,
                 Opacity = 0.5,
                 Style = (Style)Application.Current!.Resources["FontAwesomeSolidLabel"],
-                Text = "\uf017",
+                Text = FontAwesomeIcons.Clock,
                 VerticalTextAlignment = TextAlignment.Center
             };
             durationLayout.Children.Add(durationIcon);
@@ -118,7 +119,7 @@ namespace Eureka.Views
                 FontSize = 11,
                 Opacity = 0.5,
                 Style = (Style)Application.Current!.Resources["FontAwesomeSolidLabel"],
-                Text = "\uf073",
+                Text = FontAwesomeIcons.CalendarAlt,
                 VerticalTextAlignment = TextAlignment.Center
             };
             expirationLayout.Children.Add(availabilityIcon);
@@ -162,7 +163,7 @@ namespace Eureka.Views
             Button infoButton = new Button
             {
                 Style = (Style)Application.Current!.Resources["IconButton"],
-                Text = "\uf05a"
+                Text = FontAwesomeIcons.InfoCircle
             };
             ToolTipProperties.SetText(infoButton, "About this video");
             
@@ -173,44 +174,42 @@ namespace Eureka.Views
             controlsLayout.Children.Add(infoButton);
 
 
+            Button downloadButton = new Button
+            {
+                Style = (Style)Application.Current!.Resources["IconButton"],
+                Text = FontAwesomeIcons.Download
+            };
+            ToolTipProperties.SetText(downloadButton, "Download");
+
+            downloadButton.SetBinding(Button.CommandProperty, new Binding("DownloadCommand", BindingMode.Default));
+            // Download, Play and Delete are all disabled while IsNotBusy is false, so they cannot
+            // be started during one another.
+            downloadButton.SetBinding(Button.IsEnabledProperty, new Binding("IsNotBusy", BindingMode.Default));
+            // Download and Play take turns on IsDownloaded through the inverter, so at most one of
+            // the two is visible at any time.
+            downloadButton.SetBinding(Button.IsVisibleProperty, new Binding("IsDownloaded", BindingMode.Default, converter: (IValueConverter)Application.Current!.Resources["InverterConverter"]));
+
+            controlsLayout.Children.Add(downloadButton);
+
+
             Button playButton = new Button
             {
                 Style = (Style)Application.Current!.Resources["IconButton"],
-                Text = "\uf019"
+                Text = FontAwesomeIcons.Play
             };
-            ToolTipProperties.SetText(playButton, "Download");
+            ToolTipProperties.SetText(playButton, "Play");
 
-            // Named playButton, but this button downloads: it binds DownloadCommand and shows the
-            // download icon.
-            playButton.SetBinding(Button.CommandProperty, new Binding("DownloadCommand", BindingMode.Default));
-            // Download, Play and Delete are all disabled while IsNotBusy is false, so they cannot
-            // be started during one another.
+            playButton.SetBinding(Button.CommandProperty, new Binding("PlayCommand", BindingMode.Default));
             playButton.SetBinding(Button.IsEnabledProperty, new Binding("IsNotBusy", BindingMode.Default));
-            // Download and Play take turns on IsDownloaded through the inverter, so at most one of
-            // the two is visible at any time.
-            playButton.SetBinding(Button.IsVisibleProperty, new Binding("IsDownloaded", BindingMode.Default, converter: (IValueConverter)Application.Current!.Resources["InverterConverter"]));
+            playButton.SetBinding(Button.IsVisibleProperty, new Binding("IsDownloaded", BindingMode.Default));
 
             controlsLayout.Children.Add(playButton);
-
-
-            Button playLocalButton = new Button
-            {
-                Style = (Style)Application.Current!.Resources["IconButton"],
-                Text = "\uf04b"
-            };
-            ToolTipProperties.SetText(playLocalButton, "Play");
-
-            playLocalButton.SetBinding(Button.CommandProperty, new Binding("PlayCommand", BindingMode.Default));
-            playLocalButton.SetBinding(Button.IsEnabledProperty, new Binding("IsNotBusy", BindingMode.Default));
-            playLocalButton.SetBinding(Button.IsVisibleProperty, new Binding("IsDownloaded", BindingMode.Default));
-
-            controlsLayout.Children.Add(playLocalButton);
 
 
             Button cancelButton = new Button
             {
                 Style = (Style)Application.Current!.Resources["IconButton"],
-                Text = "\uf00d"
+                Text = FontAwesomeIcons.Times
             };
             ToolTipProperties.SetText(cancelButton, "Cancel download");
             cancelButton.SetBinding(Button.CommandProperty, new Binding("CancelCommand", BindingMode.Default));
@@ -225,7 +224,7 @@ namespace Eureka.Views
             Button deleteButton = new Button
             {
                 Style = (Style)Application.Current!.Resources["IconButton"],
-                Text = "\uf1f8"
+                Text = FontAwesomeIcons.Trash
             };
             ToolTipProperties.SetText(deleteButton, "Delete");
             deleteButton.SetBinding(Button.CommandProperty, new Binding("DeleteCommand", BindingMode.Default));
