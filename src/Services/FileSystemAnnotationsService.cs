@@ -188,43 +188,40 @@ namespace Eureka.Services
 
                 // URL fetch and upload run under the pending lock, so the pending file cannot change while it is
                 // read for the upload.
-                if (result.Succeeded)
+                if (result.Succeeded) result = await annotations.WithPendingLock(async () =>
                 {
-                    result = await annotations.WithPendingLock(async () =>
-                    {
 #pragma warning disable IL2026
-                        // It's not a file that needs trimming.
-                        ApiResponse<string> uploadUrlResponse = await HttpDocumentsService.GetAnnotationsUploadUrlAsync(contentId);
+                    // It's not a file that needs trimming.
+                    ApiResponse<string> uploadUrlResponse = await HttpDocumentsService.GetAnnotationsUploadUrlAsync(contentId);
 #pragma warning restore IL2026
 
-                        if (uploadUrlResponse.Succeeded)
+                    if (uploadUrlResponse.Succeeded)
+                    {
+                        // The stream stays open until the lambda returns, so it covers the whole
+                        // PutAsync. It is disposed on every return path inside this block.
+                        await using FileStream stream = File.OpenRead(annotations.PendingFilePath);
+                        StreamContent content = new(stream);
+
+                        // Required for Azure blob storage to accept the upload.
+                        content.Headers.Add("x-ms-blob-type", "BlockBlob");
+
+                        // The upload URL is expected to be absolute. A relative value would be
+                        // resolved against AppConfig.BaseUrl.
+                        HttpResponseMessage annotationsResponse = await _httpClient.PutAsync(uploadUrlResponse.Value, content);
+
+                        if (annotationsResponse.IsSuccessStatusCode)
                         {
-                            // The stream stays open until the lambda returns, so it covers the whole
-                            // PutAsync. It is disposed on every return path inside this block.
-                            await using FileStream stream = File.OpenRead(annotations.PendingFilePath);
-                            StreamContent content = new(stream);
-
-                            // Required for Azure blob storage to accept the upload.
-                            content.Headers.Add("x-ms-blob-type", "BlockBlob");
-
-                            // The upload URL is expected to be absolute. A relative value would be
-                            // resolved against AppConfig.BaseUrl.
-                            HttpResponseMessage annotationsResponse = await _httpClient.PutAsync(uploadUrlResponse.Value, content);
-
-                            if (annotationsResponse.IsSuccessStatusCode)
-                            {
-                                AppLogger.Logger.Info("Uploaded annotations for document {0}", contentId);
-                                return Result.Succeeded(true);
-                            }
-                            else
-                            {
-                                return Result.Failed<bool>($"Failed up upload annotations: (HTTP {annotationsResponse.StatusCode})");
-                            }
+                            AppLogger.Logger.Info("Uploaded annotations for document {0}", contentId);
+                            return Result.Succeeded(true);
                         }
+                        else
+                        {
+                            return Result.Failed<bool>($"Failed up upload annotations: (HTTP {annotationsResponse.StatusCode})");
+                        }
+                    }
 
-                        return Result.Failed<bool>($"Failed to get annotations upload URL: (HTTP {uploadUrlResponse.StatusCode})");
-                    });
-                }
+                    return Result.Failed<bool>($"Failed to get annotations upload URL: (HTTP {uploadUrlResponse.StatusCode})");
+                });
 
                 if (result.Succeeded)
                 {
