@@ -190,6 +190,9 @@ namespace Eureka.Services
                 // read for the upload.
                 if (result.Succeeded) result = await annotations.WithPendingLock(async () =>
                 {
+                    // Another upload may have completed the pending file since the check above: then nothing is pending.
+                    if (!annotations.PendingAnnotationsExist()) return Result.Succeeded(false);
+
 #pragma warning disable IL2026
                     // It's not a file that needs trimming.
                     ApiResponse<string> uploadUrlResponse = await HttpDocumentsService.GetAnnotationsUploadUrlAsync(contentId);

@@ -172,6 +172,13 @@ public class ViewerTests
             await AppDriver.WaitUntilAsync(() => Task.FromResult(!File.Exists(pending)));
             Assert.Contains("Plover markings", File.ReadAllText(Blob()));
 
+            // Two uploads of one edit at once, as the timer's and the one on leaving or opening meet: both succeed.
+            await viewer.PostAsync("annotations", Xfdf.Replace("Plover", "Dunlin"));
+            var id = Guid.Parse(AppDriver.FieldGuideId);
+            var uploads = await Task.WhenAll(FileSystemAnnotationsService.UploadPendingAnnotationsAsync(id), FileSystemAnnotationsService.UploadPendingAnnotationsAsync(id));
+            Assert.All(uploads, upload => Assert.True(upload.Succeeded, upload.Message));
+            Assert.Contains("Dunlin markings", File.ReadAllText(Blob()));
+
             // A later edit goes up on leaving the viewer.
             await viewer.PostAsync("annotations", Xfdf.Replace("Plover", "Sandpiper"));
             await BackAsync(host, viewer);
